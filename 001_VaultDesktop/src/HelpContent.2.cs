@@ -1,0 +1,20 @@
+namespace Vault.Desktop;
+
+/// <summary>
+/// Chooses which help page opens.
+/// </summary>
+internal enum HelpTopic
+{
+    CreateVault, OpenVault, Troubleshooting,
+    Entries, Attachments, Passwords, PasswordGenerator, Favorites, Templates,
+    Cloud, Settings, Portable, Updates, Backups, ImportExport, Browser,
+}
+
+/// <summary>
+/// Installed versus portable build, used when checking for updates.
+/// </summary>
+internal enum UpdateEdition
+{
+    Installed,
+    Portable,
+}

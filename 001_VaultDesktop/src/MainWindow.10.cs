@@ -1,0 +1,120 @@
+#nullable enable
+using System.Collections.Immutable;
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Animation;
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.VisualTree;
+using Avalonia.Input;
+using EA = Avalonia.Automation;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Microsoft.Win32;
+using Vault.Core;
+
+namespace Vault.Desktop;
+
+public sealed partial class MainWindow : Window
+{
+    /// <summary>
+    /// Lets the user back up the open vault now or pick an existing backup to view. Every await can
+    /// outlast the vault state, so the state is checked again after each one.
+    /// </summary>
+    async void OpenBackups()
+    {
+        if (!CanOpenVaultTool || BackupIdentity is not { } identity)
+            return;
+        var (location, backups) = BackupLocation();
+        VaultBackupVersion[]? versions = null;
+        // The backup store is set up for this vault before listing. If the listing does not
+        // finish, versions stays null and the dialog is not shown.
+        await RunAsync(() =>
+        {
+            backups.CreateVault(identity.VaultId, identity.Generation, identity.Path);
+            versions = backups.List(identity.Path).ToArray();
+            return Task.CompletedTask;
+        });
+        // The vault tool may have become unavailable while the listing ran.
+        if (versions is null || !CanOpenVaultTool)
+            return;
+        Grid layout = new() { RowDefinitions = new RowDefinitions("Auto,*,Auto"), RowSpacing = 10 };
+        var dialog = CreateToolWindow("Verschlüsselte Sicherungen", 640, 450, layout);
+        var list = new ListBox { ItemsSource = versions };
+        Button backupNow = new() { Content = "Jetzt sichern" };
+        Button open = new() { Content = "Sicherung ansehen…", IsEnabled = false };
+        open.Classes.Add("primary");
+        Button close = new() { Content = "Schließen", IsCancel = true };
+        list.SelectionChanged += (_, _) => open.IsEnabled = Writable && list.SelectedItem is VaultBackupVersion;
+        // A choice with no version means "back up now". Closing with null means cancel.
+        backupNow.Click += (_, _) => dialog.Close(new BackupChoice(null));
+        open.Click += (_, _) => dialog.Close(new BackupChoice(list.SelectedItem as VaultBackupVersion));
+        close.Click += (_, _) => dialog.Close(null);
+        var buttons = DialogButtons(close, open);
+        buttons.Children.Insert(1, backupNow);
+        Grid.SetRow(list, 1);
+        Grid.SetRow(buttons, 2);
+        StackPanel description = new() { Spacing = 5 };
+        description.Children.Add(ToolDescription(versions.Length == 0
+            ? "In diesem Ordner gibt es noch keine Sicherung für diesen Tresor. Beim Speichern wird der bisherige Stand automatisch gesichert."
+            : "Sicherungsordner"));
+        description.Children.Add(new SelectableTextBlock
+        {
+            Text = location,
+            TextWrapping = TextWrapping.Wrap
+        });
+        layout.Children.Add(description);
+        layout.Children.Add(list);
+        layout.Children.Add(buttons);
+        var choice = await ShowModalAsync<BackupChoice>(dialog, HelpTopic.Backups);
+        // The cipher is captured here. It is null if the vault was locked while the dialog was
+        // open.
+        if (choice is null || cipher is not { } unlocked)
+            return;
+        if (choice.Version is null)
+        {
+            await RunAsync(() =>
+            {
+                backups.Create(unlocked, new VaultMetadata(identity.VaultId, identity.Generation, identity.Path));
+                return Task.CompletedTask;
+            });
+            return;
+        }
+        VaultData? snapshot = null;
+        EncryptedVault? encrypted = null;
+        var requiresBackupPassword = false;
+        await RunAsync(() =>
+        {
+            (VaultData? current, EncryptedVault? currentEncrypted) = Read(identity.Path);
+            // A backup can only be compared against a vault that can be read from disk. Otherwise
+            // the step aborts with an integrity error.
+            if (current is null)
+                throw new VaultIntegrityException("Der geöffnete Tresor kann nicht mit diesem Recovery-Umfang verglichen werden. Speichern Sie das Speicherziel neu und versuchen Sie es erneut.");
+            VaultMetadata existingMetadata = identity.Metadata;
+            VaultMetadata metadata = new(existingMetadata.VaultId, existingMetadata.Generation, identity.Field(Vault.Core.VaultFiles.MetadataFile, "neu"));
+            snapshot = backups.Read(choice.Version, unlocked, metadata);
+            // The recovered snapshot is used only when the current encrypted file has the same
+            // Family as the backup's original. Otherwise the backup password is flagged as
+            // required.
+            if (currentEncrypted is not null && currentEncrypted.Family == snapshot.OriginalSnapshot.Family)
+                snapshot = backups.RecoveredSnapshot(snapshot);
+            else
+                requiresBackupPassword = true;
+            encrypted = backups.ReadEncrypted(choice.Version);
+            return Task.CompletedTask;
+        });
+        // This returns if the vault was relocked or reopened during the read, since this cipher
+        // would then no longer be the active one.
+        if (encrypted is null || ReferenceEquals(this.cipher, unlocked) == false || !CanOpenVaultTool)
+            return;
+        if (snapshot is not null)
+            await ShowBackupAsync(choice.Version, snapshot, encrypted);
+        else if (requiresBackupPassword)
+            await ShowOlderBackupAsync(choice.Version, encrypted);
+    }
+}

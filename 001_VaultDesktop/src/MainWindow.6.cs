@@ -1,0 +1,901 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Immutable;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Documents;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Vault.Core;
+
+namespace Vault.Desktop;
+
+public sealed partial class MainWindow : Window
+{
+    private async void PasswordCheckClicked(object sender, RoutedEventArgs e)
+    {
+        if (string.IsNullOrWhiteSpace(NewPassword.Text))
+        {
+            Status("Trage dein Masterpasswort ein.", true);
+            return;
+        }
+        // Stops with the policy's message before any check runs.
+        var policy = PasswordCheckPolicy();
+        if (policy.HasErrors)
+        {
+            Status(policy.Message, true);
+            return;
+        }
+
+        var wasOff = PasswordCheck.IsOpen;
+        if (wasOff && !await RunAsync(() => PasswordCheck.OpenAsync(metadata)))
+        {
+            return;
+        }
+        if (!PasswordCheck.IsOpen)
+        {
+            PasswordCheck.OpenSecured(metadata);
+        }
+        await PasswordCheck.CheckAsync(NewPassword.Text);
+    }
+
+    /// <summary>Top-Level-Tools sind nur bei Ruhe und ohne fremden Hintergrundvorgang geöffnet.</summary>
+    private bool CanOpenVaultTool
+        => cipher is not null && !busy && !HasUnsavedEntry() && dialog is null;
+
+    /// <summary>
+    /// Builds a new store on every call from the configured directory (or the default) and the
+    /// configured count.
+    /// </summary>
+    private (string Directory, VaultBackups Store) BackupLocation()
+    {
+        var options = preferences.GetBackupOptions();
+        var directory = options.Directory ?? preferences.DefaultBackupDirectory;
+        return (directory, new(directory, options.Count));
+    }
+
+    /// <summary>
+    /// Three lines joined by '\n': the vault's original backup identity (or the cipher's when there
+    /// is none), the storage id, and a label. Null while no vault is open or no store is set.
+    /// </summary>
+    private string? BackupIdentity
+    {
+        get
+        {
+            if (cipher is null || store is not { } source)
+            {
+                return null;
+            }
+
+            string label;
+            if (source is not FileVaultStore)
+            {
+                label = source.Name;
+            }
+            else
+            {
+                // File vaults inside the root directory are labelled by their relative path, e.g.
+                // root "C:\Data" and file "C:\Data\a\v.pvault" give "a\v.pvault". A file outside
+                // the root yields ".." or a rooted path and falls back to the full name.
+                var relative = Path.GetRelativePath(preferences.RootDirectory, source.Name);
+                label = relative is not null && !Path.IsPathRooted(relative) &&
+                    relative is not ".." && !relative.StartsWith($"..{Path.DirectorySeparatorChar}", StringComparison.Ordinal)
+                    ? relative
+                    : source.Name;
+            }
+
+            return $"{data.OriginalBackupIdentity ?? cipher.BackupIdentity}\n{CurrentStorage.Id}\n{label}";
+        }
+    }
+
+    /// <summary>
+    /// Returns false when there is no identity, nothing encrypted yet, or an I/O or access error.
+    /// Other exceptions propagate.
+    /// </summary>
+    private async Task<bool> TryBackupAsync()
+    {
+        if (BackupIdentity is not { } identity || lastEncrypted is null)
+        {
+            return false;
+        }
+        try { await BackupLocation().Store.SaveAsync(identity, lastEncrypted); return true; }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return false; }
+    }
+
+    /// <summary>
+    /// Fields are compared in both directions and a missing key counts as "". So {"pin": ""} and {}
+    /// are treated as equal, while any non-empty difference counts as a change. For the sequence
+    /// comparisons, a reordering alone also counts as a change.
+    /// </summary>
+    private static bool EntryChangedForHistory(Entry before, Entry after) =>
+        before.Title != after.Title ||
+        !Nullable.Equals(before.CategoryId, after.CategoryId) ||
+        before.Notes != after.Notes ||
+        !before.AttachedImages.SequenceEqual(after.AttachedImages) ||
+        !before.AttachedFiles.SequenceEqual(after.AttachedFiles) ||
+        !before.AdditionalFields.AsSpan().SequenceEqual(after.AdditionalFields.AsSpan()) ||
+        !before.RemovedFieldIds.AsSpan().SequenceEqual(after.RemovedFieldIds.AsSpan()) ||
+        before.Fields.Any((pair) => pair.Value != after.Fields.GetValueOrDefault(pair.Key, "")) ||
+        after.Fields.Any((pair) => pair.Value != before.Fields.GetValueOrDefault(pair.Key, ""));
+
+    private static Window CreateToolWindow(string title, double width, double height, Control content)
+        => new()
+        {
+            Title = title,
+            Width = width,
+            Height = height,
+            MinWidth = 430,
+            MinHeight = Math.Min(310, height),
+            ShowInTaskbar = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Content = new Border
+            {
+                Classes = { "glass" },
+                Margin = new(14),
+                Padding = new(16),
+                Child = content
+            }
+        };
+
+    private static TextBlock ToolDescription(string text) =>
+        new() { Text = text, Classes = { "muted" }, TextWrapping = TextWrapping.Wrap };
+
+    /// <summary>
+    /// Returns null when closed without a choice. The purge button is shown only when canPurge is
+    /// set, but it is enabled together with restore.
+    /// </summary>
+    private async Task<ArchiveChoice?> ChooseArchiveAsync(string title, string description,
+        IReadOnlyList<ArchivedEntry> items, bool canPurge, Entry? current = null)
+    {
+        var list = new ListBox { ItemsSource = items, Classes = { "glass" }, Height = 320 };
+        var restore = new Button { Content = current is null ? "Ältere Version wiederherstellen" : "Wiederherstellen",
+            IsEnabled = false, Classes = { "accent" }, VerticalAlignment = VerticalAlignment.Center };
+        restore.Click += (_, __) => { if (list.SelectedItem is ArchivedEntry item) CurrentDialog.Complete(new ArchiveChoice(item, false)); };
+        var purge = new Button { Content = "Endgültig löschen", IsEnabled = false, Classes = { "danger" },
+            VerticalAlignment = VerticalAlignment.Center };
+        purge.Click += (_, __) => { if (list.SelectedItem is ArchivedEntry item) CurrentDialog.Complete(new ArchiveChoice(item, true)); };
+        var left = new StackPanel { Spacing = 6 };
+        left.Children.Add(restore);
+        if (canPurge) { left.Children.Add(purge); }
+        var panel = new StackPanel { Spacing = 10, Width = 460 };
+        panel.Children.Add(new TextBlock { Text = title, Classes = { "title" } });
+        var copy = ToolDescription(description);
+        panel.Children.Add(copy);
+        panel.Children.Add(list);
+        panel.Children.Add(new MessageLine { Text = "Der private Verlauf meldet nicht nach außen.", Role = MessageLine.Note });
+        var row = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("Auto,*,Auto") };
+        row.Children.Add(left);
+        row.Children.Add(new Border());
+        var cancel = new Button { Content = "Schließen", VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(cancel, 2);
+        row.Children.Add(cancel);
+        panel.Children.Add(row);
+        list.SelectionChanged += (_, __) => restore.IsEnabled = purge.IsEnabled = list.SelectedItem is ArchivedEntry;
+        return await ShowModalAsync<ArchiveChoice?>(CreateToolWindow(title, 550, 540, panel), copy, () => cancel.Click += OnClick);
+        void OnClick(object? sender, RoutedEventArgs e) => CurrentDialog.Complete(null);
+    }
+
+    private async void TrashClicked(object sender, RoutedEventArgs e)
+    {
+        if (!CanOpenVaultTool)
+        {
+            return;
+        }
+        var choice = await ChooseArchiveAsync("Papierkorb",
+            "Wähle einen Eintrag, den du wiederherstellen möchtest.",
+            data.Archive.Deleted, canPurge: true);
+        // Writable is checked after the dialog, so a vault that became read-only while the list
+        // was open is left alone.
+        if (choice is null || !Writable)
+        {
+            return;
+        }
+        if (choice.Purge && await AskAsync("Endgültig löschen",
+            "Eintrag und Verlauf werden aus diesem Tresor entfernt. Ältere Sicherungen bleiben erhalten.", "Löschen") is null)
+        {
+            return;
+        }
+        await RunAsync(async () =>
+        {
+            var archived = choice.Entry;
+            var recovered = data.WithExistingCategory(archived.Entry);
+            // Purging only forgets the archived item. Restoring adds the entry back and removes it
+            // from Deleted.
+            var next = choice.Purge
+                ? data.WithArchive(data.Archive.Forget(archived))
+                : (data with { Entries = data.Entries.Add(recovered) }).WithArchive(data.Archive with
+                {
+                    Deleted = data.Archive.Deleted.Remove(archived)
+                });
+            await SaveAsync(next);
+            // After a purge the current category stays with no selection. After a restore all
+            // categories are shown with the recovered entry selected.
+            RefreshLists(choice.Purge ? CurrentCategory : AllCategories, choice.Purge ? null : recovered.Id);
+        });
+    }
+
+    private async void EntryHistoryClicked(object sender, RoutedEventArgs e)
+    {
+        if (!CanOpenVaultTool || CurrentEntry is not { } entry)
+        {
+            return;
+        }
+        var choice = await ChooseArchiveAsync("Eintragsverlauf",
+            "Frühere Stände von „" + entry.Title + "“. Beim Wiederherstellen bleibt der aktuelle Stand im Verlauf.",
+            [.. data.Archive.History.Where((archived) => archived.Entry.Id == entry.Id)], canPurge: false, entry);
+        if (choice is null || !Writable)
+        {
+            return;
+        }
+        await RunAsync(async () =>
+        {
+            var restored = data.WithExistingCategory(choice.Entry.Entry);
+            // The current state goes into the history before it is replaced, so the restore can be
+            // undone from the history.
+            var history = data.Archive.Remember(entry);
+            await SaveAsync((data with
+            {
+                Entries = data.Entries.Remove(entry).Add(restored)
+            }).WithArchive(history));
+            RefreshLists(AllCategories, restored.Id);
+        });
+    }
+
+    private async void BackupsClicked(object sender, RoutedEventArgs e)
+    {
+        var store = BackupLocation().Store;
+        var backups = new SearchableBackupList { Backups = await store.LatestAsync() };
+        var latest = new Button { Content = "Aktuellen Stand sichern", IsEnabled = false, Classes = { "glass" },
+            VerticalAlignment = VerticalAlignment.Center };
+        latest.Click += async (_, __) =>
+        {
+            if (identityCopy is null || BackupIdentity is not { } identity)
+            {
+                return;
+            }
+            latest.IsEnabled = false;
+            // The button is re-enabled only on failure. On success lastEncrypted is refreshed from
+            // the store and the dialog closes.
+            try { await store.SaveAsync(identity, identityCopy(), identityCopy(reverse: true)); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or CryptographicException)
+            {
+                latest.IsEnabled = true;
+                await MessageAsync("Sichern nicht möglich", backupSaveMessage);
+                return;
+            }
+            lastEncrypted = (await store.LatestAsync()).Data;
+            CurrentDialog.Complete(null);
+        };
+        var view = new Button { Content = "Öffnen", IsEnabled = false, Classes = { "accent" }, VerticalAlignment = VerticalAlignment.Center };
+        var restore = new Button { Content = "Wiederherstellen", IsEnabled = false, Classes = { "accent" }, VerticalAlignment = VerticalAlignment.Center };
+        view.Click += async (_, __) =>
+        {
+            // Both buttons stay disabled while a backup is shown. They come back only if a version
+            // is still selected.
+            restore.IsEnabled = view.IsEnabled = false;
+            if (backups.SelectedVersion is { } selected) { await ShowOlderBackupAsync(selected, selected.Data); backups.FocusSelection(); }
+            else if (await store.OpenAsync() is { } loaded) await ShowBackupAsync(loaded.Version, loaded.Data, loaded.Encrypted);
+            if (backups.SelectedVersion is { }) restore.IsEnabled = view.IsEnabled = true;
+        };
+        restore.Click += async (_, __) =>
+        {
+            restore.IsEnabled = view.IsEnabled = false;
+            var selected = backups.SelectedVersion;
+            // Without a selection, whatever store.OpenAsync returns is restored.
+            var loaded = selected is null ? await store.OpenAsync() : (await store.OpenAsync(selected))!;
+            var choice = await AskAsync("Sicherung wiederherstellen",
+                $"Aktuellen Stand vom {loaded.Version.SavedAt.LocalDateTime:g} ersetzen? Er bleibt als neue Sicherung erhalten.",
+                "Wiederherstellen", ButtonKind.Warning);
+            if (choice is not null) CurrentDialog!.Complete(loaded.Data);
+            else { restore.IsEnabled = view.IsEnabled = true; backups.FocusSelection(); }
+        };
+        var export = new Button { Content = "Tresorkopie speichern", Classes = { "glass" },
+            VerticalAlignment = VerticalAlignment.Center };
+        export.Click += async (_, __) =>
+        {
+            export.IsEnabled = false;
+            var selected = backups.SelectedVersion;
+            // Without a selection, the newest backup is copied.
+            var encrypted = selected is null ? (await store.LatestAsync()).Data : (await store.ReadAsync(selected))!;
+            try { await OpenBackupCopyAsync(selected ?? (await store.LatestAsync())!, encrypted); CurrentDialog!.Complete(null); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or CryptographicException or InvalidDataException)
+            { await MessageAsync("Kopie nicht möglich", ErrorMessage(error)); }
+            finally { export.IsEnabled = true; }
+        };
+        var more = new Button { Content = "Weitere laden", Classes = { "glass" },
+            VerticalAlignment = VerticalAlignment.Center };
+        more.Click += async (_, __) =>
+        {
+            more.IsEnabled = false;
+            try
+            {
+                // Older backups are requested after the selected version's Number, or from 0 with
+                // no selection. FocusSelection then receives offset + 1, e.g. 21 after version 20.
+                int offset = backups.SelectedVersion?.Number ?? 0;
+                var earlier = await store.OlderAsync(offset);
+                backups.AppendBackups(earlier);
+                backups.FocusSelection(offset + 1);
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            { await MessageAsync("Sicherungen nicht abrufbar", MessageLine.Friendly(error)); }
+            finally { more.IsEnabled = true; }
+        };
+        var editSettings = new Button { Content = "Ablage festlegen", Classes = { "glass" },
+            VerticalAlignment = VerticalAlignment.Center };
+        editSettings.Click += (_, __) => CurrentDialog!.Complete(BackupSettings);
+        var left = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        left.Children.Add(view);
+        left.Children.Add(restore);
+        left.Children.Add(export);
+        left.Children.Add(latest);
+        var right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        right.Children.Add(more);
+        right.Children.Add(editSettings);
+        var row = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("Auto,*,Auto") };
+        row.Children.Add(left);
+        row.Children.Add(new Border());
+        Grid.SetColumn(right, 2);
+        row.Children.Add(right);
+        var disclosure = new MessageLine { Role = MessageLine.Note, Text = backupDisclosure };
+        var backupPanel = new StackPanel { Spacing = 12 };
+        backupPanel.Children.Add(backups);
+        backupPanel.Children.Add(disclosure);
+        backupPanel.Children.Add(row);
+        var panel = new Grid { RowDefinitions = RowDefinitions.Parse("Auto,*"), MinWidth = 440 };
+        panel.Children.Add(backupPanel);
+        var spinner = new ActivityOverlay { Message = "Sicherungen werden aktuellisiert …" };
+        Grid.SetRow(spinner, 1);
+        panel.Children.Add(spinner);
+        switch (await ShowModalAsync(CreateToolWindow("Sicherungen", 850, 500, panel),
+            backups, () => backups.CopyRequested += OnCopyRequested))
+        {
+            case null:
+                // A plain close, a copy request or a fresh save all end here. lastEncrypted then
+                // follows the newest stored backup.
+                lastEncrypted = (await store.LatestAsync()).Data;
+                break;
+            case { } request:
+                if (request.Reset)
+                {
+                    Status("Einstellungen wiederhergestellt.");
+                    break;
+                }
+                var backupSettings = request.Settings!;
+                // The old location and options are read before saving, because BackupLocation
+                // reads the preferences that RememberBackupOptions changes.
+                var oldLocation = BackupLocation();
+                var oldPreferences = preferences.GetBackupOptions();
+                var saved = preferences.RememberBackupOptions(backupSettings);
+                var current = BackupLocation();
+                if (!saved)
+                {
+                    Status("Einstellungen konnten nicht gespeichert werden.", true);
+                    break;
+                }
+                if (backupSettings == oldPreferences)
+                {
+                    Status("Einstellungen gespeichert.");
+                    break;
+                }
+                // Full paths are compared so two spellings of the same folder do not count as a
+                // move.
+                var moveBackups = Path.GetFullPath(oldLocation.Directory) != Path.GetFullPath(current.Directory);
+                if (moveBackups && await AskAsync("Ablageordner ändern",
+                    "Vorhandene Sicherungen im alten Ordner bleiben erhalten. Neue Sicherungen werden im neuen Ordner gespeichert.",
+                    "Einstellungen speichern") is null)
+                {
+                    // Declining the move writes the previous options back.
+                    preferences.RememberBackupOptions(oldPreferences);
+                    break;
+                }
+                Status("Einstellungen gespeichert.");
+                break;
+        }
+        // Runs after every dialog outcome, so the list reflects the newest committed backup.
+        backups.LoadCommitted(await store.LatestAsync());
+        void OnCopyRequested(object? sender, RoutedEventArgs e)
+        {
+            // The flag is set before the dialog completes with null.
+            jsonRequested = true;
+            CurrentDialog!.Complete(null);
+        }
+    }
+
+    /// <summary>
+    /// A wrong additional password shows the password panel. Format and crypto errors show the
+    /// error panel. Any other exception propagates. Requires an open cipher.
+    /// </summary>
+    private async Task ShowOlderBackupAsync(VaultBackups.Version version, byte[] encrypted)
+    {
+        VaultData opened;
+        try { opened = (await cipher!.OpenBackupWithAdditionalPasswordAsync(encrypted)).data; }
+        catch (InvalidBackupPasswordException) { await MessageAsync("Sicherung nicht geöffnet", AdditionalPasswordPanel(encrypted)); return; }
+        catch (Exception error) when (error is InvalidDataException or CryptographicException or ArgumentOutOfRangeException) { await MessageAsync("Sicherung nicht geöffnet", VaultOpenErrorPanel(error)); return; }
+        await ShowBackupAsync(version, opened, encrypted);
+    }
+
+    /// <summary>
+    /// Restore has a fixed precedence: deleted entries from the snapshot first, else missing group
+    /// attachments, else the whole snapshot. Nothing is applied until the dialog returns true.
+    /// </summary>
+    private async Task ShowBackupAsync(VaultBackups.Version version, VaultData snapshot, byte[] encrypted)
+    {
+        var sourceIds = DeletionBackupRestore.DeletedEntryIds(data, snapshot);
+        var restoresEntries = !sourceIds.IsEmpty;
+        var attachmentIds = DeletionBackupRestore.MissingGroupAttachmentIds(data, snapshot);
+        var restoresAttachments = !attachmentIds.IsEmpty;
+        VaultData? requestedData = null;
+        var outcome = await ShowCurrentDialogAsync(null, static () => null, (Window owner, TaskCompletionSource<bool?> result) =>
+        {
+            var okText = "Zurücksetzen";
+            var buttons = new StackPanel { Classes = { "actions" } };
+            var ok = new Button { Content = okText, Classes = { "primary", "danger" } };
+            ok.Click += (_, __) =>
+            {
+                requestedData = restoresEntries
+                    ? DeletionBackupRestore.WithDeletedEntries(data, snapshot, ResolveRecoveredTemplate)
+                    : restoresAttachments
+                        ? DeletionBackupRestore.WithMissingGroupAttachments(data, snapshot)
+                        : snapshot;
+                // A source identity is passed only when entries are restored. Without an original
+                // backup identity, the snapshot's VaultId stands in for it.
+                VaultIdentity? sourceIdentity = restoresEntries ? new(snapshot.VaultId, snapshot.OriginalBackupIdentity ?? snapshot.VaultId, snapshot.OriginalCreatedAt) : null;
+                var merged = DeletionBackupRestore.MergeArchive(data.Archive, snapshot.Archive, restoresEntries ? sourceIds : default, sourceIdentity?.VaultId);
+                // The notice is posted so it opens after this click handler has returned. It
+                // appears only when the merged history is newer and actually differs from the
+                // current one.
+                if (merged.HistoryWasNewer && !data.Archive.History.SequenceEqual(merged.Accepted.History))
+                {
+                    Dispatcher.UIThread.Post(() => _ = ShowOlderArchiveNoticeAsync());
+                }
+                requestedData = requestedData.WithArchiveAndIdentity(merged.Accepted, sourceIdentity);
+                result.TrySetResult(true);
+            };
+            // Copying is offered only when no entries would be restored. The button is also never
+            // added in that case.
+            var copyBackup = new Button { Content = "Tresorkopie speichern", IsEnabled = !restoresEntries, Classes = { "glass" } };
+            copyBackup.Click += async (_, __) =>
+            {
+                copyBackup.IsEnabled = false;
+                try { await OpenBackupCopyAsync(version, encrypted); result.TrySetResult(null); }
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException or CryptographicException or InvalidDataException)
+                { await MessageAsync("Kopie nicht möglich", ErrorMessage(error)); copyBackup.IsEnabled = true; }
+            };
+            var cancel = new Button { Content = "Schließen", Classes = { "glass" } };
+            cancel.Click += (_, __) => result.TrySetResult(null);
+            ok.IsDefault = true;
+            buttons.Children.Add(ok);
+            if (!restoresEntries)
+            {
+                buttons.Children.Add(copyBackup);
+            }
+            buttons.Children.Add(cancel);
+            var intro = new TextBlock { TextWrapping = TextWrapping.Wrap };
+            intro.Inlines!.Add(new Run("Diese Seite öffnet die Sicherung vom "));
+            intro.Inlines.Add(new Run($"{version.SavedAt.LocalDateTime:g}") { FontWeight = FontWeight.Bold });
+            intro.Inlines.Add(new Run($" nach „{snapshot.Name}“. Die eigentliche Sicherung wird nicht verändert. "));
+            intro.Inlines.Add(new Run("Tresoridentität, Ansichtseinstellungen, vault.data und die neuere Änderungshistorie bleiben erhalten. ") { FontWeight = FontWeight.Bold });
+            intro.Inlines.Add(new Run("Mit „Zurücksetzen“ wird die bestehende Sicherungshistorie um diesen Stand ergänzt. Widersprüchliche Einträge bearbeitest du danach im normalen Tresor."));
+            var details = new TextBlock();
+            details.Inlines!.Add(new Run($"Verschlüsselung: {version.Format}, {version.Bytes.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("de-DE"))} Bytes"));
+            details.Inlines.Add(new Run($"{Environment.NewLine}Titel: {snapshot.Name}"));
+            details.Inlines.Add(new Run($"{Environment.NewLine}Einträge: {snapshot.Entries.Length}, Gruppen: {snapshot.Categories.Length}, Anhänge: {snapshot.Attachments.Length}"));
+            details.Inlines.Add(new Run($"{Environment.NewLine}Eigene Vorlagen: {snapshot.CustomTemplates.Length}"));
+            details.Inlines.Add(new Run($"{Environment.NewLine}Wiederherstellbare Einträge: {sourceIds.Length}"));
+            details.Inlines.Add(new Run($"{Environment.NewLine}Fehlende Gruppen-Anhänge: {attachmentIds.Length}"));
+            details.Inlines.Add(new Run($"{Environment.NewLine}Historie: {snapshot.Archive.Deleted.Length} gelöschte Einträge, {snapshot.Archive.History.Length} ältere Stände"));
+            var panel = new StackPanel { Classes = { "inspector" }, Children = { new TextBlock { Text = "Sicherung ansehen", Classes = { "title" }, TextWrapping = TextWrapping.Wrap }, intro, details, buttons } };
+            return CreateToolWindow("Sicherung", 540, 500, panel);
+        });
+        if (outcome is true && requestedData is not null) await RestoreBackupDataAsync(requestedData);
+    }
+
+    /// <summary>
+    /// The invariant culture keeps the timestamp in the file name as ASCII digits in any locale.
+    /// </summary>
+    private async Task OpenBackupCopyAsync(VaultBackups.Version version, byte[] encrypted)
+    {
+        var name = version.SavedAt.ToLocalTime().ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
+        if (await PickAsync(VaultFileType, "Belrenix-Sicherung-" + name + ".pvault", true) is not { } file)
+        {
+            return;
+        }
+        await new FileVaultStore(file).WriteAsync(encrypted);
+        // Queues the copy as the next file to open. It is applied only after the current vault is
+        // closed.
+        QueueLaunchFile(file);
+        Status("Verschlüsselte Tresorkopie gespeichert. Schließe den aktuellen Tresor, um die Kopie zu öffnen.");
+    }
+
+    /// <summary>
+    /// Adds the snapshot files named by sourceIds to the active set. An empty sourceIds returns a
+    /// default array and activeFiles unchanged, which may be null. Every id must exist in
+    /// snapshotFiles, because the indexer throws otherwise.
+    /// </summary>
+    private static (ImmutableArray<Guid> SourceIds, ImmutableDictionary<Guid, T> Files) IncludeSnapshotFiles<T>(
+        ImmutableArray<Guid> sourceIds, ImmutableDictionary<Guid, T>? activeFiles, ImmutableDictionary<Guid, T> snapshotFiles)
+        where T : VaultFile
+    {
+        if (sourceIds.IsEmpty)
+        {
+            return (default, activeFiles!);
+        }
+        var builder = (activeFiles ?? ImmutableDictionary<Guid, T>.Empty).ToBuilder();
+        var ids = ImmutableArray.CreateBuilder<Guid>(sourceIds.Length);
+        foreach (var sourceId in sourceIds)
+        {
+            var id = sourceId;
+            var file = snapshotFiles[id];
+            // If a different file already uses the id (other name or other bytes), the snapshot
+            // copy gets a fresh Guid, so neither file overwrites the other. An identical file
+            // keeps its id and is just stored again.
+            if (builder.TryGetValue(id, out var active) &&
+                (active.Name != file.Name || !active.Bytes.Span.SequenceEqual(file.Bytes.Span)))
+            {
+                id = Guid.NewGuid();
+            }
+            builder[id] = file;
+            ids.Add(id);
+        }
+        // MoveToImmutable needs count equal to capacity. This holds because exactly one id is
+        // added per source id, in the same order as sourceIds.
+        return (ids.MoveToImmutable(), builder.ToImmutable());
+    }
+
+    /// <summary>
+    /// Chooses the template for a recovered entry. If the snapshot has no custom template with that
+    /// id, the id is kept when the active vault has none either, and becomes "restored-entry" when
+    /// it has one. If the active template exists with equal fields, it is reused. Otherwise the
+    /// snapshot template is added as a copy.
+    /// </summary>
+    private (string TemplateId, ImmutableArray<EntryTemplate> CustomTemplates) ResolveRecoveredTemplate(
+        Entry entry, VaultData snapshot)
+    {
+        var source = snapshot.CustomTemplates.FirstOrDefault((template) => template.Id == entry.TemplateId);
+        var active = data.CustomTemplates.FirstOrDefault((template) => template.Id == entry.TemplateId);
+        if (source is null)
+        {
+            return (active is null ? entry.TemplateId : "restored-entry", data.CustomTemplates);
+        }
+        if (active is not null && source.Fields.SequenceEqual(active.Fields))
+        {
+            return (active.Id, data.CustomTemplates);
+        }
+
+        // Names must be unique case-insensitively across custom and built-in templates. A clash
+        // appends " (2)", " (3)" and so on, cutting the base name so the total stays within 100
+        // characters. For example, a 100-character name becomes its first 96 characters, trimmed,
+        // plus " (2)".
+        var used = data.CustomTemplates.Concat(EntryTemplates.BuiltIn).Select((template) => template.Name)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var name = source.Name;
+        for (var suffix = 2; !used.Add(name); suffix++)
+        {
+            var text = $" ({suffix})";
+            name = source.Name[..Math.Min(source.Name.Length, 100 - text.Length)].TrimEnd() + text;
+        }
+        // The snapshot id is kept only when no active template uses it. Otherwise a new id is
+        // "custom-" followed by 32 hex digits.
+        var recoveredId = active is null ? source.Id : "custom-" + Guid.NewGuid().ToString("N");
+        return (recoveredId, data.CustomTemplates.Add(source with { Id = recoveredId, Name = name }));
+    }
+
+    private void OpenVaultEntry(Guid id)
+    {
+        // The flag is raised only while the search box is cleared from code.
+        refreshing = true;
+        SearchEntries.Text = "";
+        refreshing = false;
+        RecordEntryUse(id);
+        RefreshLists(AllCategories, id);
+    }
+
+    /// <summary>
+    /// The saved size is clamped between the minimum and the primary screen's working area in
+    /// device-independent units. For example, 2560 px at scaling 2 allows at most 1280. Without a
+    /// primary screen, the saved size is only floored.
+    /// </summary>
+    private void RestoreWindowLayout()
+    {
+        if (preferences.GetWindowLayout() is { } layout)
+        {
+            var area = Screens.Primary;
+            var width = area is null ? layout.Width : area.WorkingArea.Width / area.Scaling;
+            var height = area is null ? layout.Height : area.WorkingArea.Height / area.Scaling;
+            Width = Math.Max(MinWidth, Math.Min(layout.Width, width));
+            Height = Math.Max(MinHeight, Math.Min(layout.Height, height));
+            RestorePaneLayout(layout);
+            if (layout.Maximized)
+            {
+                WindowState = WindowState.Maximized;
+            }
+        }
+        CategoriesColumn.PropertyChanged += PaneColumnChanged;
+        EntriesColumn.PropertyChanged += PaneColumnChanged;
+        normalWindowSize = new(Width, Height);
+        maximizedWindow = WindowState == WindowState.Maximized;
+        SizeChanged += (_, e) =>
+        {
+            // Only normal-state sizes at least as large as the minimum are remembered, so a
+            // maximized size is never stored as the normal size.
+            if (WindowState == WindowState.Normal && e.NewSize.Width >= MinWidth && e.NewSize.Height >= MinHeight)
+            {
+                normalWindowSize = e.NewSize;
+            }
+        };
+        PropertyChanged += (_, e) =>
+        {
+            // Minimizing does not change the flag, so a maximized window that is minimized is
+            // still remembered as maximized.
+            if (e.Property == WindowStateProperty && WindowState != WindowState.Minimized)
+            {
+                maximizedWindow = WindowState == WindowState.Maximized;
+            }
+        };
+    }
+
+    private void RememberWindowLayout() => preferences.RememberWindowLayout(new(normalWindowSize.Width,
+        normalWindowSize.Height, maximizedWindow, !CategoryPane.IsVisible, CategoryPane.IsVisible ? PaneWidth(CategoriesColumn) : expandedCategoryWidth,
+        PaneWidth(EntriesColumn)));
+
+    internal void QueueLaunchFile(string path)
+    {
+        // The request is recorded even when the path is ignored below.
+        startupFileRequested = true;
+        if (store is FileVaultStore source && string.Equals(source.Name, path, StringComparison.OrdinalIgnoreCase))
+        {
+            return; // Der geöffnete Tresor darf nicht erst gesperrt und dann erneut geöffnet werden.
+        }
+        if (!File.Exists(path))
+        {
+            Status("Die ausgewählte Datei wurde nicht gefunden.", true);
+            return;
+        }
+        pendingLaunchFile = path;
+        if (cipher is not null)
+        {
+            Status("Schließe den aktuellen Tresor. Danach wird die gewählte Datei übernommen.");
+        }
+        ApplyPendingLaunchFile();
+    }
+
+    /// <summary>
+    /// Deferred while a vault is open, work is running, the window is closing, or a dialog or the
+    /// template editor is shown. The path is cleared before use, so it is applied at most once.
+    /// </summary>
+    private void ApplyPendingLaunchFile()
+    {
+        if (pendingLaunchFile is not { } path || cipher is not null || busy || closePending
+            || dialog is not null || templateEditor is not null)
+        {
+            return;
+        }
+        pendingLaunchFile = null;
+        OpenMode.IsChecked = true;
+        // A ".pvkey" file selects the key file only. Any other path is treated as a vault file.
+        if (Path.GetExtension(path).Equals(".pvkey", StringComparison.OrdinalIgnoreCase))
+        {
+            SelectKeyFile(path);
+            Status("Schlüsseldatei ausgewählt. Wähle den passenden Tresor und gib dein Masterpasswort ein.");
+            return;
+        }
+
+        // The master password is reset only when the target storage or path changes.
+        if (CurrentStorage != StorageChoice.File || !string.Equals(LocalPath.Text, path, StringComparison.OrdinalIgnoreCase))
+        {
+            ResetMasterPassword();
+        }
+        StorageMode.SelectedItem = StorageChoice.File;
+        LocalPath.Text = path;
+        Status("Tresordatei ausgewählt. Gib dein Masterpasswort ein.");
+    }
+
+    /// <summary>
+    /// IonosHiDrive always gets the empty profile. The Nextcloud profile is used only when the last
+    /// vault was Nextcloud at the same address and maps to the WebDAV choice.
+    /// </summary>
+    private DesktopPreferences.WebDavProfile SelectedWebDavProfile => CurrentStorage == StorageChoice.IonosHiDrive
+        ? DesktopPreferences.WebDavProfile.Empty
+        : lastVault is { } last && last.Provider == StorageChoice.Nextcloud.Id && last.Address == cloudSettings.Nextcloud.Address &&
+            StorageChoice.ForSaved(last) == StorageChoice.WebDav
+            ? cloudSettings.Nextcloud
+            : cloudSettings.WebDav;
+
+    private void ClearWebDavPasswordOnProfileChange(object? sender, AvaloniaPropertyChangedEventArgs args)
+    {
+        // Only text changes clear the password and hide it again.
+        if (args.Property == TextBox.TextProperty)
+        {
+            ServerPassword.Text = "";
+            ServerPasswordEye.IsChecked = false;
+        }
+    }
+
+    private void FillWebDavProfile()
+    {
+        var profile = SelectedWebDavProfile;
+        ServerUrl.Text = profile.Address;
+        ServerUser.Text = profile.UserName;
+    }
+
+    private async void GeneralSettingsClicked(object sender, RoutedEventArgs e)
+    {
+        if (closePending || dialog is not null)
+        {
+            return;
+        }
+        var current = new SettingsWindow.Options(preferences.GetTheme(),
+            clipboardOptions.WithoutSensitiveData(), preferences.GetIdleLockOptions(), preferences.UseNotificationArea(),
+            preferences.StartsWithWindows(), preferences.HideOnClose(), preferences.GetStartupView(), preferences.GetLinkBrowser(), browserEnabled,
+            preferences.GetBackupOptions());
+        // Stays null unless the settings pane completes. Closing the window saves nothing.
+        SettingsWindow.Options? result = null;
+        var panel = new Grid();
+        var settings = new SettingsWindow(current, ProductVersion.Value, async () =>
+        {
+            panel.IsEnabled = false;
+            await RunAsync(async () => await CheckForUpdatesAsync());
+            panel.IsEnabled = true;
+        });
+        panel.Children.Add(settings);
+        settings.Completed += (_, __) => { result = settings.Result; CurrentDialog.Complete(null); };
+        // The tool window is created at 1×1 and then sized, so its derived MinHeight of 1 is
+        // replaced by 500.
+        var settingsDialog = CreateToolWindow("Einstellungen", 1, 1, panel);
+        settingsDialog.MinWidth = 640;
+        settingsDialog.MinHeight = 500;
+        settingsDialog.Width = 660;
+        settingsDialog.Height = 540;
+        await ShowModalAsync<object?>(settingsDialog);
+        if (result is { } options)
+        {
+            SaveGeneralSettings(options);
+        }
+    }
+
+    /// <summary>
+    /// Each preference is written only when it differs from the stored value, and clipboard options
+    /// always. Idle lock and browser state change in memory only after a successful save. A single
+    /// combined status is shown.
+    /// </summary>
+    private bool SaveGeneralSettings(SettingsWindow.Options options)
+    {
+        clipboardOptions = options.Clipboard;
+        var remembered = preferences.RememberClipboardOptions(clipboardOptions);
+        var idleLockSaved = idleLockOptions == options.IdleLock || preferences.RememberIdleLockOptions(options.IdleLock);
+        if (idleLockSaved)
+        {
+            idleLockOptions = options.IdleLock;
+            MarkActive();
+        }
+        var browserSaved = options.BrowserEnabled == browserEnabled || preferences.SetBrowserEnabled(options.BrowserEnabled);
+        if (browserSaved)
+        {
+            browserEnabled = options.BrowserEnabled;
+            UpdateBrowserListener();
+        }
+        var startupSaved = SaveWindowsStartupSettings(options);
+        var backupsSaved = options.Backups == preferences.GetBackupOptions() || preferences.RememberBackupOptions(options.Backups);
+        var viewSaved = options.StartupView == preferences.GetStartupView() || preferences.SetStartupView(options.StartupView);
+        var browserLinkSaved = options.LinkBrowser == preferences.GetLinkBrowser() || preferences.SetLinkBrowser(options.LinkBrowser);
+        ThemeSwitch.IsChecked = options.Dark;
+        // Skips the write when the chosen dark flag already differs from the light flag, i.e. when
+        // the theme already matches. The switch is updated either way.
+        var themeSaved = options.Dark != preferences.IsLightTheme() || preferences.SetTheme(options.Dark);
+        var saved = browserSaved && remembered && idleLockSaved && startupSaved && backupsSaved && viewSaved && browserLinkSaved && themeSaved;
+        Status(saved ? "Einstellungen gespeichert." : "Ein Teil der Einstellungen konnte nicht gespeichert werden.", !saved);
+        return saved;
+    }
+
+    private bool SaveWindowsStartupSettings(SettingsWindow.Options options)
+    {
+        // Non-Windows systems report success without changing anything.
+        if (!OperatingSystem.IsWindows())
+        {
+            return true;
+        }
+        var tray = options.NotificationArea == preferences.UseNotificationArea();
+        // If the tray change fails or cannot be stored, the stored setting is applied again.
+        // Without a classic desktop lifetime, a changed tray setting counts as not saved.
+        if (!tray && Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
+        {
+            tray = SetNotificationArea(options.NotificationArea, lifetime) == options.NotificationArea &&
+                preferences.SetUseNotificationArea(options.NotificationArea);
+            if (!tray) SetNotificationArea(preferences.UseNotificationArea(), lifetime);
+        }
+        try
+        {
+            // A null StartWithWindows leaves the startup setting unchanged.
+            if (options.StartWithWindows is { } start && start != WindowsStartup.IsEnabled())
+            {
+                WindowsStartup.SetEnabled(start);
+            }
+            var hide = options.HideOnClose == preferences.HideOnClose() || preferences.SetHideOnClose(options.HideOnClose);
+            return tray && hide;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Security.SecurityException
+            or InvalidOperationException) { return false; }
+    }
+
+    /// <summary>
+    /// Returns null on success or a status message on failure. After a failed import,
+    /// portableTemplates may already hold the freshly loaded library.
+    /// </summary>
+    private async Task<string?> LoadPortableTemplatesForVaultAsync(VaultData openedData)
+    {
+        try
+        {
+            portableTemplates = await templateLibrary.LoadAsync();
+            portableTemplates = await templateLibrary.ImportAsync(portableTemplates, openedData.CustomTemplates);
+            return null;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException
+            or InvalidDataException or System.Text.Json.JsonException)
+        {
+            return "Tresor geöffnet. Die portable Vorlagenbibliothek konnte nicht geladen oder aktualisiert werden.";
+        }
+    }
+
+    private async void EditTemplatesClicked(object sender, RoutedEventArgs e)
+        => await OpenTemplateEditorAsync(false);
+
+    private async Task OpenTemplateEditorAsync(bool newTemplate)
+    {
+        if (busy || HasUnsavedEntry() || dialog is not null)
+        {
+            return;
+        }
+        // An open editor is focused instead of opening a second one.
+        if (templateEditor is { } existing)
+        {
+            existing.FocusName();
+            return;
+        }
+        TemplateLibrary.Snapshot? loaded = null;
+        await RunAsync(async () => loaded = await templateLibrary.LoadAsync());
+        // Null here means loading failed or did not run, and the editor is not opened.
+        if (loaded is null)
+        {
+            return;
+        }
+        portableTemplates = loaded;
+        var panel = new TemplateEditorPane
+        {
+            SaveLibraryAsync = SaveCustomTemplatesAsync,
+            AskAsync = (title, message, action, value) => AskAsync(title, message, action, value),
+            AskAboutDraftAsync = () => ShowModalAsync<string>(UnsavedChangesDialog.Create("Möchtest du die Änderungen an der Vorlage speichern?"))
+        };
+        panel.CloseRequested += CloseTemplateEditor;
+        panel.Load(portableTemplates.Templates, newTemplate);
+        UpdateTemplateUsage(panel);
+        templateEditor = panel;
+        PlaceTemplateEditor();
+        UpdateCommandState();
+        panel.FocusName();
+    }
+
+    /// <summary>
+    /// A template's field counts as used only when some retained entry has a non-empty value for
+    /// it. Template ids are compared ordinally.
+    /// </summary>
+    private void UpdateTemplateUsage(TemplateEditorPane editor)
+    {
+        var usedIds = data.RetainedEntries.Select((entry) => entry.TemplateId).ToHashSet(StringComparer.Ordinal);
+        var fields = data.RetainedEntries.SelectMany((entry) => entry.Fields
+            .Where((field) => field.Value.Length != 0)
+            .Select((field) => (entry.TemplateId, field.Key))).ToLookup((field) => field.TemplateId,
+            (field) => field.Key, StringComparer.Ordinal);
+        editor.SetUsage(usedIds, fields);
+    }
+}

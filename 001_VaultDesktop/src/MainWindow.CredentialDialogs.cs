@@ -1,0 +1,295 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.VisualTree;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Vault.Core;
+
+namespace Vault.Desktop;
+
+public sealed partial class MainWindow
+{
+    private async Task ChooseCloudBackupVersionAsync(
+        VaultBackups.Version version,
+        byte[] encrypted)
+    {
+        var close = new Button { Content = "Schließen", IsCancel = true };
+        var openVersion = new Button { Content = "Als Tresorkopie öffnen…" };
+        openVersion.Classes.Add("primary");
+        var window = CreateToolWindow("Ältere Sicherung öffnen", 570, 210, new StackPanel
+        {
+            Spacing = 14,
+            Children =
+            {
+                ToolDescription(
+                    $"Sicherung vom {version}. Öffne sie als verschlüsselte Tresorkopie mit dem " +
+                    "damaligen Masterpasswort und gegebenenfalls der zugehörigen Schlüsseldatei."),
+                DialogButtons(close, openVersion)
+            }
+        });
+        close.Click += (_, _) => window.Close();
+        // Any non-null result means "open as vault copy"; closing with the close button or Escape
+        // returns null.
+        openVersion.Click += (_, _) => window.Close(new SnapshotChoice(null));
+        window.Opened += (_, _) => close.Focus();
+
+        SnapshotChoice? choice = await ShowModalAsync<SnapshotChoice?>(window, HelpTopic.Backups);
+        // CanOpenVaultTool is checked only after the modal closes, so state that changed while the
+        // dialog was open still applies.
+        if (choice is not null && CanOpenVaultTool)
+            await RunAsync(() => OpenCloudBackupVersionAsync(
+                version.Filename,
+                version.PlainSize,
+                version.TimestampName,
+                encrypted));
+    }
+
+    private async Task ChooseSnapshotAsync(
+        VaultData snapshot,
+        VaultBackups.Version version,
+        byte[] encrypted)
+    {
+        var content = new Grid
+        {
+            RowDefinitions = new RowDefinitions("Auto,*,Auto"),
+            RowSpacing = 10
+        };
+        var window = CreateToolWindow("Sicherung ansehen", 670, 480, content);
+        var list = new ListBox
+        {
+            ItemsSource = snapshot.Entries.OrderBy(
+                entry => entry.Title,
+                StringComparer.CurrentCultureIgnoreCase).ToArray()
+        };
+        var close = new Button { Content = "Schließen", IsCancel = true };
+        var openVersion = new Button { Content = "Als Tresorkopie öffnen…" };
+        var recover = new Button
+        {
+            Content = "Eintrag als Kopie übernehmen",
+            IsEnabled = false
+        };
+        recover.Classes.Add("primary");
+        Entry? selected;
+        close.Click += (_, _) => window.Close(null);
+        openVersion.Click += (_, _) => window.Close(new SnapshotChoice(null));
+        // There are three outcomes: null means closed, a choice with an entry means recover that
+        // entry, and a choice with a null entry means open the whole version.
+        recover.Click += (_, _) => window.Close(new SnapshotChoice(list.SelectedItem as Entry));
+        list.SelectionChanged += (_, _) =>
+        {
+            recover.IsEnabled = list.SelectedItem is Entry;
+        };
+
+        var dialogButtons = DialogButtons(close, recover);
+        // Index 1 puts this button after the first child DialogButtons added, so it sits between
+        // close and recover.
+        dialogButtons.Children.Insert(1, openVersion);
+        Grid.SetRow(list, 1);
+        Grid.SetRow(dialogButtons, 2);
+        content.Children.Add(ToolDescription(
+            $"Sicherung vom {version}. Übernommene Einträge werden als neue Einträge gespeichert."));
+        content.Children.Add(list);
+        content.Children.Add(dialogButtons);
+        SnapshotChoice? selectedChoice = await ShowModalAsync<SnapshotChoice?>(window, HelpTopic.Backups);
+        // Nothing happens if cipher is null when the dialog returns.
+        if (selectedChoice is not null && cipher is not null)
+        {
+            selected = selectedChoice.Entry;
+            // A chosen entry in a non-writable vault does nothing. It does not fall through to
+            // opening the version, because the else branch needs a null entry.
+            if (selected is not null && Writable)
+                await RunAsync(async () =>
+                {
+                    PrepareCloudBackupPasteImport(
+                        remoteVersionPaths,
+                        version.Filename,
+                        encrypted);
+                    await ImportEntryAsync(
+                        snapshot,
+                        selected,
+                        blockedRecipient: await CloudProfileRecipientAsync(),
+                        recipientScopeTokens: await CloudScopeTokensAsync());
+                });
+            else if (selectedChoice.Entry is null)
+                await RunAsync(() => OpenCloudBackupVersionAsync(
+                    version.Filename,
+                    version.PlainSize,
+                    version.TimestampName,
+                    encrypted));
+        }
+    }
+
+    private async void PreviewSelectedImageAttachmentAsync()
+    {
+        // Only one modal is allowed at a time. Without a selected image attachment there is
+        // nothing to preview.
+        if (dialog is not null ||
+            EntryImages.SelectedItem is not EntryImageAttachment selected)
+            return;
+
+        Bitmap? bitmap = null;
+        await RunAsync(() =>
+        {
+            bitmap = DecodeImageAttachment(selected.File.Data);
+            return Task.CompletedTask;
+        });
+
+        try
+        {
+            // cipher is checked again after decoding. Returning here still goes through the
+            // finally block, which disposes the bitmap.
+            if (bitmap is null || cipher is null) return;
+
+            var image = new Image
+            {
+                Source = bitmap,
+                Stretch = Stretch.Uniform
+            };
+            AutomationProperties.SetName(image, selected.Name);
+
+            var close = new Button
+            {
+                Content = "Schließen",
+                IsCancel = true,
+                HorizontalAlignment = HorizontalAlignment.Right
+            };
+            Grid.SetRow(close, 1);
+            var imageWindow = CreateToolWindow(
+                selected.Name,
+                760,
+                580,
+                new Grid
+                {
+                    RowDefinitions = new RowDefinitions("*,Auto"),
+                    RowSpacing = 10,
+                    Children = { image, close }
+                });
+            close.Click += (_, _) => imageWindow.Close();
+
+            await ShowModalAsync<object>(imageWindow, HelpTopic.Attachments);
+            // The image source is detached before the finally block disposes the bitmap, so the
+            // Image never holds a disposed bitmap.
+            image.Source = null;
+        }
+        finally
+        {
+            bitmap?.Dispose();
+        }
+    }
+
+    private async void PreviewSelectedPdfAttachmentAsync()
+    {
+        // PDF preview is only offered on Windows and only for files flagged IsPdf.
+        if (busy ||
+            cipher is null ||
+            dialog is not null ||
+            !OperatingSystem.IsWindows() ||
+            EntryAttachments.SelectedItem is not EntryFileAttachment { File.IsPdf: true } selected)
+            return;
+        await ShowModalAsync<object>(
+            new PdfPreviewWindow(selected.File, text => CopyTextAsync(text)),
+            HelpTopic.Attachments);
+    }
+
+    private async Task<T?> ShowModalAsync<T>(
+        Window box,
+        HelpTopic? helpTopic) where T : class
+    {
+        box.AddHandler(
+            KeyDownEvent,
+            (_, eventArgs) =>
+            {
+                // The handler tunnels with handledEventsToo, so it still sees Escape and F1 when a
+                // child control marked them handled.
+                if (eventArgs.Key is not (Key.Escape or Key.F1)) return;
+                // A modal box is not closed here on Escape.
+                if (eventArgs.Key == Key.Escape && box.IsModal) return;
+                if (eventArgs.Key == Key.F1 && helpTopic is null) return;
+                // Closing or opening help is posted, so it happens after this key event finishes
+                // routing.
+                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                {
+                    if (eventArgs.Key == Key.Escape && !box.IsModal) box.Close();
+                    else if (eventArgs.Key == Key.F1) new HelpWindow(helpTopic.Value).Show(box);
+                });
+            },
+            RoutingStrategies.Tunnel,
+            handledEventsToo: true);
+        // A pointer press anywhere moves focus to the window's TopLevel, so later key presses
+        // reach it.
+        box.AddHandler(
+            PointerPressedEvent,
+            (_, eventArgs) => eventArgs.Source
+                .FindSelfOrAncestorOfType<TopLevel>()
+                ?.FocusFromUserInterface(NavigationMethod.Unspecified),
+            RoutingStrategies.Tunnel,
+            handledEventsToo: true);
+        // A HelpWindow gets no help shortcut of its own. Dialogs without a topic fall back to
+        // FirstSteps.
+        if (box is not HelpWindow) AddHelpShortcut(box, () => new HelpWindow(
+            helpTopic ?? HelpTopic.FirstSteps).ShowDialog(box));
+        // The dialog field marks that a modal is open. The preview methods return early while it
+        // is set, and the finally block clears it even if ShowDialog throws.
+        dialog = box;
+        try
+        {
+            return await box.ShowDialog<T?>(this);
+        }
+        finally
+        {
+            dialog = null;
+        }
+    }
+
+    private async Task OfferRoomReloadAsync()
+    {
+        Status("Speichern abgebrochen. Am Speicherort liegt ein anderer Tresorstand.", true);
+        var warning = CreateDialog("Tresor wurde geändert");
+        string message = store is FileVaultStore
+            ? "Seit dem Öffnen wurde die Tresordatei am Speicherort geändert oder entfernt. " +
+              "Das kann etwa nach einer Synchronisierung von einem anderen PC passieren."
+            : "Seit dem Öffnen wurde der Tresor am Speicherort geändert oder entfernt.";
+        // An open dialog counts as an unsaved draft, so the button text reads "back to draft".
+        bool hasUnsavedEntry = HasUnsavedEntry() || dialog is not null;
+
+        var close = new Button
+        {
+            Content = hasUnsavedEntry ? "Zurück zum Entwurf" : "Schließen",
+            HorizontalAlignment = HorizontalAlignment.Right,
+            IsDefault = true,
+            IsCancel = true
+        };
+        close.Classes.Add("primary");
+        close.Click += (_, _) => warning.Close();
+        warning.Content = new StackPanel
+        {
+            Margin = new Thickness(22),
+            Spacing = 12,
+            Children =
+            {
+                new TextBlock { Text = "Speichern abgebrochen", Classes = { "heading" }, TextWrapping = TextWrapping.Wrap },
+                new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap },
+                new TextBlock
+                {
+                    Text = hasUnsavedEntry
+                        ? "Dein Entwurf ist weiterhin geöffnet."
+                        : "Öffne den aktuellen Tresorstand, bevor du weitere Änderungen speicherst.",
+                    TextWrapping = TextWrapping.Wrap
+                },
+                close
+            }
+        };
+        warning.Opened += (_, _) => close.Focus();
+        AddHelpShortcut(warning, () => new HelpWindow(HelpTopic.Cloud).ShowDialog(warning));
+        // The warning is owned by the open dialog if there is one, so it appears above it rather
+        // than behind it.
+        await warning.ShowDialog(dialog ?? this);
+    }
+}
