@@ -27,7 +27,7 @@ public static class MasterPasswords
         {
             evaluationLength--;
         }
-        var result = Zxcvbn.Core.EvaluatePassword(password[..evaluationLength], CommonTerms);
+        var result = Zxcvbn.Zxcvbn.MatchPassword(password[..evaluationLength], CommonTerms);
         return result.Score switch
         {
             >= 4 => PasswordStrength.Strong,

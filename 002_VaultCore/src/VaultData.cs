@@ -47,7 +47,7 @@ public sealed record VaultData(ImmutableArray<Category> Categories, ImmutableArr
     /// </summary>
     internal bool UsesExtendedFormat => Recovery is not null
         || Entries.Any(static entry => entry.FavoriteAppearance is { } appearance
-            && (!appearance.FieldOrder.IsDefaultOrEmpty || appearance.TextSize != EntryCardTextSize.Standard));
+            && (!appearance.FieldOrder.IsDefaultOrEmpty || appearance.TextSize != FavoriteCardTextSize.Medium));
 
     internal VaultData WithArchive(VaultRecovery? archive)
     {
@@ -70,7 +70,7 @@ public sealed record VaultData(ImmutableArray<Category> Categories, ImmutableArr
     {
         if (files is null) return null;
         // Files referenced only by trashed entries or older versions are kept.
-        var referenced = RetainedEntries.SelectMany(getIds).ToHashSet();
+        var referenced = RetainedEntries.SelectMany(entry => getIds(entry)).ToHashSet();
         var retained = files.RemoveRange(files.Keys.Where(id => !referenced.Contains(id)));
         return retained.IsEmpty ? null : retained;
     }

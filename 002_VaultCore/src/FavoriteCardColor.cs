@@ -1,0 +1,11 @@
+namespace Vault.Core;
+
+public enum FavoriteCardColor
+{
+    Yellow,
+    Green,
+    Blue,
+    Pink,
+    Lilac,
+    Apricot
+}

@@ -1,0 +1,8 @@
+namespace Vault.Core;
+
+public enum FavoriteCardTextSize
+{
+    Medium,
+    Small,
+    Large
+}
