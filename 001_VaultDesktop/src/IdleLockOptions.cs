@@ -5,7 +5,7 @@ namespace Vault.Desktop;
 /// </summary>
 /// <param name="Enabled"><c>true</c> to arm auto-lock at startup; the default is off.</param>
 /// <param name="Minutes">The idle threshold in minutes, expected within <see cref="MinMinutes"/>..<see cref="MaxMinutes"/>.</param>
-internal sealed record IdleLockOptions(bool Enabled = false, int Minutes = DefaultMinutes)
+internal sealed record IdleLockOptions(bool Enabled = false, int Minutes = IdleLockOptions.DefaultMinutes)
 {
     internal const int MinMinutes = 1;
     /// <summary>

@@ -8,13 +8,13 @@ namespace Vault.Desktop;
 
 public sealed partial class MainWindow
 {
-    async void OnEntrySelectionChanged(object? sender, SelectionChangedEventArgs e)
+    async void CategoryChanged(object? sender, SelectionChangedEventArgs e)
     {
         if (!CanChangeEntrySelection)
             return;
         if (!HasUnsavedEntry())
         {
-            RefreshEntries();
+            RefreshEntries(null);
             return;
         }
         // The target category is kept while the selection is reverted to the previous item, or to
@@ -26,7 +26,7 @@ public sealed partial class MainWindow
         refreshing = false;
         // The switch happens only if the draft was resolved and the vault is still unlocked.
         if (await ResolveEntryDraftAsync() && cipher is not null)
-            RefreshLists(pendingCategory);
+            RefreshLists(pendingCategory, null);
     }
 
     async void OnEntryDetailsTapped(object? sender, TappedEventArgs e)

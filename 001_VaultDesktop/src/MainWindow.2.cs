@@ -67,8 +67,6 @@ public sealed partial class MainWindow : Window
         EntryFields.RemoveField(field);
     }
 
-    private ImmutableArray<EntryFileAttachment> entryAttachments = ImmutableArray<EntryFileAttachment>.Empty;
-
     private void PopulateEntryAttachments(Entry? entry)
     {
         // ImmutableCollectionsMarshal wraps the new array without copying it, and that array is

@@ -359,15 +359,6 @@ public sealed partial class MainWindow
     /// </summary>
     private bool CanChangeEntrySelection => ready && !refreshing && !busy && !closePending &&
         dialog is null && cipher is not null && templateEditor is null;
-    private async void CategoryChanged(object? sender, SelectionChangedEventArgs e)
-    {
-        if (!CanChangeEntrySelection || CategoryList.SelectedItem is not CategoryOption category) return;
-        // Buttons stay clickable while the delayed unsaved-entry dialog is open; do not
-        // let that second click dismiss it behind the confirmation prompt.
-        if (HasUnsavedEntry() && !await SetEntryViewAsync(category)) return;
-        if (status is not null) Status("", false);
-        RefreshEntries(null);
-    }
     private void SearchChanged(object? sender, TextChangedEventArgs e)
     {
         // Searching does not refresh the list while a draft is unsaved, because the refresh would

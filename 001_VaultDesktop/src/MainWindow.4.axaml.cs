@@ -8,18 +8,18 @@ namespace Vault.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private static readonly (EntryFieldKind Kind, string Label)[] EntryFieldTypes =
+    internal static readonly (EntryFieldKind Kind, string Label)[] EntryFieldTypes =
     [
         (EntryFieldKind.Text, "Text"),
         (EntryFieldKind.Password, "Passwort"),
         (EntryFieldKind.Url, "Webadresse"),
         (EntryFieldKind.Email, "E-Mail"),
-        (EntryFieldKind.Multiline, "Memo"),
+        (EntryFieldKind.Memo, "Memo"),
         (EntryFieldKind.Number, "Zahl"),
         (EntryFieldKind.Phone, "Telefonnummer")
     ];
-    private static readonly FilePickerFileType VaultFileType = new("Samabhash-Tresor") { Patterns = ["*.pvault"] };
-    private static readonly FilePickerFileType KeyFileType = new("Samabhash-Schlüsseldatei") { Patterns = ["*.pvkey"] };
+    internal static readonly FilePickerFileType VaultFileType = new("Samabhash-Tresor") { Patterns = ["*.pvault"] };
+    internal static readonly FilePickerFileType KeyFileType = new("Samabhash-Schlüsseldatei") { Patterns = ["*.pvkey"] };
     /// <summary>
     /// Copies patterns, Apple type identifiers and MIME types, so each platform's picker gets its
     /// own "any file" filter under this label.
@@ -75,39 +75,4 @@ public sealed partial class MainWindow : Window
     private void CopyPlainText(string value) => CopyTextAsync(value, null);
 
     private Task ShowPasswordGeneratorHelpAsync() => ShowHelpAsync(HelpTopic.PasswordGenerator);
-
-    private void OnEntryTextChanged(object? sender, TextChangedEventArgs e) => EntryDraftChanged();
-
-    private void OnEntryFieldTextChanged(object? sender, TextChangedEventArgs e) => EntryDraftChanged();
-
-    private void OnEntrySelectionChanged(object? sender, SelectionChangedEventArgs e) => EntryDraftChanged();
-
-    private void OnEntryOptionChanged(object? sender, RoutedEventArgs e) => EntryDraftChanged();
-
-    private void TrackEditorInteraction(object? sender, PointerPressedEventArgs e) => MarkActive();
-
-    private void TrackEditorWheel(object? sender, PointerWheelEventArgs e) => MarkActive();
-
-    private void TrackEditorKey(object? sender, KeyEventArgs e) => MarkActive();
-
-    private async void OnOpened(object? sender, EventArgs e)
-    {
-        // Set before the first await, so a second Opened event raised while startup is still
-        // awaiting returns here instead of running startup twice.
-        if (windowOpened) return;
-        windowOpened = true;
-        // Auto-open and reconnect run only when the update check returns true.
-        if (await CheckForUpdatesAtStartupAsync())
-        {
-            await TryAutoOpenVaultAsync();
-            await RestoreProtonDriveConnectionAsync();
-        }
-    }
-
-    private void OnClosed(object? sender, EventArgs e)
-    {
-        timer.Stop();
-        StopBrowserListener();
-        cipher?.Dispose();
-    }
 }

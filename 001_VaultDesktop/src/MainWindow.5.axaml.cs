@@ -13,7 +13,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Vault.Core;
 using AvaloniaApplication = Avalonia.Application;
-using VaultApp = Vault.Core.Vault;
 
 namespace Vault.Desktop;
 

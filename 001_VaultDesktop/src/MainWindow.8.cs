@@ -132,10 +132,6 @@ public sealed partial class MainWindow : Window
             .SingleOrDefault();
     }
 
-    private sealed record QuickEntry(Entry Entry, EntryTemplate Template);
-
-    private sealed record QuickField(string Id, string Label);
-
     /// <summary>
     /// History order applies only to an empty query. For any other query every entry gets the
     /// default key, so order falls through to OrderKey, then template label, then creation time.

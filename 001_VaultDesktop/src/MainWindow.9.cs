@@ -5,7 +5,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Vault.Core;
-using BrowserMessaging;
+using static Vault.Desktop.BrowserMessaging;
 
 namespace Vault.Desktop;
 
@@ -92,10 +92,10 @@ public sealed partial class MainWindow : Window
         return new Reply("ok", origin, chosen.UserName, match.Fields.GetValueOrDefault("password"));
     }
 
-    private async Task<string?> AskAsync(string title, string message, string action, string? value, int maxLength)
+    private async Task<string?> AskAsync(string title, string message, string action, string? value = null, int maxLength = 100)
     {
         // Only one dialog may be open at a time. A refusal returns null, the same as Abbrechen.
-        if (dialog is not null || !Writable)
+        if (dialog is not null)
             return null;
 
         var prompt = CreateDialog(title);

@@ -200,7 +200,7 @@ public sealed partial class MainWindow
 
     private async Task<T?> ShowModalAsync<T>(
         Window box,
-        HelpTopic? helpTopic) where T : class
+        HelpTopic? helpTopic = null) where T : class
     {
         box.AddHandler(
             KeyDownEvent,
@@ -232,9 +232,9 @@ public sealed partial class MainWindow
             RoutingStrategies.Tunnel,
             handledEventsToo: true);
         // A HelpWindow gets no help shortcut of its own. Dialogs without a topic fall back to
-        // FirstSteps.
+        // CreateVault.
         if (box is not HelpWindow) AddHelpShortcut(box, () => new HelpWindow(
-            helpTopic ?? HelpTopic.FirstSteps).ShowDialog(box));
+            helpTopic ?? HelpTopic.CreateVault).ShowDialog(box));
         // The dialog field marks that a modal is open. The preview methods return early while it
         // is set, and the finally block clears it even if ShowDialog throws.
         dialog = box;
@@ -244,7 +244,8 @@ public sealed partial class MainWindow
         }
         finally
         {
-            dialog = null;
+            // Cleared only if no newer dialog replaced this one meanwhile.
+            if (ReferenceEquals(dialog, box)) dialog = null;
         }
     }
 

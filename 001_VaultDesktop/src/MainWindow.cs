@@ -10,64 +10,16 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Vault.Core;
-using VaultFile = Vault.Core.Vault;
 
 namespace Vault.Desktop;
 public sealed partial class MainWindow : Window
 {
-    /// <summary>
-    /// Pairs each entry field kind with its user-facing label; every kind appears exactly once.
-    /// </summary>
-    internal static readonly (EntryFieldKind Kind, string Label)[] EntryFieldTypes =
-    [
-        (EntryFieldKind.Text, "Normal text"),
-        (EntryFieldKind.Secret, "Secret"),
-        (EntryFieldKind.TwoFactor, "2FA code"),
-        (EntryFieldKind.Note, "Note"),
-        (EntryFieldKind.PasswordHistory, "Password history"),
-        (EntryFieldKind.Date, "Date"),
-        (EntryFieldKind.Time, "Time"),
-        (EntryFieldKind.Number, "Number"),
-        (EntryFieldKind.Tags, "Tags"),
-        (EntryFieldKind.Link, "Link"),
-        (EntryFieldKind.Email, "Email address"),
-        (EntryFieldKind.Phone, "Phone number"),
-        (EntryFieldKind.File, "File"),
-        (EntryFieldKind.HiddenText, "Hidden text")
-    ];
-    /// <summary>
-    /// Covers both local and cloud vault files; the MIME type is generic binary.
-    /// </summary>
-    internal static readonly FilePickerFileType VaultFileType = new("Vault")
-    {
-        Patterns = ["*.vault", "*.vault.cloud"], MimeTypes = ["application/octet-stream"]
-    };
-    /// <summary>
-    /// Accepts several key file extensions.
-    /// </summary>
-    internal static readonly FilePickerFileType KeyFileType = new("Vault key")
-    {
-        Patterns = ["*.key", "*.belrenixkey", "*.keyfile", "*.vaultkey"], MimeTypes = ["application/octet-stream"]
-    };
-    private static readonly FilePickerFileType AllFiles = new("All files") { Patterns = ["*"] };
-    private static readonly CategoryOption Favorites = CategoryOption.Favorites;
-    private static readonly CategoryOption Recent = CategoryOption.Recent;
-    private static readonly CategoryOption AllCategories = CategoryOption.All;
-    /// <summary>
-    /// The three built-in views, in the order Favorites, Recent, All.
-    /// </summary>
-    private static readonly CategoryOption[] QuickViews = [Favorites, Recent, AllCategories];
-    /// <summary>
-    /// Uses the reserved none id so entries without a category can be picked like any other
-    /// category.
-    /// </summary>
-    private static readonly CategoryOption NoCategory = new(Category.NoneId, "No category");
     private readonly UnlockBackoff unlockBackoff = new();
-    private readonly DispatcherTimer timer;
+    private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly DesktopPreferences preferences;
     private VaultCipher cipher;
     private IVaultStore store;
-    private VaultData data;
+    private VaultData data = VaultData.Empty;
     private string revision;
     private ImmutableArray<EntryField> draftAdditionalFields = [];
     private ImmutableArray<string> draftRemovedFieldIds = [];
@@ -108,14 +60,12 @@ public sealed partial class MainWindow : Window
     private readonly Dictionary<StorageChoice, BrowserOAuthSession> registeredCloudSessions = [];
     private NextcloudSession? nextcloudSession;
     private ProtonDriveCli? protonDriveCli;
-    private readonly Dictionary<StorageChoice, DesktopPreferences.CloudLoginCache> cloudLogins;
+    private readonly Dictionary<StorageChoice, DesktopPreferences.CloudLoginCache> cloudLogins = [];
     private CancellationTokenSource? cloudLoginCancellation;
     private bool windowOpened;
     private EntrySort entrySort;
     private EntrySort recentEntrySort;
-    private static readonly FilePickerFileType ImageFileType = new("Images") { Patterns = ["*.png", "*.jpg", "*.jpeg", "*.gif", "*.webp", "*.bmp"], MimeTypes = ["image/*"] };
     private ImmutableArray<EntryImageAttachment> entryImages = [];
-    private static readonly FilePickerFileType CsvFile = new("CSV file") { Patterns = ["*.csv"], MimeTypes = ["text/csv"] };
     /// <summary>
     /// Held weakly so that remembering the target text box does not keep a discarded control alive.
     /// </summary>
