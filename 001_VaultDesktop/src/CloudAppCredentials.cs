@@ -46,12 +46,12 @@ internal sealed class CloudAppCredentials
         ClientId!,
         new Uri("https://account.box.com/api/oauth2/authorize"),
         new Uri("https://api.box.com/oauth2/token"),
-        scopes: "",
-        extraParameters: new Dictionary<string, string>(),
-        callbackPrefix: new Uri("http://127.0.0.1:53685/box/callback"),
-        clientSecret: ClientSecret,
-        pkce: false,
-        flowCommitted: true);
+        Scope: "",
+        AuthorizationOptions: new Dictionary<string, string>(),
+        FixedCallback: new Uri("http://127.0.0.1:53685/box/callback"),
+        ClientSecret: ClientSecret,
+        UsePkce: false,
+        SendRedirectUriOnExchange: true);
 
     /// <summary>
     /// The session registration for STRATO's flow: the drive's own scope is asked; the
@@ -64,10 +64,10 @@ internal sealed class CloudAppCredentials
         ClientId!,
         new Uri("https://my.hidrive.com/client/authorize"),
         new Uri("https://my.hidrive.com/oauth2/token"),
-        scopes: "user,rw",
-        extraParameters: new Dictionary<string, string> { ["lang"] = "de" },
-        callbackPrefix: new Uri("http://localhost:53686/"),
-        clientSecret: ClientSecret,
-        pkce: false,
-        flowCommitted: false);
+        Scope: "user,rw",
+        AuthorizationOptions: new Dictionary<string, string> { ["lang"] = "de" },
+        FixedCallback: new Uri("http://localhost:53686/"),
+        ClientSecret: ClientSecret,
+        UsePkce: false,
+        SendRedirectUriOnExchange: false);
 }

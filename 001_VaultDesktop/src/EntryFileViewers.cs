@@ -71,7 +71,7 @@ internal static class EntryImageDecoder
 
 // PDFium stays native: .NET never parses the PDF format or font programs.
 // PDFium is not thread-safe, so its calls share one process-wide lock.
-internal static class EntryPdfRenderer
+internal static partial class EntryPdfRenderer
 {
     /// <summary>
     /// RenderAnnotations and LimitImageCache are PDFium render flags and are OR-ed together for

@@ -41,7 +41,7 @@ public sealed partial class FavoriteCard : UserControl
     private readonly Guid entryId;
     private readonly string notes = "";
     private readonly (EntryField Field, string Value)[] fields = [];
-    private readonly Func<Guid, FavoriteCardAppearance, Task<FavoriteCardAppearance>>? saveAppearance;
+    private readonly Func<Guid, FavoriteCardAppearance, Task<FavoriteCardAppearance?>>? saveAppearance;
     private FavoriteCardAppearance appearance = FavoriteCardAppearance.Default;
     private ResizeDrag? drag;
     private MoveDrag? move;
@@ -61,7 +61,7 @@ public sealed partial class FavoriteCard : UserControl
         Entry entry,
         EntryTemplate template,
         bool writable,
-        Func<Guid, FavoriteCardAppearance, Task<FavoriteCardAppearance>>? saveAppearance)
+        Func<Guid, FavoriteCardAppearance, Task<FavoriteCardAppearance?>>? saveAppearance)
         : this()
     {
         entryId = entry.Id;

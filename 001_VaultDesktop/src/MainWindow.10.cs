@@ -31,13 +31,12 @@ public sealed partial class MainWindow : Window
         if (!CanOpenVaultTool || BackupIdentity is not { } identity)
             return;
         var (location, backups) = BackupLocation();
-        VaultBackupVersion[]? versions = null;
-        // The backup store is set up for this vault before listing. If the listing does not
+        VaultBackups.Version[]? versions = null;
+        // The backups of this vault are listed before the dialog opens. If the listing does not
         // finish, versions stays null and the dialog is not shown.
         await RunAsync(() =>
         {
-            backups.CreateVault(identity.VaultId, identity.Generation, identity.Path);
-            versions = backups.List(identity.Path).ToArray();
+            versions = backups.List(identity).ToArray();
             return Task.CompletedTask;
         });
         // The vault tool may have become unavailable while the listing ran.
@@ -50,10 +49,10 @@ public sealed partial class MainWindow : Window
         Button open = new() { Content = "Sicherung ansehen…", IsEnabled = false };
         open.Classes.Add("primary");
         Button close = new() { Content = "Schließen", IsCancel = true };
-        list.SelectionChanged += (_, _) => open.IsEnabled = Writable && list.SelectedItem is VaultBackupVersion;
+        list.SelectionChanged += (_, _) => open.IsEnabled = Writable && list.SelectedItem is VaultBackups.Version;
         // A choice with no version means "back up now". Closing with null means cancel.
         backupNow.Click += (_, _) => dialog.Close(new BackupChoice(null));
-        open.Click += (_, _) => dialog.Close(new BackupChoice(list.SelectedItem as VaultBackupVersion));
+        open.Click += (_, _) => dialog.Close(new BackupChoice(list.SelectedItem as VaultBackups.Version));
         close.Click += (_, _) => dialog.Close(null);
         var buttons = DialogButtons(close, open);
         buttons.Children.Insert(1, backupNow);
@@ -72,49 +71,9 @@ public sealed partial class MainWindow : Window
         layout.Children.Add(list);
         layout.Children.Add(buttons);
         var choice = await ShowModalAsync<BackupChoice>(dialog, HelpTopic.Backups);
-        // The cipher is captured here. It is null if the vault was locked while the dialog was
-        // open.
-        if (choice is null || cipher is not { } unlocked)
+        // The vault may have been locked while the dialog was open.
+        if (choice is null || cipher is null)
             return;
-        if (choice.Version is null)
-        {
-            await RunAsync(() =>
-            {
-                backups.Create(unlocked, new VaultMetadata(identity.VaultId, identity.Generation, identity.Path));
-                return Task.CompletedTask;
-            });
-            return;
-        }
-        VaultData? snapshot = null;
-        EncryptedVault? encrypted = null;
-        var requiresBackupPassword = false;
-        await RunAsync(() =>
-        {
-            (VaultData? current, EncryptedVault? currentEncrypted) = Read(identity.Path);
-            // A backup can only be compared against a vault that can be read from disk. Otherwise
-            // the step aborts with an integrity error.
-            if (current is null)
-                throw new VaultIntegrityException("Der geöffnete Tresor kann nicht mit diesem Recovery-Umfang verglichen werden. Speichern Sie das Speicherziel neu und versuchen Sie es erneut.");
-            VaultMetadata existingMetadata = identity.Metadata;
-            VaultMetadata metadata = new(existingMetadata.VaultId, existingMetadata.Generation, identity.Field(Vault.Core.VaultFiles.MetadataFile, "neu"));
-            snapshot = backups.Read(choice.Version, unlocked, metadata);
-            // The recovered snapshot is used only when the current encrypted file has the same
-            // Family as the backup's original. Otherwise the backup password is flagged as
-            // required.
-            if (currentEncrypted is not null && currentEncrypted.Family == snapshot.OriginalSnapshot.Family)
-                snapshot = backups.RecoveredSnapshot(snapshot);
-            else
-                requiresBackupPassword = true;
-            encrypted = backups.ReadEncrypted(choice.Version);
-            return Task.CompletedTask;
-        });
-        // This returns if the vault was relocked or reopened during the read, since this cipher
-        // would then no longer be the active one.
-        if (encrypted is null || ReferenceEquals(this.cipher, unlocked) == false || !CanOpenVaultTool)
-            return;
-        if (snapshot is not null)
-            await ShowBackupAsync(choice.Version, snapshot, encrypted);
-        else if (requiresBackupPassword)
-            await ShowOlderBackupAsync(choice.Version, encrypted);
+        await RunAsync(() => OpenBackupAsync(choice));
     }
 }

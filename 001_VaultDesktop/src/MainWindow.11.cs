@@ -94,8 +94,8 @@ public sealed partial class MainWindow : Window
             + (data.Attachments?.Values.Sum(FileSize) ?? 0L);
         // Pending images and files of the entry being edited count as well, so several unsaved
         // additions cannot pass the limit together.
-        var pending = entryImages.Where(IsPendingImage).Sum(PendingImageSize)
-            + entryAttachments.Where(IsPendingAttachment).Sum(PendingFileSize);
+        var pending = entryImages.Where(HasImage).Sum(PendingImageSize)
+            + entryAttachments.Where(HasDocument).Sum(PendingFileSize);
         // Example: a 4 MiB file with 9 MiB already stored and pending totals 13 MiB and is
         // refused.
         if (bytes.Length + stored + pending > 12 * 1024 * 1024)
@@ -105,11 +105,23 @@ public sealed partial class MainWindow : Window
         return bytes;
     }
 
-    private async Task SaveChangesAsync()
+    private static long ImageSize(VaultImage image) => image.Bytes.Length;
+
+    private static long FileSize(VaultFile file) => file.Bytes.Length;
+
+    private static long PendingImageSize(EntryImageAttachment item) => item.Image.Bytes.Length;
+
+    private static long PendingFileSize(EntryFileAttachment item) => item.File.Bytes.Length;
+
+    private async Task SaveEntryAsync()
     {
         if (!HasUnsavedEntry()) return;
         if (string.IsNullOrWhiteSpace(EntryTitle.Text)) throw new ArgumentException("Gib dem Eintrag einen Titel.");
         var source = editedEntry;
+        // A draft without a new template must still match an entry in the current data. Otherwise
+        // the vault changed under it and the save is refused.
+        if (newEntryTemplate is null && (source is null || !data.Entries.Contains(source)))
+            throw new InvalidOperationException("Dieser Eintrag hat sich geändert. Aktualisiere den Tresor und versuche es erneut.");
         var template = EntryFields.Template ?? throw new InvalidDataException("Wähle zuerst einen Eintragstyp.");
         var selectedCategory = EntryCategory.SelectedItem as CategoryOption;
         var target = selectedCategory ?? NoCategory;
@@ -118,12 +130,15 @@ public sealed partial class MainWindow : Window
         // The tab index is captured before the lists refresh and is restored at the end.
         var selectedTab = EntryTabs.SelectedIndex;
         var entry = new Entry(source?.Id ?? Guid.NewGuid(), target.Id, EntryTitle.Text.Trim(),
-            template.Id, EntryFields.GetValues(), EntryNotes.Text ?? "") { IsFavorite = EntryFavoriteInput.IsChecked == true };
-        entry.FavoriteAppearance = source?.FavoriteAppearance;
-        entry.AdditionalFields = draftAdditionalFields.IsEmpty ? default : draftAdditionalFields;
-        entry.RemovedFieldIds = draftRemovedFieldIds.IsEmpty ? default : draftRemovedFieldIds;
-        entry.ImageIds = entryImages.IsEmpty ? default : [.. entryImages.Select(item => item.Id)];
-        entry.AttachmentIds = entryAttachments.IsEmpty ? default : [.. entryAttachments.Select(item => item.Id)];
+            template.Id, EntryFields.GetValues(), EntryNotes.Text ?? "")
+        {
+            IsFavorite = EntryFavoriteInput.IsChecked == true,
+            FavoriteAppearance = source?.FavoriteAppearance,
+            AdditionalFields = draftAdditionalFields.IsEmpty ? default : draftAdditionalFields,
+            RemovedFieldIds = draftRemovedFieldIds.IsEmpty ? default : draftRemovedFieldIds,
+            ImageIds = entryImages.IsEmpty ? default : [.. entryImages.Select(item => item.Id)],
+            AttachmentIds = entryAttachments.IsEmpty ? default : [.. entryAttachments.Select(item => item.Id)]
+        };
         var entries = source is null ? data.Entries.Add(entry) : data.Entries.Replace(source, entry);
         var templates = data.CustomTemplates;
         // Only a custom template that is not listed yet is added, so it is never added twice.

@@ -17,41 +17,10 @@ public sealed partial class MainWindow : Window
 {
     private async void DisconnectCloudClicked(object? sender, RoutedEventArgs e)
     {
-        try
-        {
-            if (UsingProtonDrive)
-            {
-                // Keep the client before ForgetCloudLogin clears the field, so it can still be
-                // disposed afterwards.
-                var cli = protonDriveCli;
-                ForgetCloudLogin(StorageChoice.ProtonDriveDirect);
-                if (cli is not null) await cli.DisposeAsync();
-                protonDriveCli = null;
-            }
-            else
-            {
-                var choice = CurrentStorage;
-                if (choice == StorageChoice.Nextcloud) nextcloudSession = null;
-                else if (choice == StorageChoice.GoogleDriveDirect) googleDriveSession = null;
-                else if (choice == StorageChoice.DropboxDirect) dropboxSession = null;
-                else if (choice == StorageChoice.OneDriveDirect)
-                {
-                    // Clear the field before awaiting the disconnect, so MakeCloudStore cannot
-                    // build a store from a session that is being shut down.
-                    var session = oneDriveSession;
-                    oneDriveSession = null;
-                    if (session is not null) await DisconnectOneDriveAsync(session);
-                }
-                else registeredCloudSessions.Remove(choice);
-                // The session is cleared either way. Only the local cache deletion failed.
-                if (!ForgetCloudLogin(choice)) Status("Der Cloud-Zugriff ist abgemeldet. Der lokale Anmeldecache konnte nicht gelöscht werden.");
-            }
-            // Dropping the last vault also makes a later Nextcloud store fall back to the
-            // configured address.
-            lastVault = null;
-            UpdateCloudControls(); ShowCloudScreen();
-        }
-        catch (Exception error) { Status(error.Message); }
+        await RunAsync(SignOutOfCloudAsync);
+        // Dropping the last vault also makes a later Nextcloud store fall back to the
+        // configured address.
+        lastVault = null;
     }
 
     private bool ForgetCloudLogin(StorageChoice choice)
@@ -226,7 +195,7 @@ public sealed partial class MainWindow : Window
         var changeable = Writable && !HasUnsavedEntry();
         var rename = new MenuItem { Header = "Umbenennen…", IsEnabled = changeable };
         var remove = new MenuItem { Header = "Löschen…", IsEnabled = changeable };
-        copy.Click += async (_, _) => await CopyEntryAsync(entry.Id);
+        copy.Click += async (_, _) => await CopyAllAsync(entry.Id);
         rename.Click += async (_, _) => await RenameEntryAsync(entry);
         remove.Click += async (_, _) => await RemoveEntryAsync(entry);
         OpenContextMenu(itemAction, e, NewEntryAction(), new Separator(), copy, rename, remove);
@@ -367,7 +336,7 @@ public sealed partial class MainWindow : Window
 
         await RunAsync(async () =>
         {
-            var choice = await ChooseExportAsync(shown.Length);
+            var choice = await ShowEntryExportDialogAsync(shown.Length);
             if (choice is null) return;
             var format = choice.Format;
             using var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
@@ -393,88 +362,5 @@ public sealed partial class MainWindow : Window
             await System.Threading.Tasks.Task.Run(() => VaultEntryExport.WriteFile(path, snapshot, entries, choice));
             Status(entries.Length == 1 ? "Ein Eintrag exportiert." : $"{entries.Length} Einträge exportiert.", false);
         });
-    }
-
-    private async Task<EntryExportOptions?> ChooseExportAsync(int shownCount)
-    {
-        var window = new Window
-        {
-            Title = "Einträge exportieren",
-            Width = 500,
-            Height = 390,
-            MinWidth = 470,
-            MinHeight = 350,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Theme = CurrentActualTheme()
-        };
-        ComboBox format = new()
-        {
-            ItemsSource = EntryExportFormats.All,
-            DisplayMemberBinding = new Avalonia.Data.Binding(nameof(EntryExportFormat.Name)),
-            SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch,
-            AccessText = "Dateiformat für den Export", ItemContainerTheme = BorderlessListItemTheme(window)
-        };
-        CheckBox visibleOnly = new() { Content = $"Nur {shownCount} aktuell angezeigte Einträge exportieren" };
-        // When every entry is shown, the option would change nothing, so it is disabled.
-        Action updateChoices = () => visibleOnly.IsEnabled = shownCount != data!.Entries.Count;
-        visibleOnly.PropertyChanged += (_, change) => { if (change.Property == IsEnabledProperty) updateChoices(); };
-        RadioButton encrypted = new() { GroupName = "Schutz", Content = "Mit meinem aktuellen Schlüssel geschützt" };
-        RadioButton plain = new() { GroupName = "Schutz", Content = "Als reiner Text lesbar" };
-        encrypted.IsChecked = true;
-        StackPanel protection = new() { Children = { encrypted, plain } };
-        Button cancel = new() { Content = "Abbrechen" };
-        Button save = new() { Content = "Speichern", IsDefault = true, IsEnabled = false };
-        window.Closed += (_, _) => { if (!save.IsEnabled) window.SetResult(null); };
-        cancel.Click += (_, _) => window.Close();
-        format.SelectionChanged += (_, _) =>
-        {
-            // The protection choice only applies to human-readable formats.
-            protection.IsVisible = ((EntryExportFormat)format.SelectedItem!).IsHumanReadable;
-            save.IsEnabled = format.SelectedIndex >= 0;
-        };
-        save.Click += (_, _) =>
-        {
-            var selected = (EntryExportFormat)format.SelectedItem!;
-            save.IsEnabled = false;
-            // Encryption is requested only for a human-readable format, even if the hidden
-            // encrypted option is still checked.
-            window.SetResult(new EntryExportOptions(selected, visibleOnly.IsChecked == true,
-                encrypted.IsChecked == true && selected.IsHumanReadable));
-            window.Close();
-        };
-        window.Content = new Grid
-        {
-            RowDefinitions = new RowDefinitions("Auto,*,Auto"),
-            Background = Background, Margin = new Thickness(20),
-            Children =
-            {
-                new StackPanel
-                {
-                    Spacing = 8,
-                    Children =
-                    {
-                        new TextBlock { Text = "Dateiformat", FontWeight = FontWeight.SemiBold },
-                        format,
-                        new TextBlock
-                        {
-                            Text = "Im verschlüsselten VAULT-Archiv lässt sich jeder Eintrag nach der Entschlüsselung mit jedem Zugangsverfahren schützen.",
-                            TextWrapping = Avalonia.Media.TextWrapping.Wrap
-                        },
-                        visibleOnly,
-                        protection
-                    }
-                }.PointerAsMouseSource(),
-                new Panel().SetGridRow(1),
-                new StackPanel
-                {
-                    Orientation = Avalonia.Layout.Orientation.Horizontal,
-                    HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8,
-                    Children = { cancel, save }
-                }.SetGridRow(2).PointerAsMouseSource()
-            }
-        }.PointerAsClosedPreview();
-        // Sets the initial enabled state before the dialog opens.
-        updateChoices();
-        return await window.ShowDialog<EntryExportOptions?>(this);
     }
 }

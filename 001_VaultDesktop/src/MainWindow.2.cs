@@ -34,24 +34,9 @@ public sealed partial class MainWindow : Window
         EntryFieldTypes.Select(choice =>
         {
             var item = new Avalonia.Controls.MenuItem { Header = choice.Label };
-            item.Click += async (_, _) => await AddFieldAsync(choice.Kind, choice.Label);
+            item.Click += async (_, _) => await AddVaultFieldAsync(choice.Label, choice.Kind);
             return item;
         }).ToArray();
-
-    private async Task AddFieldAsync(Vault.Core.EntryFieldKind kind, string label)
-    {
-        var value = EntryFields.AddField(kind);
-        var preference = preferences.GetEntryFieldStatus(kind);
-        // Each field kind asks for its visibility preference only once. The callback saves the
-        // answer, and the field is added before the prompt either way.
-        if (!preference.Asked)
-        {
-            await EntryFieldStatusAsync(
-                label,
-                preference.Visible,
-                value => preferences.SetEntryFieldStatus(kind, value));
-        }
-    }
 
     private void RemoveField(Vault.Core.EntryField field)
     {
@@ -124,7 +109,7 @@ public sealed partial class MainWindow : Window
 
     private async Task AddAttachmentToDraftAsync(string path)
     {
-        var bytes = await ReadAttachmentBytesAsync(path);
+        var bytes = await ReadAttachmentAsync(path);
         var file = new VaultFile(Path.GetFileName(path), bytes);
         // The name is checked only after the file has been read.
         if (!file.IsValid()) throw new InvalidDataException("Der Dateiname des Anhangs ist ungültig.");
@@ -135,13 +120,19 @@ public sealed partial class MainWindow : Window
         Status("Anhang zum Entwurf hinzugefügt. Speichere den Eintrag, um ihn verschlüsselt abzulegen.");
     }
 
+    /// <summary>
+    /// A size for messages, in MiB or KiB where it reaches them.
+    /// </summary>
+    private static string FormatBytes(long bytes) =>
+        bytes >= 1024 * 1024 ? $"{bytes / (1024d * 1024):0.#} MiB" : bytes >= 1024 ? $"{bytes / 1024d:0.#} KiB" : $"{bytes} Bytes";
+
     private async Task<byte[]> ReadAttachmentBytesAsync(string path)
     {
         // Oversized files are rejected by their length before any bytes are read.
-        if (new FileInfo(path).Length > VaultFile.MaximumDataSize)
-            throw new IOException($"Diese Datei darf höchstens {FormatBytes(VaultFile.MaximumDataSize)} groß sein.");
+        if (new FileInfo(path).Length > VaultFile.MaxBytes)
+            throw new IOException($"Diese Datei darf höchstens {FormatBytes(VaultFile.MaxBytes)} groß sein.");
         await using var stream = File.OpenRead(path);
-        return await VaultImage.ReadLimitedAsync(stream, CancellationToken.None);
+        return await BoundedStream.ReadAsync(stream, VaultFile.MaxBytes, CancellationToken.None);
     }
 
     private void RemoveEntryAttachmentClicked(object? sender, RoutedEventArgs e)
@@ -152,27 +143,7 @@ public sealed partial class MainWindow : Window
         RefreshEntryAttachments();
     }
 
-    private async void ShowEntryPdfClicked(object? sender, RoutedEventArgs e)
-    {
-        if (EntryAttachments.SelectedItem is not EntryFileAttachment { File.Data: var data } attachment || !OperatingSystem.IsWindows()) return;
-        await RunAsync(async () =>
-        {
-            var root = Path.Combine(Path.GetTempPath(), "Vault", "AttachmentPreview");
-            Directory.CreateDirectory(root);
-            // Older previews are removed before a new one is written.
-            RemoveOldAttachmentPreviews(root);
-            // The stamp has millisecond resolution, so each preview gets its own folder and two
-            // attachments with the same name do not overwrite each other.
-            var stamp = DateTimeOffset.UtcNow.ToString("yyyyMMddHHmmssfff");
-            var directory = HiddenAttachmentPreview.Create(Path.Combine(root, stamp));
-            var preview = Path.Combine(directory, attachment.File.Name);
-            await File.WriteAllBytesAsync(preview, data);
-            HiddenAttachmentPreview.Remove(preview);
-            // The await lasts until the viewer process exits, so RunAsync stays busy for that
-            // long.
-            await Process.Start(new ProcessStartInfo { FileName = preview, UseShellExecute = true })!.WaitForExitAsync();
-        });
-    }
+    private void ShowEntryPdfClicked(object? sender, RoutedEventArgs e) => PreviewSelectedPdfAttachmentAsync();
 
     private async void ExportEntryImageClicked(object? sender, RoutedEventArgs e)
     {
@@ -182,7 +153,7 @@ public sealed partial class MainWindow : Window
             var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = "Anhang unverschlüsselt speichern",
-                DefaultExtension = attachment.Image.Extension,
+                DefaultExtension = Path.GetExtension(attachment.Image.Name).TrimStart('.'),
                 SuggestedFileName = attachment.Image.Name
             });
             // A pick without a local file system path ends the export silently.
@@ -200,7 +171,7 @@ public sealed partial class MainWindow : Window
             var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = "Anhang unverschlüsselt speichern",
-                DefaultExtension = attachment.File.Extension,
+                DefaultExtension = Path.GetExtension(attachment.File.Name).TrimStart('.'),
                 SuggestedFileName = attachment.File.Name
             });
             if (file?.TryGetLocalPath() is not { } path) return;
@@ -251,9 +222,10 @@ public sealed partial class MainWindow : Window
 
     private async Task TryAutoOpenVaultAsync()
     {
-        // autoOpenSending is true only during the automatic submit below, so a manual submit is
-        // never treated as automatic.
-        autoOpenSending = false;
+        // Auto-open is skipped when a startup file was requested, a dialog or operation is active,
+        // the window is hidden or closing, or a vault is already unlocked.
+        if (startupFileRequested || busy || closePending || closing || dialog != null
+            || !IsVisible || cipher != null) return;
         var automatic = preferences.GetAutoOpenVault();
         if (automatic is null)
         {
@@ -281,16 +253,23 @@ public sealed partial class MainWindow : Window
         ((SelectingItemsControl)StorageMode).SelectedItem = StorageChoice.File;
         LocalPath.Text = automatic.Address;
         ServerUrl.Text = automatic.Address;
-        // The key path comes from the stored access data, and the visible input is left empty.
-        keyPath = access.KeyPath;
-        KeyPathInput.Text = "";
+        // The key path comes from the stored access data and is selected like a picked file.
+        if (access.KeyPath is { } key) SelectKeyFile(key);
         ((ToggleButton)EnableHelloForVault).IsChecked = false;
         UpdateAccessForm();
         RefreshKeyFileSuggestion();
-        lastOpenedMasterPassword = access.MasterPassword;
-        autoOpenSending = true;
-        await SubmitAccessAsync();
+        MasterPassword.Text = access.MasterPassword;
+        await UnlockAsync(autoOpen: automatic);
+        // The launch file is applied only after the unlock attempt has finished.
+        ApplyPendingLaunchFile();
     }
+
+    /// <summary>
+    /// Asks before the saved master password is read again; a second failure removes it.
+    /// </summary>
+    private async Task<bool> AskMasterPasswordAsync() => await AskAsync("Automatisches Öffnen",
+        "Das gespeicherte Masterpasswort konnte nicht gelesen werden. Erneut versuchen? Schlägt es wieder fehl, wird es entfernt.",
+        "Erneut versuchen") is not null;
 
     /// <summary>
     /// This returns a status message to show, or null when the target is not the auto-open file

@@ -242,7 +242,7 @@ public sealed partial class MainWindow : Window
     private async Task ShowUpdateWindowAsync(bool atStartup = false)
     {
         var window = new UpdateWindow(preferences, startupUpdate, atStartup);
-        var result = await ShowModalAsync(window, HelpTopic.Updates);
+        var result = await ShowModalAsync<ManagedUpdate>(window, HelpTopic.Updates);
         // The release found is kept even when the dialog is cancelled, so the update badge stays
         // in sync.
         startupUpdate = window.AvailableRelease;
@@ -255,6 +255,34 @@ public sealed partial class MainWindow : Window
         // The chosen update is only stored here. The window closes and LaunchPendingUpdate starts
         // it.
         Close();
+    }
+
+    /// <summary>
+    /// The Windows startup check: a release found is offered before any vault opens. Returns false
+    /// when an update was chosen and the window closes for it.
+    /// </summary>
+    private async Task<bool> CheckForUpdatesAtStartupAsync()
+    {
+        if (!startupUpdatePending) return true;
+        try
+        {
+            using var client = UpdateWindow.CreateClient();
+            using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
+            startupUpdate = await client.CheckAsync(UpdateWindow.Current, timeout.Token);
+        }
+        catch (Exception error) when (error is System.Net.Http.HttpRequestException or IOException
+            or OperationCanceledException or CryptographicException or JsonException or ArgumentException or FormatException)
+        {
+            // Without a reachable update server the program starts as usual.
+        }
+        finally
+        {
+            startupUpdatePending = false;
+            MainMenu.IsEnabled = AccessPage.IsEnabled = HeaderKeyboard.IsEnabled = true;
+        }
+        UpdateAvailable.IsVisible = startupUpdate is not null;
+        if (startupUpdate is not null) await ShowUpdateWindowAsync(atStartup: true);
+        return pendingUpdate is null;
     }
 
     private bool LaunchPendingUpdate()
@@ -360,7 +388,7 @@ public sealed partial class MainWindow : Window
     }
 
     private void HelloAccessClicked(object? sender, RoutedEventArgs e) =>
-        _ = UnlockAsync(useWindowsHello: true);
+        _ = UnlockAsync(useHello: true);
 
     private async Task<(VaultCipher Cipher, VaultData Data)> OpenWithWindowsHelloAsync(
         IVaultStore target, byte[] snapshot, byte[]? keyFile)

@@ -3,9 +3,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using Vault.Core;
 
 namespace Vault.Desktop;
@@ -48,49 +50,7 @@ public sealed partial class MainWindow
         if (ready && !Creating) ClearKeyButton.IsVisible = !string.IsNullOrWhiteSpace(KeyPathInput.Text);
     }
     private async void PickVaultClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-    {
-        // Creating a vault or using a direct cloud target works with a plain path from the file
-        // dialog. Creating opens a save dialog for a new file. Direct cloud opens an existing KDBX
-        // file. Everything else goes through PickVaultFileAsync.
-        if (Creating || UsingDirectCloud)
-        {
-            var file = await PickAsync(
-                Creating ? VaultFileType : KdbxFileType,
-                Creating ? NextVaultName(null, CloudSuggestedName) : KdbxFileName,
-                Creating);
-            if (file is not null)
-            {
-                if (UsingDirectCloud)
-                {
-                    CloudPath.Text = file;
-                    CloudInputChanged();
-                }
-                else
-                {
-                    LocalPath.Text = file;
-                    SuggestKeyFile(file);
-                    UpdateAccessForm();
-                }
-            }
-            return;
-        }
-        // If the typed server address belongs to a different storage type than the last vault, the
-        // URL, user and password are cleared before picking. This keeps credentials for one
-        // provider from sitting next to an address of another.
-        if (lastVault is not null && StorageChoice.ForAddress(ServerUrl.Text ?? "") is { } typed
-            && typed != StorageChoice.ForSaved(lastVault))
-        {
-            ServerUrl.Text = "";
-            ServerUser.Text = "";
-            ServerPassword.Text = "";
-        }
-        var chosen = await PickVaultFileAsync();
-        if (chosen is not null)
-        {
-            ServerUrl.Text = chosen;
-            UpdateAccessForm();
-        }
-    }
+        => await PickStorageFileAsync();
 
     private async void PickKeyClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
@@ -127,7 +87,7 @@ public sealed partial class MainWindow
         Status("Auswahl der Schlüsseldatei entfernt.", false);
     }
 
-    private async Task<string?> PickAsync(Avalonia.Platform.Storage.FilePickerFileType type, string suggestedName, bool save, string? startDirectory = null)
+    private async Task<string?> PickAsync(Avalonia.Platform.Storage.FilePickerFileType type, string suggestedName, bool save = false, string? startDirectory = null)
     {
         // The start folder is disposed when the method returns. It stays null when no start
         // directory is given.
@@ -202,69 +162,86 @@ public sealed partial class MainWindow
             return;
         }
 
-        var message = "Tresor wird entschlüsselt …";
-        await RunBusyAsync(async () =>
+        var creating = Creating;
+        var password = MasterPassword.Text ?? "";
+        // A new vault needs a valid master password, typed twice unless it was generated.
+        if (creating && ValidateNewMasterPassword("", password, UsingGeneratedPassword ? password : ConfirmPassword.Text ?? "") is { } problem)
         {
-            Task<bool> Attempt() => useHello
-                ? TryHelloUnlockAsync(cts.Token)
-                : OpenCurrentAsync(masterKey.Text ?? "", FirstUseText, cts.Token);
-            var locked = false;
-            // The second delegate probes only local file stores. An exception from the probe is
-            // classified like an unlock failure, and a true result changes the status text.
-            var classified = await UnlockMessages.RunAsync(Attempt, async () =>
+            Status(problem, true);
+            return;
+        }
+        var message = "Tresor wird entschlüsselt …";
+        Status(creating ? "Tresor wird erstellt …" : message);
+        await RunAsync(async () =>
+        {
+            VaultCipher opened;
+            VaultData openedData;
+            byte[] encrypted;
+            string openedRevision;
+            string? openedKeyPath;
+            byte[]? keyFile;
+            if (creating)
             {
-                if (currentStore is not FileVaultStore) return null;
-                try { locked = await currentStore.TouchAsync(cts.Token); return null; }
-                catch (Exception exc) { return UnlockMessages.Classify(exc, currentStore); }
-            });
-            if (locked) message = "Der Tresor ist bereits entsperrt.";
-            else if (!classified.Succeeded)
+                // The key file generated in create mode, if any, protects the new vault.
+                openedKeyPath = keyPath;
+                keyFile = openedKeyPath is null ? null : await KeyFile.ReadAsync(openedKeyPath);
+                opened = VaultCipher.Create(password, keyFile);
+                openedData = VaultData.Empty;
+                encrypted = await Task.Run(() => opened.Encrypt(openedData, openedKeyPath));
+                // No expected revision: a store refuses to write over an existing vault.
+                openedRevision = await currentStore.WriteAsync(encrypted, null);
+            }
+            else
             {
-                void ReportFail()
+                try
                 {
-                    if (!useHello) masterKey.SelectAll();
+                    var snapshot = await currentStore.ReadAsync();
+                    encrypted = snapshot.Bytes;
+                    openedRevision = snapshot.Revision;
+                    openedKeyPath = await ResolveKeyFileAsync(encrypted, string.IsNullOrWhiteSpace(KeyPathInput.Text) ? null : KeyPathInput.Text.Trim());
+                    keyFile = openedKeyPath is null ? null : await KeyFile.ReadAsync(openedKeyPath);
+                    (opened, openedData) = useHello
+                        ? await OpenWithWindowsHelloAsync(currentStore, encrypted, keyFile)
+                        : await Task.Run(() => VaultCipher.Open(encrypted, password, keyFile));
+                }
+                catch (Exception error)
+                {
                     // Every failed attempt extends the backoff, including a cancelled or rejected
                     // login prompt.
-                    unlockBackoff.RecordFailure(DateTime.UtcNow);
-                    Status(UnlockMessages.Describe(classified.Failure!), true);
-                }
-
-                // A WebDAV login failure lets the user correct the credentials and retry. The
-                // unlock only continues if the prompt is confirmed and that retry returns true.
-                // Otherwise it is reported as a failure.
-                if (classified.Failure is WebDavAuthenticationException)
-                {
-                    var confirmed = await AskUsernameAsync(ServerUser.Text ?? "", ServerPassword, autoOpen.Device);
-                    if (confirmed is null || confirmed == CancelAction || !await confirmed())
-                    {
-                        ReportFail();
-                        return;
-                    }
-                }
-                else
-                {
-                    ReportFail();
-                    return;
+                    unlockBackoff.Fail();
+                    // A wrong password or key file makes the decryption fail.
+                    if (error is CryptographicException) throw new VaultAuthenticationException("Masterpasswort oder Schlüsseldatei ist falsch.");
+                    throw;
                 }
             }
 
             // The document and store are replaced only after a successful unlock. The master key
             // is cleared after the session is persisted, and the backoff is reset only on success.
-            data = classified.Document!;
+            cipher = opened;
             store = currentStore;
-            await PersistSessionAsync();
-            masterKey.Text = "";
-            unlockBackoff.RecordSuccess();
-            // A key file path is remembered only for local file vaults.
-            preferences.AddRecentVault(BackAddress.ForCurrentSource(ServerUrl.Text, LocalPath.Text), VaultName(), CurrentStorage.StorageTypeId, currentStore is FileVaultStore ? KeyFilePath : null);
-            // A pending auto-open request is cleared once any vault has opened.
-            preferences.AutoOpenVault = null;
-            preferences.Save(cloudPreferences);
-            lastVault = preferences.LastVault;
-            RefreshLocalVaultButtons();
-            SaveBackup();
-            ShowData("Tresor geöffnet.");
-        }, message);
+            revision = openedRevision;
+            lastEncrypted = encrypted;
+            data = openedData;
+            RememberActiveKeyFile(opened, openedKeyPath);
+            // Where the vault came from is preselected on the next start.
+            lastVault = new(CurrentStorage.Id, currentStore.Name, UsingServer || UsingNextcloud);
+            preferences.RememberLastVault(lastVault);
+            ResetMasterPassword();
+            unlockBackoff.Reset();
+            var helloMessage = EnableHelloForVault.IsChecked == true ? await RememberWindowsHelloAsync(currentStore, opened, keyFile) : null;
+            var templateMessage = await LoadPortableTemplatesForVaultAsync(openedData);
+            // The saved use of entries fills the recent view again.
+            entryHistory = preferences.GetEntryUse();
+            VaultPage.IsVisible = LockButton.IsVisible = true;
+            LocationLabel.Text = currentStore.Name;
+            ToolTip.SetTip(LocationLabel, currentStore.Name);
+            PlaceTemplateEditor();
+            RefreshLists(StartupCategory(), null);
+            UpdateBrowserListener();
+            UpdateMenuState();
+            MarkActive();
+            Status(helloMessage ?? templateMessage ?? (creating ? "Tresor erstellt." : autoOpen is null ? "Tresor geöffnet." : "Tresor automatisch geöffnet."), helloMessage is not null);
+        });
     }
 
     /// <summary>Remaining wait time for the retry message, rounded up to whole seconds and never zero.</summary>
@@ -365,15 +342,7 @@ public sealed partial class MainWindow
         // replace the draft shown.
         if (CanChangeEntrySelection && !HasUnsavedEntry()) RefreshEntries(CurrentEntry?.Id);
     }
-    private async void EntryChanged(object? sender, SelectionChangedEventArgs e)
-    {
-        if (!CanChangeEntrySelection || EntryList.SelectedItem is not Vault.Core.Entry selected) return;
-        // Do not queue a click on another entry while the unsaved-entry dialog is open.
-        if (HasUnsavedEntry() && !await SetCurrentAsync(DraftKey, item => item is Vault.Core.Entry entry && entry.Id == selected.Id)) return;
-        // Use is recorded before the refresh so the recent view already includes this entry.
-        RecordEntryUse(selected.Id);
-        RefreshEntries(selected.Id);
-    }
+    private void EntryChanged(object? sender, SelectionChangedEventArgs e) => SelectionChanged(e);
 
     private void RecordEntryUse(Guid id)
     {
@@ -451,6 +420,11 @@ public sealed partial class MainWindow
         EntryCategory.IsEnabled = editing;
         UpdateDraftCommands(hasUnsaved);
     }
+    /// <summary>
+    /// Saving and discarding are offered only while the draft differs from the saved entry.
+    /// </summary>
+    private void UpdateDraftCommands(bool hasUnsaved) => SaveEntry.IsEnabled = CancelEntry.IsEnabled = hasUnsaved;
+
     private void EntryDraftChanged()
     {
         if (!ready || refreshing || cipher is null) return;
@@ -479,19 +453,6 @@ public sealed partial class MainWindow
         ForgetHelloMenu.IsEnabled = !busy && !hasUnsaved && store is not null
             && HelloEnrollment(store) is not null;
     }
-    private async Task ChooseOwnTemplateAsync()
-    {
-        // Any open editor window is closed first, so only one editor is active at a time.
-        templateEditor?.Window.Close();
-        templateEditor = await VaultTemplateEditorWindow.OpenNewAsync(this, HasUnsavedEntry);
-        if (templateEditor is null) return;
-        editedEntry = null;
-        PopulateEntry(null, templateEditor.Template);
-        EntryHeading.Text = "Neuer Eintrag";
-        editing = true;
-        EntryDetail.IsVisible = EntryActions.IsVisible = true;
-        UpdateCommandState();
-    }
     private void BeginNewEntry(Vault.Core.EntryTemplate template)
     {
         if (!CanChangeEntrySelection || !Writable || HasUnsavedEntry()) return;
@@ -519,49 +480,6 @@ public sealed partial class MainWindow
     }
     private async void SaveEntryClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         => await RunAsync(SaveEntryAsync);
-    private async Task SaveEntryAsync()
-    {
-        var template = newEntryTemplate;
-        var existing = editedEntry;
-        // A draft without a new template must still match an entry in the current data. Otherwise
-        // the vault changed under it and the save is refused.
-        if (template is null && (existing is null || data.Entries.FirstOrDefault(item => item.Id == existing.Id) is not { } current))
-            throw new InvalidOperationException("Dieser Eintrag hat sich geändert. Aktualisiere den Tresor und versuche es erneut.");
-        var values = existing?.Values ?? FieldValues.Empty;
-        // Apply the chosen category to the draft first: `EntryDraft.Empty` pre-fills a
-        // `{category}` template with its default value, which must not win here. The Fields
-        // page is authoritative, so a template without the field clears it.
-        values = EntryForm.ApplyCategoryField(values, template, CategoryText);
-        var (draft, missing) = EntryForm.Create(template, values, draftAdditionalFields, draftRemovedFieldIds);
-        if (missing is not null) throw new InvalidOperationException("„" + missing + "“ darf nicht leer sein.");
-        draft = draft with { Title = EntryTitle.Text ?? "", IsFavorite = EntryFavoriteInput.IsChecked == true,
-            CategoryId = (EntryCategory.SelectedItem as CategoryOption)?.Id, Notes = EntryNotes.Text ?? "" };
-        var selected = EntryForm.Build(template, draft, draftAdditionalFields, draftRemovedFieldIds) with { Id = existing?.Id ?? Guid.NewGuid() };
-        var images = GetCurrentEntryImages();
-        var attachments = CurrentDraftKey() is { } draftKey ? GetCurrentEntryAttachments(draftKey) : [];
-        var isNew = existing is null;
-        // For a new entry, the existing record is synthesized from itself. CreatedAt and Use then
-        // come from the new entry.
-        existing ??= selected with { CreatedAt = DateTimeOffset.UtcNow, LastModifiedAt = DateTimeOffset.UtcNow };
-        var modified = selected with { CreatedAt = existing.CreatedAt, LastModifiedAt = DateTimeOffset.UtcNow,
-            Use = existing.Use with
-            {
-                Images = images is null ? existing.Use.Images : [.. images.Select(item => item.Record)],
-                Attachments = attachments?.Select(item => item.Record) ?? []
-            }};
-        var entries = isNew ? data.Entries.Add(modified) : data.Entries.Replace(existing, modified);
-        // The vault is written before images and attachments. If either of those fails, the entry
-        // is already saved, and the method returns before pending removals are cleared.
-        await EncryptDataAsync(data with { Entries = entries, Before = [modified.Id] }, "Eintrag gespeichert.");
-        try { await SaveImagesAsync(modified.Id, images); }
-        catch (Exception exception) { Status("Eintrag gespeichert, aber das Bild ist fehlgeschlagen: " + exception.Message, true); return; }
-        try { await SaveAttachmentsAsync(modified.Id, attachments); }
-        catch (Exception exception) { Status("Eintrag gespeichert, aber der Anhang ist fehlgeschlagen: " + exception.Message, true); return; }
-        // Pending removals for this entry are dropped only after both images and attachments
-        // saved.
-        pendingImageRemovals.RemoveAll(item => item.EntryId == modified.Id);
-        pendingAttachmentRemovals.RemoveAll(item => item.EntryId == modified.Id);
-    }
     private async void RemoveEntryClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (CurrentEntry is { } entry) await RemoveEntryAsync(entry);
@@ -573,9 +491,7 @@ public sealed partial class MainWindow
         // was shown.
         if (!CanChangeEntrySelection || !Writable || HasUnsavedEntry() || !data.Entries.Contains(entry)) return;
         if (await AskAsync("In den Papierkorb verschieben", "„" + entry.Title + "“ kann aus dem Papierkorb wiederhergestellt werden.", "Verschieben") is null) return;
-        // The entry is moved into DeletedEntries with a UTC timestamp, which keeps it restorable
-        // from the trash.
-        await RunAsync(async () => { await EncryptDataAsync(data with { Entries = data.Entries.Remove(entry), DeletedEntries = data.DeletedEntries.Add(new Vault.Core.DeletedItem<Vault.Core.Entry>(entry, DateTimeOffset.UtcNow)), Before = [entry.Id] }, "Eintrag in den Papierkorb verschoben."); });
+        await RunAsync(() => DeleteEntryAsync(entry));
     }
     private void AddCategoryClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => EditCategoryAsync();
     private void RenameCategoryClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
@@ -589,20 +505,6 @@ public sealed partial class MainWindow
         if (!CanChangeEntrySelection || !Writable || HasUnsavedEntry() || existing is not null && !data.Categories.Contains(existing)) return;
         var name = await AskAsync(existing is null ? "Kategorie hinzufügen" : "Kategorie umbenennen", "Kategoriename", "Speichern", existing?.Name ?? "");
         if (name is null) return;
-        await RunAsync(async () =>
-        {
-            if (existing is null)
-            {
-                var category = Vault.Core.Category.Validate(name, data.Categories.Select(category => category.Name));
-                await EncryptDataAsync(data with { Categories = data.Categories.Add(new Vault.Core.Category(Guid.NewGuid(), category)) }, "Kategorie „" + category + "“ angelegt.");
-            }
-            else
-            {
-                // The renamed category is left out of the name check, so keeping its own name is
-                // not a conflict.
-                var category = Vault.Core.Category.Validate(name, data.Categories.Where(category => category.Id != existing.Id).Select(category => category.Name));
-                await EncryptDataAsync(data with { Categories = data.Categories.Replace(existing, existing with { Name = category }) }, "Kategorie „" + category + "“ umbenannt.");
-            }
-        });
+        await RunAsync(() => SaveCategoryAsync(existing, name));
     }
 }

@@ -75,4 +75,39 @@ public sealed partial class MainWindow : Window
     private void CopyPlainText(string value) => CopyTextAsync(value, null);
 
     private Task ShowPasswordGeneratorHelpAsync() => ShowHelpAsync(HelpTopic.PasswordGenerator);
+
+    private void OnEntryTextChanged(object? sender, TextChangedEventArgs e) => EntryDraftChanged();
+
+    private void OnEntryFieldTextChanged(object? sender, TextChangedEventArgs e) => EntryDraftChanged();
+
+    private void OnEntrySelectionChanged(object? sender, SelectionChangedEventArgs e) => EntryDraftChanged();
+
+    private void OnEntryOptionChanged(object? sender, RoutedEventArgs e) => EntryDraftChanged();
+
+    private void TrackEditorInteraction(object? sender, PointerPressedEventArgs e) => MarkActive();
+
+    private void TrackEditorWheel(object? sender, PointerWheelEventArgs e) => MarkActive();
+
+    private void TrackEditorKey(object? sender, KeyEventArgs e) => MarkActive();
+
+    private async void OnOpened(object? sender, EventArgs e)
+    {
+        // Set before the first await, so a second Opened event raised while startup is still
+        // awaiting returns here instead of running startup twice.
+        if (windowOpened) return;
+        windowOpened = true;
+        // Auto-open and reconnect run only when the update check returns true.
+        if (await CheckForUpdatesAtStartupAsync())
+        {
+            await TryAutoOpenVaultAsync();
+            await RestoreProtonDriveConnectionAsync();
+        }
+    }
+
+    private void OnClosed(object? sender, EventArgs e)
+    {
+        timer.Stop();
+        StopBrowserListener();
+        cipher?.Dispose();
+    }
 }

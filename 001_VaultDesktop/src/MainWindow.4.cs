@@ -38,18 +38,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        await RunAsync(async () =>
-        {
-            var updated = data.RemoveCategory(category.Id);
-            await SaveAsync(updated);
-            const string Message = "Kategorie gelöscht.";
-            RenderVault(updated, Message);
-            RenderCategories(updated, CurrentEntry?.Id, true, Message);
-            FilterEntries();
-            editing = false;
-            editedEntry = null;
-            SelectEntry(View.Allen);
-        });
+        await RunAsync(() => DeleteCategoryAsync(category));
     }
 
     private async Task SaveAsync(VaultData updated)
@@ -151,44 +140,6 @@ public sealed partial class MainWindow : Window
         ToolTip.SetTip(StatusLine, message);
     }
 
-    private async Task ShowSaveConflictAsync()
-    {
-        var overwrite = FluentButton(VaultResources.SaveOverwriteLabel, Brushes.Danger);
-        var reload = FluentButton(VaultResources.SaveReloadLabel, Brushes.Primary);
-        var cancel = FluentButton(VaultResources.CancelLabel, Brushes.Panel);
-        var box = CreateDialog(VaultResources.SaveConflictTitle);
-        box.Content = new StackPanel
-        {
-            Spacing = 12,
-            Children =
-            {
-                new TextBlock
-                {
-                    Text = VaultResources.SaveConflictMessage,
-                    TextWrapping = TextWrapping.Wrap
-                },
-                DialogButtons(cancel, reload, overwrite)
-            }
-        };
-        box.KeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Escape)
-            {
-                box.Close("cancel");
-                e.Handled = true;
-            }
-        };
-        var result = await ShowModalAsync<string>(box, HelpTopic.LocalStorage);
-        if (result == "reload")
-        {
-            await ReloadChangedVaultAsync();
-        }
-        else if (result == "overwrite")
-        {
-            await RunAsync(() => SaveAsync(data));
-        }
-    }
-
     /// <summary>
     /// Single-flight: a call while busy returns at once without running work or reporting anything.
     /// Only the listed exceptions become status messages; others propagate after busy is reset.
@@ -213,6 +164,10 @@ public sealed partial class MainWindow : Window
         {
             Status(CloudAccessCanceledMessage, false);
         }
+        catch (VaultConflictException) when (cipher is not null)
+        {
+            await OfferRoomReloadAsync();
+        }
         catch (Exception error) when (IsExpectedStorageError(error) || IsClipboardError(error))
         {
             Status(error.Message, true);
@@ -228,6 +183,27 @@ public sealed partial class MainWindow : Window
             busy = false;
         }
     }
+
+    private const string CloudAccessCanceledMessage = "Der Cloud-Zugriff wurde abgebrochen.";
+
+    /// <summary>
+    /// The same codes LoginToCloudAsync treats as a cancelled Microsoft sign-in.
+    /// </summary>
+    private static bool IsUserCancelledCloudAccess(Exception error) =>
+        error is Microsoft.Identity.Client.MsalException { ErrorCode: "authentication_canceled" or "access_denied" };
+
+    /// <summary>
+    /// Failures of storage, network, format and input checks; their messages are meant for the user.
+    /// </summary>
+    private static bool IsExpectedStorageError(Exception error) =>
+        error is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException
+            or NotSupportedException or System.Net.Http.HttpRequestException;
+
+    /// <summary>
+    /// The failures CopyTextAsync reports for the clipboard.
+    /// </summary>
+    private static bool IsClipboardError(Exception error) =>
+        error is ExternalException or InvalidOperationException or UnauthorizedAccessException;
 
     private void UpdateBrowserListener()
     {
@@ -268,126 +244,7 @@ public sealed partial class MainWindow : Window
     private async Task<BrowserMessaging.Reply> DispatchBrowserApprovalAsync(
         string origin, CancellationToken cancellationToken) =>
         await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
-            () => ApproveBrowserAsync(origin, cancellationToken));
-
-    private async Task<BrowserMessaging.Reply> ApproveBrowserAsync(
-        string origin, CancellationToken cancellationToken)
-    {
-        // Requests are rejected, not queued, while another operation or dialog is active.
-        if (busy || dialog is not null)
-        {
-            return BrowserMessaging.Reject("Belrenix ist mit einem anderen Vorgang beschäftigt.");
-        }
-
-        if (cipher is null)
-        {
-            return BrowserMessaging.Reject("Der Tresor ist gesperrt.");
-        }
-
-        var site = BrowserBridge.SiteFromOrigin(origin);
-        var value = await data.SearchAsync(BrowserBridge.SearchLabel(site), CancellationToken.None);
-        var entries = data.Search(value)
-            .Where(entry => BrowserBridge.Matches(entry, site)).ToArray();
-        if (entries.Length == 0)
-        {
-            return BrowserMessaging.Reject("Für diese Website wurde kein Eintrag gefunden.");
-        }
-
-        var resumeAutoLock = idleLockOptions.Enabled && !cancellationToken.IsCancellationRequested;
-        var owner = StartOwnerManualLock();
-        var origins = activationWindows.Count;
-        var wasVisible = WindowState != WindowState.Minimized;
-        var showOwner = !wasVisible && !Show(WindowState.Maximized);
-        if (showOwner)
-        {
-            StopOwnerManualLock(owner, resumeAutoLock);
-            return BrowserMessaging.Reject("Belrenix kann gerade nicht zur Bestätigung angezeigt werden.");
-        }
-
-        try
-        {
-            var choice = new TaskCompletionSource<Entry?>();
-            var box = CreateDialog("Browser-Anmeldung bestätigen");
-            var selector = new BrowserDialog();
-
-            // The same guard as in AskAsync: Escape, selection and cancellation can all call
-            // Finish, and only the first takes effect.
-            void Finish(Entry? result)
-            {
-                if (!choice.TrySetResult(result))
-                {
-                    return;
-                }
-
-                dialog = null;
-                box.Close();
-            }
-
-            selector.Connect(site, entries, Finish);
-            box.Content = selector;
-            box.KeyDown += (_, e) =>
-            {
-                if (e.Key == Key.Escape)
-                {
-                    Finish(null);
-                    e.Handled = true;
-                }
-            };
-
-            dialog = box;
-            Entry? result;
-            // Cancelling the request closes the dialog through Finish, so an expired request does
-            // not leave the window open.
-            cancellationToken.Register(() => Finish(null));
-            using (var registration = browserDiscovery.Begin())
-            {
-                using var linked = CancellationTokenSource.CreateLinkedTokenSource(
-                    cancellationToken, registration.CancellationToken);
-                registration.Inventory(entries);
-                try
-                {
-                    box.Show();
-                    Activate();
-                    result = await choice.Task;
-                }
-                finally
-                {
-                    if (ReferenceEquals(dialog, box))
-                    {
-                        dialog = null;
-                    }
-                }
-            }
-
-            // Checked before the result, so a request cancelled after an entry was picked is still
-            // rejected.
-            if (cancellationToken.IsCancellationRequested)
-            {
-                return BrowserMessaging.Reject("Die Bestätigung ist abgelaufen.");
-            }
-            if (result is null)
-            {
-                return BrowserMessaging.Reject("Die Browser-Anmeldung wurde abgelehnt.");
-            }
-
-            // Only an approved entry records use and is trusted.
-            RecordEntryUse(result.Id);
-            ChangeSettingsLock(LockAction.None);
-            guard.Trust(result.Id);
-            return BrowserMessaging.Approve(result);
-        }
-        finally
-        {
-            if (!HasLockChanges && activationWindows.Count == origins)
-            {
-                if (showOwner)
-                {
-                    Hide();
-                }
-            }
-            StopOwnerManualLock(owner, resumeAutoLock);
-        }
-    }
+            () => ConfirmBrowserFillAsync(origin, cancellationToken));
 
     private async void ChangePasswordClicked(object? sender, RoutedEventArgs e) =>
         await UpdateVaultCredentialsAsync(addKeyFile: false);
@@ -411,231 +268,70 @@ public sealed partial class MainWindow : Window
         }
 
         var helloConfigured = HelloEnrollment(target) is not null;
-        var change = await AskForCredentialChangeAsync(addKeyFile, keyFileRequired, helloConfigured);
+        var change = await PromptCredentialChangeAsync(addKeyFile, keyFileRequired, helloConfigured);
         // The dialog awaits user input. If the vault was locked or reopened meanwhile, cipher is
         // no longer the captured instance and the change is dropped.
         if (change is null || !ReferenceEquals(cipher, currentCipher))
         {
             return;
         }
+        // A new key file is written where the user chooses.
+        // With no new key file chosen, the current one stays part of the credentials.
+        var newKeyPath = addKeyFile ? await PickAsync(KeyFileType, "tresor.pvkey", true) : activeKeyFilePath;
+        if (addKeyFile && newKeyPath is null)
+        {
+            return;
+        }
 
         await RunAsync(async () =>
         {
-            var previousKeyPath = activeKeyFilePath;
-            // With no new key file chosen, the current one stays part of the credentials.
-            var newKeyPath = change.KeyFilePath ?? previousKeyPath;
-            if (newKeyPath is not null)
+            if (addKeyFile)
             {
-                var directory = Path.GetDirectoryName(Path.GetFullPath(newKeyPath));
-                if (!File.Exists(newKeyPath) || string.IsNullOrEmpty(directory) || !Directory.Exists(directory))
-                {
-                    throw new IOException("Die neue Schlüsseldatei ist nicht verfügbar.");
-                }
+                await KeyFile.CreateAsync(newKeyPath!);
             }
-
+            byte[] keyFile = newKeyPath is null ? [] : await KeyFile.ReadAsync(newKeyPath);
             Status("Tresor wird gespeichert …", false);
-            var encrypted = await Task.Run(() => currentCipher.Encrypt(data, change.Password, newKeyPath));
+            var (replacement, encrypted, identity) = await Task.Run(() => addKeyFile
+                ? VaultCipher.AddKeyFile(savedBytes, change.Current, keyFile, newKeyPath!)
+                : VaultCipher.ChangePassword(savedBytes, change.Current, change.New, keyFile, newKeyPath));
             var backupCreated = await TryBackupAsync();
-            // Uses the revision captured before the dialog, so a file changed while the dialog was
-            // open is not silently overwritten.
-            var nextRevision = await target.WriteAsync(encrypted, expectedRevision);
+            string nextRevision;
+            try
+            {
+                // Uses the revision captured before the dialog, so a file changed while the dialog was
+                // open is not silently overwritten.
+                nextRevision = await target.WriteAsync(encrypted, expectedRevision);
+            }
+            catch
+            {
+                replacement.Dispose();
+                throw;
+            }
             revision = nextRevision;
             lastEncrypted = encrypted;
-            // The remembered key file path for this vault changes only when the key file itself
-            // changes.
-            if (change.ChangesKeyFile)
-            {
-                await preferences.RememberVaultOpenAsync(path, newKeyPath);
-            }
-
-            // Hello enrollment is removed only when a new key file was chosen and the user did not
-            // already ask to remove Hello.
-            var helloMessage = change.KeyFilePath is null || change.RemoveHello ? null :
-                RemoveHelloAfterCredentialChange(target);
-            var message = change.RemoveHello
-                ? helloMessage is null
-                    ? "Tresor gespeichert. Windows Hello wurde aus dem Gerät entfernt."
-                    : $"Tresor gespeichert. Windows Hello wurde aus dem Gerät entfernt. {helloMessage}"
-                : helloMessage is null
-                ? change.ChangesKeyFile
+            cipher = replacement;
+            currentCipher.Dispose();
+            data = data with { OriginalBackupIdentity = identity };
+            // The key file is remembered under the new identity, since every change draws a new salt.
+            RememberActiveKeyFile(replacement, newKeyPath);
+            // Windows Hello and a saved auto-open password hold the old credentials.
+            var helloMessage = helloConfigured && OperatingSystem.IsWindows() ? RemoveHelloAfterCredentialChange(target) : null;
+            var message = helloMessage is null
+                ? addKeyFile
                     ? Writable ? "Tresor gespeichert." : "Tresor gespeichert. Für weitere Änderungen fehlt eine gültige Dateiversion."
                     : "Tresor gespeichert. Du kannst das neue Masterpasswort jetzt nutzen."
                 : $"Tresor gespeichert. {helloMessage}";
+            if (ForgetAutoOpenAfterCredentialChange(target) is { } autoOpenMessage)
+            {
+                message += " " + autoOpenMessage;
+            }
             if (!backupCreated)
             {
-                message = backupCreated
-                    ? message
-                    : "Tresor gespeichert. Die automatische Sicherung konnte nicht erstellt werden.";
+                message = "Tresor gespeichert. Die automatische Sicherung konnte nicht erstellt werden.";
             }
             Status(message, !backupCreated);
+            UpdateMenuState();
         });
-    }
-
-    private async Task<VaultCredentialChange?> AskForCredentialChangeAsync(
-        bool addKeyFile, bool keyFileRequired, bool helloConfigured)
-    {
-        var actionTitle = addKeyFile ? "Nur mit Schlüsseldatei öffnen" : "Masterpasswort ändern";
-        var actionText = addKeyFile
-            ? "Wähle eine Schlüsseldatei, ohne die der Tresor nicht geöffnet werden kann."
-            : "Wähle ein neues Masterpasswort. Die bisherigen Tresorinhalte bleiben erhalten.";
-        var confirmText = addKeyFile ? VaultResources.EnableKeyFileLabel : VaultResources.SaveChangesLabel;
-        var confirmation = FluentButton(confirmText, Brushes.Primary);
-        var cancel = FluentButton(VaultResources.CancelLabel, Brushes.Panel);
-        var fields = new StackPanel { Spacing = 8 };
-        var replacement = AddMasterPasswordField(fields, VaultResources.NewMasterPasswordLabel);
-        var repeated = AddMasterPasswordField(fields, VaultResources.RepeatMasterPasswordLabel);
-        var errorText = new TextBlock
-        {
-            IsVisible = false,
-            Foreground = Brushes.Danger,
-            TextWrapping = TextWrapping.Wrap
-        };
-        var keyFile = new TextBox
-        {
-            IsReadOnly = true,
-            Watermark = VaultResources.StorageKeyFileWatermark
-        };
-        var browseKeyFile = FluentButton(VaultResources.ChooseButton, Brushes.Panel);
-        var keyFileRow = new Grid
-        {
-            ColumnDefinitions = new ColumnDefinitions("*, Auto"),
-            ColumnSpacing = 8,
-            Children = { keyFile, browseKeyFile }
-        };
-        Grid.SetColumn(browseKeyFile, 1);
-        var removeKeyFile = new RadioButton
-        {
-            Content = VaultResources.UseOnlyMasterPasswordLabel,
-            IsVisible = false
-        };
-        removeKeyFile.IsCheckedChanged += (_, _) => ValidateCredentialChange();
-        var helloCheck = new CheckBox
-        {
-            Content = helloConfigured ? VaultResources.KeepHelloLabel : VaultResources.UseHelloLabel,
-            IsChecked = false,
-            IsVisible = false
-        };
-        browseKeyFile.Click += async (_, _) =>
-        {
-            var noticeWasVisible = keyFileNotice.IsVisible;
-            keyFileNotice.IsVisible = false;
-            if (await notifications.ChooseOpenFileAsync() is { } file)
-            {
-                keyFile.Text = file.Path;
-                helloCheck.IsChecked = false;
-            }
-            else if (WindowState == WindowState.Minimized)
-            {
-                keyFileNotice.IsVisible = true;
-            }
-            else
-            {
-                keyFileNotice.IsVisible = noticeWasVisible;
-            }
-            ValidateCredentialChange();
-        };
-        keyFile.TextChanged += (_, _) =>
-        {
-            if (keyFile.Text?.Length > 0)
-            {
-                helloCheck.IsChecked = false;
-                keyFileNotice.IsVisible = false;
-            }
-            removeKeyFile.IsVisible = !addKeyFile && keyFileRequired && keyFile.Text?.Length > 0;
-            ValidateCredentialChange();
-        };
-        helloCheck.IsCheckedChanged += (_, _) =>
-        {
-            // Hello and a key file exclude each other: checking Hello clears the key file, and
-            // choosing a key file unchecks Hello.
-            if (helloCheck.IsChecked == true)
-            {
-                keyFile.Text = "";
-                removeKeyFile.IsChecked = false;
-            }
-            ValidateCredentialChange();
-        };
-
-        // In add-key-file mode, a key file or Windows Hello is required before the password rules
-        // are checked. The old password is taken from the unlock field.
-        void ValidateCredentialChange()
-        {
-            var problem = !addKeyFile || keyFile.Text?.Length > 0 || helloCheck.IsChecked == true ? null :
-                "Wähle für die zusätzliche Sicherung eine Schlüsseldatei oder Windows Hello.";
-            if (problem is null)
-            {
-                problem = ValidateNewMasterPassword(MasterPassword.Text ?? "", replacement.Text ?? "", repeated.Text ?? "");
-            }
-            confirmation.IsEnabled = problem is null;
-            errorText.Text = problem ?? "";
-            errorText.IsVisible = problem is not null;
-        }
-
-        // When the main window is minimized, it is shown for the dialog and hidden again
-        // afterwards, and the key file notice is restored to its earlier state.
-        var noWindow = WindowState == WindowState.Minimized;
-        var noticeWasVisible = keyFileNotice.IsVisible;
-        keyFileNotice.IsVisible = false;
-        if (noWindow)
-        {
-            SystemToast.Show(notifications.Owner, "Passwortänderung", addKeyFile ?
-                $"{VaultResources.AddKeyFileTitle}. Wähle die Datei in Belrenix." :
-                VaultResources.ChangeMasterPasswordTitle, ToastKind.Warning);
-            Show();
-        }
-
-        var box = CreateDialog(actionTitle);
-        box.Content = new StackPanel
-        {
-            Spacing = 12,
-            Children =
-            {
-                new TextBlock { Text = actionText, TextWrapping = TextWrapping.Wrap },
-                fields,
-                addKeyFile ? new TextBlock
-                {
-                    Text = "Die Schlüsseldatei wird danach zum Öffnen benötigt.",
-                    TextWrapping = TextWrapping.Wrap
-                } : removeKeyFile,
-                addKeyFile ? keyFileRow : new TextBlock(),
-                addKeyFile ? helloCheck : new TextBlock(),
-                errorText,
-                DialogButtons(cancel, confirmation)
-            }
-        };
-        box.KeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Escape)
-            {
-                box.Close();
-                e.Handled = true;
-            }
-        };
-        replacement.Focus();
-        ValidateCredentialChange();
-        try
-        {
-            // Only a close result of true confirms; Escape and cancel close with null.
-            var confirmed = await ShowModalAsync<object>(box) is true;
-            var password = replacement.Text ?? "";
-            // The key file path is stored as a full path so later opens do not depend on the
-            // working directory.
-            var keyFilePath = keyFile.Text is { Length: > 0 } selectedKeyFile ? Path.GetFullPath(selectedKeyFile) : null;
-            return confirmed
-                ? new VaultCredentialChange(password, keyFilePath, removeKeyFile.IsChecked == true, helloCheck.IsChecked == true)
-                : null;
-        }
-        finally
-        {
-            if (noWindow)
-            {
-                Hide();
-                if (noticeWasVisible)
-                {
-                    keyFileNotice.IsVisible = true;
-                }
-            }
-        }
     }
 
     /// <summary>
@@ -994,342 +690,24 @@ public sealed partial class MainWindow : Window
         ConnectCloud.IsEnabled = (!UsingGoogleDrive || preferences.GetGoogleDriveRegistration() is not null) &&
             (!UsingProtonDrive || ProtonDriveCli.IsAvailable(preferences.RootDirectory)) &&
             (!UsingRegisteredCloud || preferences.GetBrowserRegistration(CurrentStorage) is not null);
-        ConnectCloud.Content = VaultResources.SignInToText(CloudLoginName);
+        ConnectCloud.Content = $"Bei {CloudLoginName} anmelden";
         DisconnectCloud.IsVisible = CloudConnected;
-        DisconnectCloud.Content = UsingProtonDrive ? VaultResources.SignOutProtonDriveLabel :
-            UsingRegisteredCloud ? VaultResources.DisconnectOAuthLabel :
-            VaultResources.DisconnectLabel;
+        DisconnectCloud.Content = UsingProtonDrive ? "Von Proton Drive CLI abmelden" :
+            "Verbindung trennen";
         CloudConnectionLabel.Text = UsingOneDrive && CloudConnected && oneDriveSession?.AccountName is { Length: > 0 } accountName ?
             $"Verbunden als {accountName}" :
             CloudConnected ? HasSavedLogin(CurrentStorage) ? $"Mit {CloudName} verbunden. Anmeldung gespeichert." :
             UsingProtonDrive ? "Mit Proton Drive verbunden. Abmelden beendet auch die Anmeldung in der Proton Drive CLI." :
             $"Mit {CloudName} verbunden." :
-            UsingGoogleDrive && !ConnectCloud.IsEnabled ? VaultResources.GoogleDriveNotRegistered :
+            UsingGoogleDrive && !ConnectCloud.IsEnabled ? "Für diese Ausgabe fehlt die Google-Drive-App-Registrierung." :
             UsingRegisteredCloud && !ConnectCloud.IsEnabled ? $"Für {CloudName} fehlt die lokale App-Registrierung." :
-            UsingProtonDrive && !ProtonDriveCli.IsSupported ? VaultResources.ProtonDriveUnsupported :
-            UsingProtonDrive && !ConnectCloud.IsEnabled ? VaultResources.ProtonDriveCliMissing :
-            UsingProtonDrive ? VaultResources.ProtonDriveBrowserSignInText :
-            UsingNextcloud ? VaultResources.NextcloudConnectionText : $"Die Anmeldung öffnet {CloudLoginName} im Standardbrowser.";
+            UsingProtonDrive && !ProtonDriveCli.IsSupported ? "Proton Drive wird auf diesem System nicht unterstützt." :
+            UsingProtonDrive && !ConnectCloud.IsEnabled ? "Die passende Proton Drive CLI fehlt im Unterordner ProtonDrive." :
+            UsingProtonDrive ? "Die Proton Drive CLI öffnet die Anmeldung im Browser." :
+            UsingNextcloud ? "Gib die HTTPS-Adresse deiner Nextcloud ein und bestätige den Zugriff im Browser." : $"Die Anmeldung öffnet {CloudLoginName} im Standardbrowser.";
         VaultCredentials.IsVisible = !UsingDirectCloud || CloudConnected;
         AccessButton.IsEnabled = VaultCredentials.IsVisible;
         UpdateHelloControls();
-    }
-
-    private async void ConnectCloudClicked(object? sender, RoutedEventArgs e)
-    {
-        const string Warning = "Prüfe die Serveradresse.";
-        try
-        {
-            await SignInToCloudAsync();
-        }
-        catch (Exception error) when (error is InvalidOperationException or ArgumentException ||
-            NextcloudSession.IsConfigurationError(error))
-        {
-            Status(Warning, true);
-        }
-        catch (Exception error) when (OneDriveSession.IsConfigurationError(error) ||
-            GoogleDriveSession.IsConfigurationError(error))
-        {
-            Status(VaultResources.GoogleDriveNotRegistered, true);
-        }
-        catch (Exception error) when (BrowserCloudSession.IsConfigurationError(error))
-        {
-            Status(error.Message, true);
-        }
-        catch (InvalidOperationException error) when (UsingProtonDrive)
-        {
-            Status(error.Message, true);
-        }
-        catch (Exception error) when (OneDriveSession.IsSecretStoreError(error) ||
-            GoogleDriveSession.IsSecretStoreError(error) || NextcloudSession.IsSecretStoreError(error) ||
-            ProtonDriveCli.IsConfigurationError(error) || error is IOException or UnauthorizedAccessException)
-        {
-            Status(UsingProtonDrive ? error.Message : VaultResources.CloudLoginNotWorking, true);
-        }
-        catch (Exception error) when (OneDriveSession.IsUserCancellation(error) ||
-            GoogleDriveSession.IsUserCancellation(error) || DropboxSession.IsUserCancellation(error) ||
-            NextcloudSession.IsUserCancellation(error) || ProtonDriveCli.IsUserCancellation(error))
-        {
-            Status(VaultResources.CloudLoginCanceled, false);
-        }
-        catch (Exception error) when (OneDriveSession.IsInformationError(error) ||
-            GoogleDriveSession.IsInformationError(error) ||
-            NextcloudSession.IsInformationError(error))
-        {
-            Status(VaultResources.CloudLoginNotWorking, true);
-        }
-        catch (Exception error) when (ProtonDriveCli.IsInformationError(error))
-        {
-            Status(error.Message, true);
-        }
-        catch (OperationCanceledException)
-        {
-            Status(VaultResources.CloudLoginCanceled, false);
-        }
-        finally
-        {
-            // Runs on every outcome so the cancel button has no stale source and the controls
-            // reflect the final state.
-            cloudLoginCancellation = null;
-            UpdateCloudControls();
-        }
-    }
-
-    private async Task SignInToCloudAsync()
-    {
-        var rememberLogin = CloudRememberLogin.IsEnabled && CloudRememberLogin.IsChecked == true;
-        ConnectCloud.IsEnabled = false;
-        CancelCloudLogin.IsEnabled = true;
-        CloudTools.IsVisible = true;
-        CloudConnectionLabel.Text = UsingDropbox ? VaultResources.DropboxConnectionWaitingText :
-            UsingRegisteredCloud ? $"Warte auf die Anmeldung bei {CloudName}. Schließe die Anmeldung im Browser ab." :
-            UsingProtonDrive ? VaultResources.ProtonDriveSignInWaitingText :
-            UsingNextcloud ? VaultResources.NextcloudConnectionWaitingText : VaultResources.CloudConnectionWaitingText;
-        // The source is also held in cloudLoginCancellation for the cancel button. The field is
-        // cleared in ConnectCloudClicked's finally.
-        using var cancellation = cloudLoginCancellation = new CancellationTokenSource();
-        var cancellationToken = cancellation.Token;
-        if (UsingProtonDrive && protonDriveCli is not null)
-        {
-            CloudConnectionLabel.Text = VaultResources.ProtonDriveAlreadySignedInText;
-            return;
-        }
-        if (UsingRegisteredCloud)
-        {
-            var cloud = CurrentStorage;
-            // The null-forgiving operator relies on the connect button being enabled only when a
-            // registration exists.
-            using var session = new BrowserCloudSession(cloud, preferences.GetBrowserRegistration(cloud)!);
-            var token = await session.SignInAsync(OpenNextcloudBrowser, cancellationToken);
-            // The refresh token is either saved or explicitly removed, so a token from an earlier
-            // remembered login does not survive an unremembered one.
-            if (rememberLogin)
-            {
-                await credentials.SaveRefreshTokenAsync(cloud, token);
-                await preferences.RememberCloudLoginAsync(cloud);
-            }
-            else
-            {
-                await credentials.RemoveRefreshTokenAsync(cloud);
-                await preferences.RememberCloudLoginAsync(cloud, false);
-            }
-            var connected = await session.ConnectAsync(cancellationToken);
-            registeredCloudSessions[cloud] = connected;
-            CloudConnectionLabel.Text = VaultResources.CloudConnectedText(cloud.Name);
-            return;
-        }
-        if (UsingOneDrive)
-        {
-            ConnectedCloudAccount? account;
-            try
-            {
-                account = await credentials.GetOneDriveAccountAsync();
-            }
-            catch (Exception error) when (error is InvalidOperationException or ArgumentException or
-                IOException or UnauthorizedAccessException)
-            {
-                account = null;
-            }
-            if (account is { } connectedAccount)
-            {
-                CloudConnectionLabel.Text = VaultResources.CloudAccountCheckingText(connectedAccount.Username);
-                // A silent check is tried first. If adopting the session fails in a way RunAsync
-                // does not handle, the session is disconnected and the error rethrown.
-                var verifiedSession = await OneDriveSession.VerifySilentAsync(
-                    preferences.RootDirectory, preferences.GetOneDriveRegistration(), preferences.IsPortable);
-                if (verifiedSession is not null)
-                {
-                    try
-                    {
-                        await RunAsync(async () =>
-                        {
-                            await AdoptCloudSessionAsync(verifiedSession, VaultResources.CloudConnectionChanged);
-                            CloudConnectionLabel.Text = VaultResources.CloudConnectedText(CloudName);
-                        });
-                        return;
-                    }
-                    catch
-                    {
-                        await verifiedSession.DisconnectAsync();
-                        throw;
-                    }
-                }
-
-                var result = await ShowCloudAccountDialogAsync(
-                    VaultResources.SameCloudAccountTitle,
-                    VaultResources.SameCloudAccountMessage(connectedAccount.Username),
-                    VaultResources.UseConnectedAccountLabel,
-                    VaultResources.DifferentAccountLabel);
-                if (result is null)
-                {
-                    return;
-                }
-
-                // "reuse" reconnects silently. Any other answer discards the cached account and
-                // falls through to a full browser sign-in below.
-                if (result == "reuse")
-                {
-                    await ContinueCloudLoginAsync(rememberLogin,
-                        _ => OneDriveSession.ReconnectSilentlyAsync(
-                            preferences.RootDirectory, preferences.GetOneDriveRegistration(), preferences.IsPortable));
-                    return;
-                }
-
-                if (!SecureNotificationOwner.IsVisibleWindow(notifications.Owner))
-                {
-                    await notifications.RunSecureAsync(() => Task.CompletedTask);
-                }
-                await OneDriveSession.DiscardCachedAccountAsync(
-                    preferences.RootDirectory, preferences.GetOneDriveRegistration(), preferences.IsPortable);
-            }
-        }
-        if (UsingGoogleDrive)
-        {
-            ConnectedCloudAccount? account;
-            try
-            {
-                account = await credentials.GetGoogleDriveAccountAsync();
-            }
-            catch (Exception error) when (error is InvalidOperationException or ArgumentException or
-                IOException or UnauthorizedAccessException)
-            {
-                account = null;
-            }
-            if (account is { } connectedAccount)
-            {
-                CloudConnectionLabel.Text = VaultResources.CloudAccountCheckingText(connectedAccount.Username);
-                var verifiedSession = await GoogleDriveSession.VerifySilentAsync(
-                    preferences.RootDirectory, preferences.GetGoogleDriveRegistration()!, preferences.IsPortable);
-                if (verifiedSession is not null)
-                {
-                    try
-                    {
-                        await RunAsync(async () =>
-                        {
-                            await AdoptCloudSessionAsync(verifiedSession, VaultResources.GoogleDriveConnectionChanged);
-                            CloudConnectionLabel.Text = VaultResources.GoogleDriveStoredText(verifiedSession.AccountName);
-                        });
-                        return;
-                    }
-                    catch
-                    {
-                        await verifiedSession.DisconnectAsync();
-                        throw;
-                    }
-                }
-
-                var result = await ShowCloudAccountDialogAsync(
-                    VaultResources.SameCloudAccountTitle,
-                    VaultResources.SameCloudAccountMessage(connectedAccount.Username),
-                    VaultResources.UseConnectedAccountLabel,
-                    VaultResources.DifferentAccountLabel);
-                if (result is null)
-                {
-                    return;
-                }
-
-                if (result == "reuse")
-                {
-                    await ContinueCloudLoginAsync(rememberLogin,
-                        _ => GoogleDriveSession.ReconnectSilentlyAsync(
-                            preferences.RootDirectory, preferences.GetGoogleDriveRegistration()!,
-                            preferences.IsPortable));
-                    return;
-                }
-
-                if (!SecureNotificationOwner.IsVisibleWindow(notifications.Owner))
-                {
-                    await notifications.RunSecureAsync(() => Task.CompletedTask);
-                }
-                await GoogleDriveSession.DiscardCachedAccountAsync(
-                    preferences.RootDirectory, preferences.GetGoogleDriveRegistration()!, preferences.IsPortable);
-            }
-        }
-        if (UsingNextcloud)
-        {
-            var cloudAddress = CloudAddress.Text;
-            var serverAddress = string.IsNullOrWhiteSpace(cloudAddress) ? null : cloudAddress.Trim();
-            ConnectedCloudAccount? account;
-            try
-            {
-                account = serverAddress is null ? null : await credentials.GetNextcloudAccountAsync(serverAddress);
-            }
-            catch (Exception error)
-                when (error is InvalidOperationException or ArgumentException or IOException or UnauthorizedAccessException)
-            {
-                account = null;
-            }
-            if (account is { } connectedAccount)
-            {
-                CloudConnectionLabel.Text = VaultResources.CloudAccountCheckingText(connectedAccount.Username);
-                var verifiedSession = await NextcloudSession.VerifySilentAsync(
-                    serverAddress!, preferences.RootDirectory, preferences.IsPortable);
-                if (verifiedSession is not null)
-                {
-                    try
-                    {
-                        await RunAsync(async () =>
-                        {
-                            await AdoptCloudSessionAsync(verifiedSession, VaultResources.NextcloudConnectionChanged);
-                            CloudConnectionLabel.Text = VaultResources.NextcloudStoredText(verifiedSession.Username);
-                        });
-                        return;
-                    }
-                    catch
-                    {
-                        await verifiedSession.DisconnectAsync();
-                        throw;
-                    }
-                }
-
-                var result = await ShowCloudAccountDialogAsync(
-                    VaultResources.SameCloudAccountTitle,
-                    VaultResources.SameCloudAccountMessage(connectedAccount.Username),
-                    VaultResources.UseConnectedAccountLabel,
-                    VaultResources.DifferentAccountLabel);
-                if (result is null)
-                {
-                    return;
-                }
-
-                if (result == "reuse")
-                {
-                    await ContinueCloudLoginAsync(rememberLogin,
-                        _ => NextcloudSession.ReconnectSilentlyAsync(
-                            serverAddress!, preferences.RootDirectory, preferences.IsPortable));
-                    return;
-                }
-
-                if (!SecureNotificationOwner.IsVisibleWindow(notifications.Owner))
-                {
-                    await notifications.RunSecureAsync(() => Task.CompletedTask);
-                }
-                await NextcloudSession.DiscardCachedAccountAsync(
-                    serverAddress!, preferences.RootDirectory, preferences.IsPortable);
-            }
-        }
-
-        // Registered services and early returns have already left the method. OneDrive is the
-        // fallback branch when no other service matches.
-        await ContinueCloudLoginAsync(rememberLogin, CancellationToken =>
-           UsingDropbox ?
-            DropboxSession.AuthorizeAsync(
-                preferences.RootDirectory, DropboxSession.RegisteredAppKey,
-                OpenNextcloudBrowser, CancellationToken, preferences.IsPortable) :
-            UsingGoogleDrive ?
-            GoogleDriveSession.AuthorizeAsync(
-                preferences.RootDirectory, preferences.GetGoogleDriveRegistration()!,
-                OpenNextcloudBrowser, CancellationToken, preferences.IsPortable) :
-            UsingProtonDrive ?
-            ProtonDriveCli.LoginAsync(
-                preferences.RootDirectory, OpenNextcloudBrowser, CancellationToken) :
-            UsingNextcloud ?
-            NextcloudSession.AuthorizeAsync(
-                CloudAddress.Text!.Trim(), preferences.RootDirectory,
-                OpenNextcloudBrowser, CancellationToken, preferences.IsPortable) :
-            OneDriveSession.AuthorizeAsync(
-                preferences.RootDirectory, preferences.GetOneDriveRegistration(),
-                OpenNextcloudBrowser, CancellationToken, preferences.IsPortable), cancellationToken);
     }
 
     private void CancelCloudLoginClicked(object? sender, RoutedEventArgs e) =>

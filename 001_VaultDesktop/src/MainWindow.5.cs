@@ -73,6 +73,18 @@ public sealed partial class MainWindow : Window
             if (item is ListBoxItem { DataContext: CategoryOption category })
                 await SelectCategoryAsync(category);
     }
+
+    /// <summary>
+    /// A tap on the category already selected raises no selection change, so the view is shown
+    /// afresh here, without a selected entry, once a pending draft is resolved.
+    /// </summary>
+    private async Task SelectCategoryAsync(CategoryOption category)
+    {
+        if (!SameCategory(category) || category.View != CurrentCategory.View || !CanChangeEntrySelection ||
+            !await ResolveEntryDraftAsync() || cipher is null)
+            return;
+        RefreshLists(category, null);
+    }
     private async void BackToFavoritesClicked(object? sender, RoutedEventArgs e)
     {
         await BackToFavoritesAsync();
@@ -80,12 +92,7 @@ public sealed partial class MainWindow : Window
 
     private async Task BackToFavoritesAsync()
     {
-        if (busy || cipher is null || editing) return;
-        var entry = data.Entries.FirstOrDefault(item => item.Id == selectedId);
-        // Returns to the selected entry's category if it has a valid one, otherwise to Favorites,
-        // and passes the id so the entry stays selected.
-        await SelectCategoryAsync(entry is not null && CategoryValue.FromField(entry.Category) is { } category
-            ? category : new CategoryOption(null, Favorites.Name, EntryView.Favorites), false, selectedId);
+        await ShowFavoritesAsync();
     }
 
     private async Task<FavoriteCardAppearance?> SaveFavoriteAppearanceAsync(Guid id, FavoriteCardAppearance appearance)
@@ -210,17 +217,13 @@ public sealed partial class MainWindow : Window
 
     private async Task<VaultImage> ReadEntryImageAsync(string path)
     {
-        var memory = await ReadAttachmentBytesAsync(path);
+        var memory = await ReadAttachmentAsync(path);
         var image = new VaultImage(Path.GetFileName(path), memory);
         EntryImageDecoder.Validate(image);
         return image;
     }
 
-    private async void ShowEntryImageClicked(object? sender, RoutedEventArgs e)
-    {
-        if (EntryImages.SelectedItem is not EntryImageAttachment attachment) return;
-        await ShowImageAsync(attachment.Image);
-    }
+    private void ShowEntryImageClicked(object? sender, RoutedEventArgs e) => PreviewSelectedImageAttachmentAsync();
 
     private void RemoveEntryImageClicked(object? sender, RoutedEventArgs e)
     {
@@ -242,7 +245,7 @@ public sealed partial class MainWindow : Window
         });
         // Writable is checked again because it may change while the picker is open. A null choice
         // means the import dialog was cancelled.
-        if (table is null || !Writable || await ChooseCsvImportAsync(table!) is not { } choice) return;
+        if (table is null || !Writable || await ShowImportMappingAsync(table!) is not { } choice) return;
         await RunAsync(async () =>
         {
             // An empty selection saves nothing.
@@ -250,14 +253,6 @@ public sealed partial class MainWindow : Window
             await SaveAsync(data with { Entries = data.Entries.AddRange(choice) });
             OpenVaultEntry(choice[0].Id);
         });
-    }
-
-    private async Task<Entry[]?> ChooseCsvImportAsync(CsvTable table)
-    {
-        var inspection = VaultCsvImport.Inspect(table);
-        var window = new CsvImportWindow("CSV importieren", inspection, table, data.Entries,
-            data.CustomTemplates, ListTemplates());
-        return await this.ShowModalAsync(window, false) ? [.. window.Result] : null;
     }
 
     private void RememberKeyboardTarget(object? sender, Avalonia.Input.FocusChangedEventArgs e)
@@ -373,7 +368,7 @@ public sealed partial class MainWindow : Window
     }
 
     private Task<bool> ConfirmKeyFileHintAsync(string path)
-        => this.ShowModalAsync(new KeyFileHintWindow(Path.GetFileName(path)!), false);
+        => AuthorizeUnverifiedKeyFilePathAsync(path);
 
     private void RememberActiveKeyFile(VaultCipher unlocked, string? path)
     {
@@ -486,7 +481,7 @@ public sealed partial class MainWindow : Window
         string saved = preferences.GetStartupView();
         // A saved category that no longer exists stays listed, so opening settings does not
         // silently change the startup view.
-        if (Guid.TryParseExact(saved, "D", out _) && choices.All(choice => choice.Value != saved))
+        if (Guid.TryParseExact(saved, "D", out _) && choices.All(choice => choice.Key != saved))
             choices.Add(new(saved, "Gespeicherte Kategorie"));
         return choices;
     }
@@ -556,71 +551,5 @@ public sealed partial class MainWindow : Window
         EntriesColumn.MaxWidth = flexible - categories;
     }
 
-    private async void QuickAccessClicked(object? sender, RoutedEventArgs e)
-    {
-        var migration = OperatingSystem.IsWindows()
-            ? await Task.Run(WindowsDriveIdMigration.ListAffectedFiles)
-            : [];
-        // A data location that cannot be written ends startup here, before the welcome dialog, and
-        // asks for a read-only relaunch.
-        if (!dataDirectory.CanWrite)
-        {
-            await this.ShowModalAsync(new MessageWindow("Speicherort ist nicht beschreibbar",
-                "Der aktuelle Speicherort enthält diesen Benutzer- und Gerätezugang. Die App kann deshalb nicht an einen anderen Ort wechseln.\n\nDieser Zugang steht nur in diesem Speicherort bereit. Windows-Freigabe ist deshalb nicht möglich; die App wird im lokalen Nur-Lesen-Modus gestartet, ohne Einstellungen, Cache, Vorschaubilder oder Protokolle zu ändern.",
-                "Nur-lesend öffnen"));
-            LaunchReadOnlyRequested = true;
-            Close();
-            return;
-        }
-        var appLocations = new AppLocationControl(launchDirectory, portableAppRoot, dataDirectory, OperatingSystem.IsWindows());
-        var welcome = new AppWelcomeWindow(startupException is not null, appLocations);
-        if (preferences.ShowWelcome && !await this.ShowModalAsync(welcome, false))
-        {
-            Close();
-            return;
-        }
-        if (migration.Count > 0)
-        {
-            var choice = new WindowsDriveIdMigrationWindow(migration, launchDirectory.DriveFormat);
-            if (!await this.ShowModalAsync(choice, false))
-            {
-                Close();
-                return;
-            }
-            if (choice.CopyRequested)
-            {
-                await this.ShowModalAsync(new MessageWindow("Vorgang aktualisieren", "Schließe die App zunächst. Kopiere danach die gesamte geöffnete Vault-Datei auf diesen NTFS-Datenträger und starte die kopierte Datei erneut."));
-                startupUpdateRequested = true;
-                Close();
-                return;
-            }
-        }
-        // Welcome choices are saved only after the migration step has passed, so closing there
-        // keeps the welcome for the next start.
-        if (preferences.ShowWelcome)
-        {
-            welcome.SaveDestinationSelection(preferences.SetDefaultDestination);
-            await preferences.SetShowWelcomeAsync(welcome.ShowAgain);
-        }
-        // A changed data location takes effect only after a restart, so the app closes here.
-        if (appLocations.ApplyPendingRequest())
-        {
-            await this.ShowModalAsync(new MessageWindow("Speicherort aktualisieren",
-                "Der neue Speicherort ist gespeichert. Die noch geöffneten Einstellungen verwendet die App erst beim nächsten Start.\n\nEin sicheres Verschieben ist absichtlich nicht vorgesehen: Geräte- und Benutzerzugang gehören sonst verschiedenen Speicherorten an. Vorhandene Persönliche Tresore werden nicht automatisch ersetzt. Starte die App neu, kopiere ihren vollständigen Datenordner und wähle ihn anschließend wieder als Speicherort.",
-                "App beenden"));
-            Close();
-            return;
-        }
-        await CheckStartupUpdateAsync();
-        if (startupUpdateRequested)
-        {
-            Close();
-            return;
-        }
-        await QueueStartupFindingsAsync(startupFindings);
-        // The failure message is shown only when startup failed and no update is pending.
-        if (startupUpdatePending || startupException is null) return;
-        await AddDiagnosticsAsync(startupException);
-        await this.ShowModalAsync(new MessageWindow("Vault starten", $"Die App konnte nicht gestartet werden. Arbeitsspeicher und Temp-Dateien lokal vorhandener Vaults wurden vor dieser Meldung bereinigt.\n\nDatei: {diagnostics.CurrentFile}", "Datei öffnen"));
-    }
+    private void QuickAccessClicked(object? sender, RoutedEventArgs e) => ShowQuickAccess();
 }

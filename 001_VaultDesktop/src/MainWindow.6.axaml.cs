@@ -25,6 +25,20 @@ public sealed partial class MainWindow : Window
         // label numbers columns from 1 for display.
         var columns = new[] { "Überspringen" }.Concat(table.Headers.Select((heading, index) => $"{index + 1} · {heading}")).ToArray();
         var mapping = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto"), ColumnDefinitions = new ColumnDefinitions("115,*"), RowSpacing = 6 };
+        ComboBox AddMappingRow(string label, int column, int row)
+        {
+            // An unmapped guess (-1) selects "Überspringen" at index 0.
+            var combo = new ComboBox { ItemsSource = columns, SelectedIndex = column + 1, HorizontalAlignment = HorizontalAlignment.Stretch };
+            AutomationProperties.SetName(combo, label);
+            var text = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetRow(text, row);
+            Grid.SetRow(combo, row);
+            Grid.SetColumn(combo, 1);
+            mapping.Children.Add(text);
+            mapping.Children.Add(combo);
+            return combo;
+        }
+
         var title = AddMappingRow("Titel", guess.Title, 0);
         var url = AddMappingRow("Webadresse", guess.Url, 1);
         var account = AddMappingRow("Benutzername", guess.User, 2);
@@ -52,17 +66,13 @@ public sealed partial class MainWindow : Window
 
         void Refresh()
         {
-            // Index 0 is the "Überspringen" entry, so it maps to no column; any other index is
+            // Index 0 is the "Überspringen" entry, so it maps to no column (-1); any other index is
             // shifted back by one, e.g. index 3 picks header column 2.
-            static int? Use(ComboBox combo) => combo.SelectedIndex switch { <= 0 => null, var index => index - 1 };
-            var parsed = VaultCsvImport.Entries(table, new CsvMapping(Use(title), Use(url), Use(account), Use(password), Use(notes)));
-            // Rebuilt on every refresh and compared case-insensitively; rows are checked only
-            // against entries already in the vault, not against each other.
-            var existing = data.Entries.Select(VaultCsvImport.DuplicateKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            static int Use(ComboBox combo) => combo.SelectedIndex switch { <= 0 => -1, var index => index - 1 };
             // Reassigned on each refresh so the accept handler always reads the candidates that
             // match the current mapping.
-            candidates = [.. parsed.Select(entry => new CsvCandidate(entry, existing.Contains(VaultCsvImport.DuplicateKey(entry))))];
-            var duplicateCount = candidates.Count(candidate => candidate.IsDuplicate);
+            candidates = VaultCsvImport.Preview(table, new CsvMapping(Use(title), Use(url), Use(account), Use(password), Use(notes)), data.Entries);
+            var duplicateCount = candidates.Count(candidate => candidate.Duplicate);
             // With the checkbox off, duplicates are excluded from the importable count, e.g. 50
             // rows with 8 duplicates gives 42.
             var kept = duplicates.IsChecked == true ? candidates.Length : candidates.Length - duplicateCount;
@@ -71,8 +81,8 @@ public sealed partial class MainWindow : Window
             // cover all rows.
             preview.ItemsSource = candidates.Take(100).Select(candidate => new Avalonia.Controls.Documents.InlineCollection
             {
-                new Avalonia.Controls.Documents.Run($"Zeile {candidate.Entry.CsvSourceLine}: {candidate.Entry.Title.Trim()} · {FormatUrl(candidate.Entry.Url.Trim())} · "),
-                candidate.IsDuplicate ? new Avalonia.Controls.Documents.Run("Duplikat") { Foreground = StatusWarning, FontWeight = FontWeight.SemiBold } : new Avalonia.Controls.Documents.Run("Neu") { Foreground = StatusPositive }
+                new Avalonia.Controls.Documents.Run($"{candidate.Entry.Title.Trim()} · {FormatUrl(candidate.Entry.Fields.GetValueOrDefault("url", ""))} · "),
+                candidate.Duplicate ? new Avalonia.Controls.Documents.Run("Duplikat") { Foreground = StatusWarning, FontWeight = FontWeight.SemiBold } : new Avalonia.Controls.Documents.Run("Neu") { Foreground = StatusPositive }
             }).ToArray();
             // Import stays disabled when nothing would be imported, such as when every row is a
             // duplicate and the checkbox is off.
@@ -87,7 +97,7 @@ public sealed partial class MainWindow : Window
         {
             // The filter is applied again here using the checkbox state at the moment of the
             // click.
-            window.Close(candidates.Where(candidate => duplicates.IsChecked == true || !candidate.IsDuplicate).Select(candidate => candidate.Entry).ToArray());
+            window.Close(candidates.Where(candidate => duplicates.IsChecked == true || !candidate.Duplicate).Select(candidate => candidate.Entry).ToArray());
         };
         // Runs once so the preview, counts and button state reflect the guessed mapping before the
         // window opens.
@@ -96,7 +106,20 @@ public sealed partial class MainWindow : Window
         return await ShowModalAsync<Entry[]?>(window, HelpTopic.ImportExport);
     }
 
-    private async void NewEntryButton_OnClick(object? sender, RoutedEventArgs e)
+    /// <summary>
+    /// The import preview shows the host of an address, or the text as it is when it is none.
+    /// </summary>
+    private static string FormatUrl(string url) =>
+        url.Length == 0 ? "ohne Webadresse" : Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Host.Length > 0 ? uri.Host : url;
+
+    /// <summary>
+    /// The password meter's theme brushes mark duplicates and new rows in the import preview.
+    /// </summary>
+    private IBrush? StatusWarning => this.TryFindResource("PasswordWeak", ActualThemeVariant, out var brush) ? brush as IBrush : null;
+
+    private IBrush? StatusPositive => this.TryFindResource("PasswordStrong", ActualThemeVariant, out var brush) ? brush as IBrush : null;
+
+    private async Task ChooseOwnTemplateAsync()
     {
         // Leaves without a dialog while the selection is locked, the vault is read-only, or an
         // entry has unsaved changes.
@@ -147,9 +170,9 @@ public sealed partial class MainWindow : Window
         return await ShowModalAsync<string?>(window, HelpTopic.Backups) is not null;
     }
 
-    private async void CloudSignInButton_OnClick(object? sender, RoutedEventArgs e)
+    private async void ConnectCloudClicked(object? sender, RoutedEventArgs e)
     {
-        await RunAsync(SignInToCloudAsync);
+        await RunAsync(LoginToCloudAsync);
         if (UsingDirectCloud && CloudConnected) MasterPassword.Focus();
     }
 

@@ -23,32 +23,7 @@ namespace Vault.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private async void PasswordCheckClicked(object sender, RoutedEventArgs e)
-    {
-        if (string.IsNullOrWhiteSpace(NewPassword.Text))
-        {
-            Status("Trage dein Masterpasswort ein.", true);
-            return;
-        }
-        // Stops with the policy's message before any check runs.
-        var policy = PasswordCheckPolicy();
-        if (policy.HasErrors)
-        {
-            Status(policy.Message, true);
-            return;
-        }
-
-        var wasOff = PasswordCheck.IsOpen;
-        if (wasOff && !await RunAsync(() => PasswordCheck.OpenAsync(metadata)))
-        {
-            return;
-        }
-        if (!PasswordCheck.IsOpen)
-        {
-            PasswordCheck.OpenSecured(metadata);
-        }
-        await PasswordCheck.CheckAsync(NewPassword.Text);
-    }
+    private void PasswordCheckClicked(object sender, RoutedEventArgs e) => CheckPasswords();
 
     /// <summary>Top-Level-Tools sind nur bei Ruhe und ohne fremden Hintergrundvorgang geöffnet.</summary>
     private bool CanOpenVaultTool
@@ -151,50 +126,14 @@ public sealed partial class MainWindow : Window
     private static TextBlock ToolDescription(string text) =>
         new() { Text = text, Classes = { "muted" }, TextWrapping = TextWrapping.Wrap };
 
-    /// <summary>
-    /// Returns null when closed without a choice. The purge button is shown only when canPurge is
-    /// set, but it is enabled together with restore.
-    /// </summary>
-    private async Task<ArchiveChoice?> ChooseArchiveAsync(string title, string description,
-        IReadOnlyList<ArchivedEntry> items, bool canPurge, Entry? current = null)
-    {
-        var list = new ListBox { ItemsSource = items, Classes = { "glass" }, Height = 320 };
-        var restore = new Button { Content = current is null ? "Ältere Version wiederherstellen" : "Wiederherstellen",
-            IsEnabled = false, Classes = { "accent" }, VerticalAlignment = VerticalAlignment.Center };
-        restore.Click += (_, __) => { if (list.SelectedItem is ArchivedEntry item) CurrentDialog.Complete(new ArchiveChoice(item, false)); };
-        var purge = new Button { Content = "Endgültig löschen", IsEnabled = false, Classes = { "danger" },
-            VerticalAlignment = VerticalAlignment.Center };
-        purge.Click += (_, __) => { if (list.SelectedItem is ArchivedEntry item) CurrentDialog.Complete(new ArchiveChoice(item, true)); };
-        var left = new StackPanel { Spacing = 6 };
-        left.Children.Add(restore);
-        if (canPurge) { left.Children.Add(purge); }
-        var panel = new StackPanel { Spacing = 10, Width = 460 };
-        panel.Children.Add(new TextBlock { Text = title, Classes = { "title" } });
-        var copy = ToolDescription(description);
-        panel.Children.Add(copy);
-        panel.Children.Add(list);
-        panel.Children.Add(new MessageLine { Text = "Der private Verlauf meldet nicht nach außen.", Role = MessageLine.Note });
-        var row = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("Auto,*,Auto") };
-        row.Children.Add(left);
-        row.Children.Add(new Border());
-        var cancel = new Button { Content = "Schließen", VerticalAlignment = VerticalAlignment.Center };
-        Grid.SetColumn(cancel, 2);
-        row.Children.Add(cancel);
-        panel.Children.Add(row);
-        list.SelectionChanged += (_, __) => restore.IsEnabled = purge.IsEnabled = list.SelectedItem is ArchivedEntry;
-        return await ShowModalAsync<ArchiveChoice?>(CreateToolWindow(title, 550, 540, panel), copy, () => cancel.Click += OnClick);
-        void OnClick(object? sender, RoutedEventArgs e) => CurrentDialog.Complete(null);
-    }
-
     private async void TrashClicked(object sender, RoutedEventArgs e)
     {
         if (!CanOpenVaultTool)
         {
             return;
         }
-        var choice = await ChooseArchiveAsync("Papierkorb",
-            "Wähle einen Eintrag, den du wiederherstellen möchtest.",
-            data.Archive.Deleted, canPurge: true);
+        var choice = await ArchiveChoiceAsync(data.Archive.Deleted, null, "Papierkorb", true,
+            "Wähle einen Eintrag, den du wiederherstellen möchtest.");
         // Writable is checked after the dialog, so a vault that became read-only while the list
         // was open is left alone.
         if (choice is null || !Writable)
@@ -231,275 +170,16 @@ public sealed partial class MainWindow : Window
         {
             return;
         }
-        var choice = await ChooseArchiveAsync("Eintragsverlauf",
-            "Frühere Stände von „" + entry.Title + "“. Beim Wiederherstellen bleibt der aktuelle Stand im Verlauf.",
-            [.. data.Archive.History.Where((archived) => archived.Entry.Id == entry.Id)], canPurge: false, entry);
+        var choice = await ArchiveChoiceAsync([.. data.Archive.History.Where((archived) => archived.Entry.Id == entry.Id)], entry, "Eintragsverlauf", false,
+            "Frühere Stände von „" + entry.Title + "“. Beim Wiederherstellen bleibt der aktuelle Stand im Verlauf.");
         if (choice is null || !Writable)
         {
             return;
         }
-        await RunAsync(async () =>
-        {
-            var restored = data.WithExistingCategory(choice.Entry.Entry);
-            // The current state goes into the history before it is replaced, so the restore can be
-            // undone from the history.
-            var history = data.Archive.Remember(entry);
-            await SaveAsync((data with
-            {
-                Entries = data.Entries.Remove(entry).Add(restored)
-            }).WithArchive(history));
-            RefreshLists(AllCategories, restored.Id);
-        });
+        await RunAsync(() => RestoreArchivedEntryAsync(entry, choice));
     }
 
-    private async void BackupsClicked(object sender, RoutedEventArgs e)
-    {
-        var store = BackupLocation().Store;
-        var backups = new SearchableBackupList { Backups = await store.LatestAsync() };
-        var latest = new Button { Content = "Aktuellen Stand sichern", IsEnabled = false, Classes = { "glass" },
-            VerticalAlignment = VerticalAlignment.Center };
-        latest.Click += async (_, __) =>
-        {
-            if (identityCopy is null || BackupIdentity is not { } identity)
-            {
-                return;
-            }
-            latest.IsEnabled = false;
-            // The button is re-enabled only on failure. On success lastEncrypted is refreshed from
-            // the store and the dialog closes.
-            try { await store.SaveAsync(identity, identityCopy(), identityCopy(reverse: true)); }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException or CryptographicException)
-            {
-                latest.IsEnabled = true;
-                await MessageAsync("Sichern nicht möglich", backupSaveMessage);
-                return;
-            }
-            lastEncrypted = (await store.LatestAsync()).Data;
-            CurrentDialog.Complete(null);
-        };
-        var view = new Button { Content = "Öffnen", IsEnabled = false, Classes = { "accent" }, VerticalAlignment = VerticalAlignment.Center };
-        var restore = new Button { Content = "Wiederherstellen", IsEnabled = false, Classes = { "accent" }, VerticalAlignment = VerticalAlignment.Center };
-        view.Click += async (_, __) =>
-        {
-            // Both buttons stay disabled while a backup is shown. They come back only if a version
-            // is still selected.
-            restore.IsEnabled = view.IsEnabled = false;
-            if (backups.SelectedVersion is { } selected) { await ShowOlderBackupAsync(selected, selected.Data); backups.FocusSelection(); }
-            else if (await store.OpenAsync() is { } loaded) await ShowBackupAsync(loaded.Version, loaded.Data, loaded.Encrypted);
-            if (backups.SelectedVersion is { }) restore.IsEnabled = view.IsEnabled = true;
-        };
-        restore.Click += async (_, __) =>
-        {
-            restore.IsEnabled = view.IsEnabled = false;
-            var selected = backups.SelectedVersion;
-            // Without a selection, whatever store.OpenAsync returns is restored.
-            var loaded = selected is null ? await store.OpenAsync() : (await store.OpenAsync(selected))!;
-            var choice = await AskAsync("Sicherung wiederherstellen",
-                $"Aktuellen Stand vom {loaded.Version.SavedAt.LocalDateTime:g} ersetzen? Er bleibt als neue Sicherung erhalten.",
-                "Wiederherstellen", ButtonKind.Warning);
-            if (choice is not null) CurrentDialog!.Complete(loaded.Data);
-            else { restore.IsEnabled = view.IsEnabled = true; backups.FocusSelection(); }
-        };
-        var export = new Button { Content = "Tresorkopie speichern", Classes = { "glass" },
-            VerticalAlignment = VerticalAlignment.Center };
-        export.Click += async (_, __) =>
-        {
-            export.IsEnabled = false;
-            var selected = backups.SelectedVersion;
-            // Without a selection, the newest backup is copied.
-            var encrypted = selected is null ? (await store.LatestAsync()).Data : (await store.ReadAsync(selected))!;
-            try { await OpenBackupCopyAsync(selected ?? (await store.LatestAsync())!, encrypted); CurrentDialog!.Complete(null); }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException or CryptographicException or InvalidDataException)
-            { await MessageAsync("Kopie nicht möglich", ErrorMessage(error)); }
-            finally { export.IsEnabled = true; }
-        };
-        var more = new Button { Content = "Weitere laden", Classes = { "glass" },
-            VerticalAlignment = VerticalAlignment.Center };
-        more.Click += async (_, __) =>
-        {
-            more.IsEnabled = false;
-            try
-            {
-                // Older backups are requested after the selected version's Number, or from 0 with
-                // no selection. FocusSelection then receives offset + 1, e.g. 21 after version 20.
-                int offset = backups.SelectedVersion?.Number ?? 0;
-                var earlier = await store.OlderAsync(offset);
-                backups.AppendBackups(earlier);
-                backups.FocusSelection(offset + 1);
-            }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
-            { await MessageAsync("Sicherungen nicht abrufbar", MessageLine.Friendly(error)); }
-            finally { more.IsEnabled = true; }
-        };
-        var editSettings = new Button { Content = "Ablage festlegen", Classes = { "glass" },
-            VerticalAlignment = VerticalAlignment.Center };
-        editSettings.Click += (_, __) => CurrentDialog!.Complete(BackupSettings);
-        var left = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        left.Children.Add(view);
-        left.Children.Add(restore);
-        left.Children.Add(export);
-        left.Children.Add(latest);
-        var right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        right.Children.Add(more);
-        right.Children.Add(editSettings);
-        var row = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("Auto,*,Auto") };
-        row.Children.Add(left);
-        row.Children.Add(new Border());
-        Grid.SetColumn(right, 2);
-        row.Children.Add(right);
-        var disclosure = new MessageLine { Role = MessageLine.Note, Text = backupDisclosure };
-        var backupPanel = new StackPanel { Spacing = 12 };
-        backupPanel.Children.Add(backups);
-        backupPanel.Children.Add(disclosure);
-        backupPanel.Children.Add(row);
-        var panel = new Grid { RowDefinitions = RowDefinitions.Parse("Auto,*"), MinWidth = 440 };
-        panel.Children.Add(backupPanel);
-        var spinner = new ActivityOverlay { Message = "Sicherungen werden aktuellisiert …" };
-        Grid.SetRow(spinner, 1);
-        panel.Children.Add(spinner);
-        switch (await ShowModalAsync(CreateToolWindow("Sicherungen", 850, 500, panel),
-            backups, () => backups.CopyRequested += OnCopyRequested))
-        {
-            case null:
-                // A plain close, a copy request or a fresh save all end here. lastEncrypted then
-                // follows the newest stored backup.
-                lastEncrypted = (await store.LatestAsync()).Data;
-                break;
-            case { } request:
-                if (request.Reset)
-                {
-                    Status("Einstellungen wiederhergestellt.");
-                    break;
-                }
-                var backupSettings = request.Settings!;
-                // The old location and options are read before saving, because BackupLocation
-                // reads the preferences that RememberBackupOptions changes.
-                var oldLocation = BackupLocation();
-                var oldPreferences = preferences.GetBackupOptions();
-                var saved = preferences.RememberBackupOptions(backupSettings);
-                var current = BackupLocation();
-                if (!saved)
-                {
-                    Status("Einstellungen konnten nicht gespeichert werden.", true);
-                    break;
-                }
-                if (backupSettings == oldPreferences)
-                {
-                    Status("Einstellungen gespeichert.");
-                    break;
-                }
-                // Full paths are compared so two spellings of the same folder do not count as a
-                // move.
-                var moveBackups = Path.GetFullPath(oldLocation.Directory) != Path.GetFullPath(current.Directory);
-                if (moveBackups && await AskAsync("Ablageordner ändern",
-                    "Vorhandene Sicherungen im alten Ordner bleiben erhalten. Neue Sicherungen werden im neuen Ordner gespeichert.",
-                    "Einstellungen speichern") is null)
-                {
-                    // Declining the move writes the previous options back.
-                    preferences.RememberBackupOptions(oldPreferences);
-                    break;
-                }
-                Status("Einstellungen gespeichert.");
-                break;
-        }
-        // Runs after every dialog outcome, so the list reflects the newest committed backup.
-        backups.LoadCommitted(await store.LatestAsync());
-        void OnCopyRequested(object? sender, RoutedEventArgs e)
-        {
-            // The flag is set before the dialog completes with null.
-            jsonRequested = true;
-            CurrentDialog!.Complete(null);
-        }
-    }
-
-    /// <summary>
-    /// A wrong additional password shows the password panel. Format and crypto errors show the
-    /// error panel. Any other exception propagates. Requires an open cipher.
-    /// </summary>
-    private async Task ShowOlderBackupAsync(VaultBackups.Version version, byte[] encrypted)
-    {
-        VaultData opened;
-        try { opened = (await cipher!.OpenBackupWithAdditionalPasswordAsync(encrypted)).data; }
-        catch (InvalidBackupPasswordException) { await MessageAsync("Sicherung nicht geöffnet", AdditionalPasswordPanel(encrypted)); return; }
-        catch (Exception error) when (error is InvalidDataException or CryptographicException or ArgumentOutOfRangeException) { await MessageAsync("Sicherung nicht geöffnet", VaultOpenErrorPanel(error)); return; }
-        await ShowBackupAsync(version, opened, encrypted);
-    }
-
-    /// <summary>
-    /// Restore has a fixed precedence: deleted entries from the snapshot first, else missing group
-    /// attachments, else the whole snapshot. Nothing is applied until the dialog returns true.
-    /// </summary>
-    private async Task ShowBackupAsync(VaultBackups.Version version, VaultData snapshot, byte[] encrypted)
-    {
-        var sourceIds = DeletionBackupRestore.DeletedEntryIds(data, snapshot);
-        var restoresEntries = !sourceIds.IsEmpty;
-        var attachmentIds = DeletionBackupRestore.MissingGroupAttachmentIds(data, snapshot);
-        var restoresAttachments = !attachmentIds.IsEmpty;
-        VaultData? requestedData = null;
-        var outcome = await ShowCurrentDialogAsync(null, static () => null, (Window owner, TaskCompletionSource<bool?> result) =>
-        {
-            var okText = "Zurücksetzen";
-            var buttons = new StackPanel { Classes = { "actions" } };
-            var ok = new Button { Content = okText, Classes = { "primary", "danger" } };
-            ok.Click += (_, __) =>
-            {
-                requestedData = restoresEntries
-                    ? DeletionBackupRestore.WithDeletedEntries(data, snapshot, ResolveRecoveredTemplate)
-                    : restoresAttachments
-                        ? DeletionBackupRestore.WithMissingGroupAttachments(data, snapshot)
-                        : snapshot;
-                // A source identity is passed only when entries are restored. Without an original
-                // backup identity, the snapshot's VaultId stands in for it.
-                VaultIdentity? sourceIdentity = restoresEntries ? new(snapshot.VaultId, snapshot.OriginalBackupIdentity ?? snapshot.VaultId, snapshot.OriginalCreatedAt) : null;
-                var merged = DeletionBackupRestore.MergeArchive(data.Archive, snapshot.Archive, restoresEntries ? sourceIds : default, sourceIdentity?.VaultId);
-                // The notice is posted so it opens after this click handler has returned. It
-                // appears only when the merged history is newer and actually differs from the
-                // current one.
-                if (merged.HistoryWasNewer && !data.Archive.History.SequenceEqual(merged.Accepted.History))
-                {
-                    Dispatcher.UIThread.Post(() => _ = ShowOlderArchiveNoticeAsync());
-                }
-                requestedData = requestedData.WithArchiveAndIdentity(merged.Accepted, sourceIdentity);
-                result.TrySetResult(true);
-            };
-            // Copying is offered only when no entries would be restored. The button is also never
-            // added in that case.
-            var copyBackup = new Button { Content = "Tresorkopie speichern", IsEnabled = !restoresEntries, Classes = { "glass" } };
-            copyBackup.Click += async (_, __) =>
-            {
-                copyBackup.IsEnabled = false;
-                try { await OpenBackupCopyAsync(version, encrypted); result.TrySetResult(null); }
-                catch (Exception error) when (error is IOException or UnauthorizedAccessException or CryptographicException or InvalidDataException)
-                { await MessageAsync("Kopie nicht möglich", ErrorMessage(error)); copyBackup.IsEnabled = true; }
-            };
-            var cancel = new Button { Content = "Schließen", Classes = { "glass" } };
-            cancel.Click += (_, __) => result.TrySetResult(null);
-            ok.IsDefault = true;
-            buttons.Children.Add(ok);
-            if (!restoresEntries)
-            {
-                buttons.Children.Add(copyBackup);
-            }
-            buttons.Children.Add(cancel);
-            var intro = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            intro.Inlines!.Add(new Run("Diese Seite öffnet die Sicherung vom "));
-            intro.Inlines.Add(new Run($"{version.SavedAt.LocalDateTime:g}") { FontWeight = FontWeight.Bold });
-            intro.Inlines.Add(new Run($" nach „{snapshot.Name}“. Die eigentliche Sicherung wird nicht verändert. "));
-            intro.Inlines.Add(new Run("Tresoridentität, Ansichtseinstellungen, vault.data und die neuere Änderungshistorie bleiben erhalten. ") { FontWeight = FontWeight.Bold });
-            intro.Inlines.Add(new Run("Mit „Zurücksetzen“ wird die bestehende Sicherungshistorie um diesen Stand ergänzt. Widersprüchliche Einträge bearbeitest du danach im normalen Tresor."));
-            var details = new TextBlock();
-            details.Inlines!.Add(new Run($"Verschlüsselung: {version.Format}, {version.Bytes.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("de-DE"))} Bytes"));
-            details.Inlines.Add(new Run($"{Environment.NewLine}Titel: {snapshot.Name}"));
-            details.Inlines.Add(new Run($"{Environment.NewLine}Einträge: {snapshot.Entries.Length}, Gruppen: {snapshot.Categories.Length}, Anhänge: {snapshot.Attachments.Length}"));
-            details.Inlines.Add(new Run($"{Environment.NewLine}Eigene Vorlagen: {snapshot.CustomTemplates.Length}"));
-            details.Inlines.Add(new Run($"{Environment.NewLine}Wiederherstellbare Einträge: {sourceIds.Length}"));
-            details.Inlines.Add(new Run($"{Environment.NewLine}Fehlende Gruppen-Anhänge: {attachmentIds.Length}"));
-            details.Inlines.Add(new Run($"{Environment.NewLine}Historie: {snapshot.Archive.Deleted.Length} gelöschte Einträge, {snapshot.Archive.History.Length} ältere Stände"));
-            var panel = new StackPanel { Classes = { "inspector" }, Children = { new TextBlock { Text = "Sicherung ansehen", Classes = { "title" }, TextWrapping = TextWrapping.Wrap }, intro, details, buttons } };
-            return CreateToolWindow("Sicherung", 540, 500, panel);
-        });
-        if (outcome is true && requestedData is not null) await RestoreBackupDataAsync(requestedData);
-    }
+    private void BackupsClicked(object sender, RoutedEventArgs e) => OpenBackups();
 
     /// <summary>
     /// The invariant culture keeps the timestamp in the file name as ASCII digits in any locale.
@@ -511,7 +191,7 @@ public sealed partial class MainWindow : Window
         {
             return;
         }
-        await new FileVaultStore(file).WriteAsync(encrypted);
+        await new FileVaultStore(file).WriteAsync(encrypted, null);
         // Queues the copy as the next file to open. It is applied only after the current vault is
         // closed.
         QueueLaunchFile(file);
@@ -729,40 +409,7 @@ public sealed partial class MainWindow : Window
         ServerUser.Text = profile.UserName;
     }
 
-    private async void GeneralSettingsClicked(object sender, RoutedEventArgs e)
-    {
-        if (closePending || dialog is not null)
-        {
-            return;
-        }
-        var current = new SettingsWindow.Options(preferences.GetTheme(),
-            clipboardOptions.WithoutSensitiveData(), preferences.GetIdleLockOptions(), preferences.UseNotificationArea(),
-            preferences.StartsWithWindows(), preferences.HideOnClose(), preferences.GetStartupView(), preferences.GetLinkBrowser(), browserEnabled,
-            preferences.GetBackupOptions());
-        // Stays null unless the settings pane completes. Closing the window saves nothing.
-        SettingsWindow.Options? result = null;
-        var panel = new Grid();
-        var settings = new SettingsWindow(current, ProductVersion.Value, async () =>
-        {
-            panel.IsEnabled = false;
-            await RunAsync(async () => await CheckForUpdatesAsync());
-            panel.IsEnabled = true;
-        });
-        panel.Children.Add(settings);
-        settings.Completed += (_, __) => { result = settings.Result; CurrentDialog.Complete(null); };
-        // The tool window is created at 1×1 and then sized, so its derived MinHeight of 1 is
-        // replaced by 500.
-        var settingsDialog = CreateToolWindow("Einstellungen", 1, 1, panel);
-        settingsDialog.MinWidth = 640;
-        settingsDialog.MinHeight = 500;
-        settingsDialog.Width = 660;
-        settingsDialog.Height = 540;
-        await ShowModalAsync<object?>(settingsDialog);
-        if (result is { } options)
-        {
-            SaveGeneralSettings(options);
-        }
-    }
+    private void GeneralSettingsClicked(object sender, RoutedEventArgs e) => OpenSettings();
 
     /// <summary>
     /// Each preference is written only when it differs from the stored value, and clipboard options

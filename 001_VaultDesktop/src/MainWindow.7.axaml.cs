@@ -190,24 +190,6 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    internal async Task LaunchWithAutoOpenAsync()
-    {
-        // Auto-open is skipped when a startup file was requested, a dialog or operation is active,
-        // the window is hidden or closing, or a vault is already unlocked.
-        if (startupFileRequested || busy || closePending || closing || dialog != null
-            || !IsVisible || cipher != null) return;
-        var autoOpen = preferences.GetAutoOpenVault();
-        if (autoOpen == null) return;
-        OpenMode.IsChecked = true;
-        StorageMode.SelectedItem = StorageChoice.File;
-        LocalPath.Text = autoOpen.Path;
-        KeyPathInput.Text = autoOpen.KeyFilePath ?? "";
-        // Passing false keeps this automatic unlock from rewriting the stored auto-open setting.
-        await UnlockAsync(persistAutoOpen: false, autoOpenOverride: autoOpen);
-        // The launch file is applied only after the unlock attempt has finished.
-        ApplyPendingLaunchFile();
-    }
-
     internal async Task FocusAccessAsync(bool useHello, DesktopPreferences.AutoOpenVault autoOpen)
     {
         if (startupUpdatePending || dialog != null) return;

@@ -32,11 +32,25 @@ public sealed partial class MainWindow : Window
             return;
         }
         // The Id is a GUID in "N" format, 32 hex digits without hyphens.
-        var field = new EntryField(Guid.NewGuid().ToString("N"), name, kind == EntryFieldKind.Note, kind != EntryFieldKind.Note && kind != EntryFieldKind.Url) { Kind = kind };
+        var field = new EntryField(Guid.NewGuid().ToString("N"), name, kind == EntryFieldKind.Password, kind != EntryFieldKind.Password && kind != EntryFieldKind.Url) { Kind = kind };
         draftAdditionalFields = draftAdditionalFields.Add(field);
         EntryTabs.SelectedIndex = 0;
         EntryFields.AppendField(field);
     }
+
+    /// <summary>
+    /// Field names are compared ignoring case, over the template and the fields added to it.
+    /// </summary>
+    private static bool FieldNameExists(EntryTemplate template, string name) =>
+        template.Fields.Any(field => string.Equals(field.Label, name, StringComparison.CurrentCultureIgnoreCase));
+
+    /// <summary>
+    /// An entry matches when one of its web address fields has the same HTTPS origin.
+    /// </summary>
+    private bool EntryMatchesOrigin(Entry entry, string origin) =>
+        EntryTemplates.Resolve(entry, data.CustomTemplates).Fields
+            .Where(field => field.Id == EntryTemplates.UrlId || field.Kind == EntryFieldKind.Url)
+            .Any(field => WebOrigin(entry.Fields.GetValueOrDefault(field.Id, "").Trim()) == origin);
 
     internal async Task<Reply> ConfirmBrowserFillAsync(string origin, CancellationToken cancellationToken)
     {
@@ -182,6 +196,22 @@ public sealed partial class MainWindow : Window
             if (replacement is not null && confirmation is not null)
                 replacement.Text = confirmation.Text = "";
         }
+    }
+
+    /// <summary>
+    /// Closes the dialog with the change once the input passes; otherwise the first problem shows.
+    /// </summary>
+    private static void SubmitCredentialChange(Window window, bool addKeyFile, TextBox current, TextBox? replacement,
+        TextBox? confirmation, TextBlock validation)
+    {
+        var password = current.Text ?? "";
+        var problem = password.Length == 0 ? "Gib dein bisheriges Masterpasswort ein."
+            : addKeyFile ? null
+            : ValidateNewMasterPassword(password, replacement?.Text ?? "", confirmation?.Text ?? "");
+        validation.Text = problem;
+        validation.IsVisible = problem is not null;
+        if (problem is null)
+            window.Close(new VaultCredentialChange(password, addKeyFile ? password : replacement?.Text ?? ""));
     }
 
     private async Task ShowFavoritesAsync()

@@ -16,116 +16,6 @@ namespace Vault.Desktop;
 
 public sealed partial class MainWindow
 {
-    private async Task ChooseCloudBackupVersionAsync(
-        VaultBackups.Version version,
-        byte[] encrypted)
-    {
-        var close = new Button { Content = "Schließen", IsCancel = true };
-        var openVersion = new Button { Content = "Als Tresorkopie öffnen…" };
-        openVersion.Classes.Add("primary");
-        var window = CreateToolWindow("Ältere Sicherung öffnen", 570, 210, new StackPanel
-        {
-            Spacing = 14,
-            Children =
-            {
-                ToolDescription(
-                    $"Sicherung vom {version}. Öffne sie als verschlüsselte Tresorkopie mit dem " +
-                    "damaligen Masterpasswort und gegebenenfalls der zugehörigen Schlüsseldatei."),
-                DialogButtons(close, openVersion)
-            }
-        });
-        close.Click += (_, _) => window.Close();
-        // Any non-null result means "open as vault copy"; closing with the close button or Escape
-        // returns null.
-        openVersion.Click += (_, _) => window.Close(new SnapshotChoice(null));
-        window.Opened += (_, _) => close.Focus();
-
-        SnapshotChoice? choice = await ShowModalAsync<SnapshotChoice?>(window, HelpTopic.Backups);
-        // CanOpenVaultTool is checked only after the modal closes, so state that changed while the
-        // dialog was open still applies.
-        if (choice is not null && CanOpenVaultTool)
-            await RunAsync(() => OpenCloudBackupVersionAsync(
-                version.Filename,
-                version.PlainSize,
-                version.TimestampName,
-                encrypted));
-    }
-
-    private async Task ChooseSnapshotAsync(
-        VaultData snapshot,
-        VaultBackups.Version version,
-        byte[] encrypted)
-    {
-        var content = new Grid
-        {
-            RowDefinitions = new RowDefinitions("Auto,*,Auto"),
-            RowSpacing = 10
-        };
-        var window = CreateToolWindow("Sicherung ansehen", 670, 480, content);
-        var list = new ListBox
-        {
-            ItemsSource = snapshot.Entries.OrderBy(
-                entry => entry.Title,
-                StringComparer.CurrentCultureIgnoreCase).ToArray()
-        };
-        var close = new Button { Content = "Schließen", IsCancel = true };
-        var openVersion = new Button { Content = "Als Tresorkopie öffnen…" };
-        var recover = new Button
-        {
-            Content = "Eintrag als Kopie übernehmen",
-            IsEnabled = false
-        };
-        recover.Classes.Add("primary");
-        Entry? selected;
-        close.Click += (_, _) => window.Close(null);
-        openVersion.Click += (_, _) => window.Close(new SnapshotChoice(null));
-        // There are three outcomes: null means closed, a choice with an entry means recover that
-        // entry, and a choice with a null entry means open the whole version.
-        recover.Click += (_, _) => window.Close(new SnapshotChoice(list.SelectedItem as Entry));
-        list.SelectionChanged += (_, _) =>
-        {
-            recover.IsEnabled = list.SelectedItem is Entry;
-        };
-
-        var dialogButtons = DialogButtons(close, recover);
-        // Index 1 puts this button after the first child DialogButtons added, so it sits between
-        // close and recover.
-        dialogButtons.Children.Insert(1, openVersion);
-        Grid.SetRow(list, 1);
-        Grid.SetRow(dialogButtons, 2);
-        content.Children.Add(ToolDescription(
-            $"Sicherung vom {version}. Übernommene Einträge werden als neue Einträge gespeichert."));
-        content.Children.Add(list);
-        content.Children.Add(dialogButtons);
-        SnapshotChoice? selectedChoice = await ShowModalAsync<SnapshotChoice?>(window, HelpTopic.Backups);
-        // Nothing happens if cipher is null when the dialog returns.
-        if (selectedChoice is not null && cipher is not null)
-        {
-            selected = selectedChoice.Entry;
-            // A chosen entry in a non-writable vault does nothing. It does not fall through to
-            // opening the version, because the else branch needs a null entry.
-            if (selected is not null && Writable)
-                await RunAsync(async () =>
-                {
-                    PrepareCloudBackupPasteImport(
-                        remoteVersionPaths,
-                        version.Filename,
-                        encrypted);
-                    await ImportEntryAsync(
-                        snapshot,
-                        selected,
-                        blockedRecipient: await CloudProfileRecipientAsync(),
-                        recipientScopeTokens: await CloudScopeTokensAsync());
-                });
-            else if (selectedChoice.Entry is null)
-                await RunAsync(() => OpenCloudBackupVersionAsync(
-                    version.Filename,
-                    version.PlainSize,
-                    version.TimestampName,
-                    encrypted));
-        }
-    }
-
     private async void PreviewSelectedImageAttachmentAsync()
     {
         // Only one modal is allowed at a time. Without a selected image attachment there is
@@ -137,7 +27,7 @@ public sealed partial class MainWindow
         Bitmap? bitmap = null;
         await RunAsync(() =>
         {
-            bitmap = DecodeImageAttachment(selected.File.Data);
+            bitmap = EntryImageDecoder.Preview(selected.Image);
             return Task.CompletedTask;
         });
 
@@ -210,13 +100,13 @@ public sealed partial class MainWindow
                 // child control marked them handled.
                 if (eventArgs.Key is not (Key.Escape or Key.F1)) return;
                 // A modal box is not closed here on Escape.
-                if (eventArgs.Key == Key.Escape && box.IsModal) return;
+                if (eventArgs.Key == Key.Escape && box.IsDialog) return;
                 if (eventArgs.Key == Key.F1 && helpTopic is null) return;
                 // Closing or opening help is posted, so it happens after this key event finishes
                 // routing.
                 Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                 {
-                    if (eventArgs.Key == Key.Escape && !box.IsModal) box.Close();
+                    if (eventArgs.Key == Key.Escape && !box.IsDialog) box.Close();
                     else if (eventArgs.Key == Key.F1) new HelpWindow(helpTopic.Value).Show(box);
                 });
             },
@@ -226,9 +116,9 @@ public sealed partial class MainWindow
         // reach it.
         box.AddHandler(
             PointerPressedEvent,
-            (_, eventArgs) => eventArgs.Source
-                .FindSelfOrAncestorOfType<TopLevel>()
-                ?.FocusFromUserInterface(NavigationMethod.Unspecified),
+            (_, eventArgs) => (eventArgs.Source as Visual)
+                ?.FindAncestorOfType<TopLevel>(true)
+                ?.Focus(NavigationMethod.Unspecified),
             RoutingStrategies.Tunnel,
             handledEventsToo: true);
         // A HelpWindow gets no help shortcut of its own. Dialogs without a topic fall back to

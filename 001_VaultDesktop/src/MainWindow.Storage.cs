@@ -20,13 +20,6 @@ using SysEnvironment = System.Environment;
 
 namespace Vault.Desktop;
 public sealed partial class MainWindow {
-    /// <summary>
-    /// Completion of the current vault transaction is awaited inside RunAsync.
-    /// </summary>
-    async void Lock() {
-        await RunAsync(async () => await VaultTransaction.Current.AsTask());
-    }
-
     async Task LockAsync(string message) {
         // A vault that is already locked (cipher null) or busy is left untouched, so a second call
         // does nothing.

@@ -8,7 +8,7 @@ public sealed partial class MainWindow {
         if (!CanOpenVaultTool) return;
         PasswordFinding[]? findings = null;
         // findings stays null when the check throws or does not finish.
-        await RunAsync(async () => findings = await FindPasswordIssuesAsync());
+        await RunAsync(async () => findings = await Task.Run(() => VaultPasswordCheck.Analyze(data)));
         // The vault may lock while the check runs.
         if (findings is null || cipher is null) return;
         // With no findings the list is hidden and only the description shows.

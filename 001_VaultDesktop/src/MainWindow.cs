@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Window
     private Size normalWindowSize;
     private bool maximizedWindow;
     private string? pendingLaunchFile;
-    private readonly TemplateLibrary templateLibrary = TemplateLibrary.Default();
+    private readonly TemplateLibrary templateLibrary;
     private TemplateLibrary.Snapshot portableTemplates;
     private TemplateEditorPane templateEditor;
     /// <summary>

@@ -19,9 +19,16 @@ internal sealed class OneDriveSession(IPublicClientApplication application, IAcc
 
     internal string? AccountName => account?.Username;
 
+    /// <summary>
+    /// The cache as serialized after sign-in. MSAL serializes only inside a cache notification.
+    /// </summary>
+    private byte[] signedIn = [];
+
     internal static async Task<OneDriveSession> SignInAsync(Guid clientId, CancellationToken cancellationToken)
     {
         IPublicClientApplication application = BuildApplication(clientId);
+        byte[] state = [];
+        application.UserTokenCache.SetAfterAccess(args => state = args.TokenCache.SerializeMsalV3());
         // Sign-in uses the system browser rather than an embedded view. SelectAccount always shows
         // the account picker, even when a session exists.
         AuthenticationResult result = await application
@@ -34,12 +41,12 @@ internal sealed class OneDriveSession(IPublicClientApplication application, IAcc
             throw new IOException("Microsoft hat kein Konto für die OneDrive-Verbindung zurückgegeben.");
         }
 
-        return new OneDriveSession(application, result.Account);
+        return new OneDriveSession(application, result.Account) { signedIn = state };
     }
 
     internal byte[] ExportRememberedLogin()
     {
-        return application.UserTokenCache.SerializeMsalV3();
+        return signedIn;
     }
 
     /// <summary>Übernimmt die von Token-Erwerb und Erneuerung geänderte Anmeldung in die verschlüsselte Datei.</summary>
@@ -62,8 +69,12 @@ internal sealed class OneDriveSession(IPublicClientApplication application, IAcc
         {
             IPublicClientApplication application = BuildApplication(clientId);
             // The true argument clears existing cache contents, so the payload fully replaces
-            // them.
-            application.UserTokenCache.DeserializeMsalV3(payload, true);
+            // them. MSAL loads it on the first cache access; later accesses keep their own state.
+            byte[]? pending = payload;
+            application.UserTokenCache.SetBeforeAccess(args =>
+            {
+                if (Interlocked.Exchange(ref pending, null) is { } state) args.TokenCache.DeserializeMsalV3(state, true);
+            });
             // Das Konto wird beim ersten Tokenabruf aus dem Cache ermittelt.
             return new OneDriveSession(application, null);
         }

@@ -164,13 +164,13 @@ public sealed partial class TemplateEditorPane : UserControl
         var masked = new CheckBox
         {
             IsChecked = field.IsSecret,
-            IsEnabled = field.Kind != EntryFieldKind.Secret && (!fieldsInUse || !field.WasSecret),
+            IsEnabled = field.Kind != EntryFieldKind.Password && (!fieldsInUse || !field.WasSecret),
             VerticalAlignment = VerticalAlignment.Center
         };
         var remove = new Button { Content = "×", IsEnabled = !fieldsInUse, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
         ToolTip.SetTip(remove, fieldsInUse ? "In diesem Feld ist noch ein Wert gespeichert." : "Feld entfernen");
         ToolTip.SetShowOnDisabled(remove, true);
-        ToolTip.SetTip(masked, field.Kind == EntryFieldKind.Secret ? "Passwortfelder sind immer verdeckt." : null);
+        ToolTip.SetTip(masked, field.Kind == EntryFieldKind.Password ? "Passwortfelder sind immer verdeckt." : null);
         ToolTip.SetShowOnDisabled(masked, true);
         AutomationProperties.SetName(label, "Feldname");
         AutomationProperties.SetName(masked, "Feld verdecken");
@@ -223,7 +223,7 @@ public sealed partial class TemplateEditorPane : UserControl
         {
             suggestedLabel = label + " " + suffix;
         }
-        var newField = new FieldDraft(new EntryField(Guid.NewGuid().ToString("N"), suggestedLabel, kind == EntryFieldKind.Secret, kind != EntryFieldKind.Secret && kind != EntryFieldKind.Url) { Kind = kind });
+        var newField = new FieldDraft(new EntryField(Guid.NewGuid().ToString("N"), suggestedLabel, kind == EntryFieldKind.Password, kind != EntryFieldKind.Password && kind != EntryFieldKind.Url) { Kind = kind });
         template.Fields.Add(newField);
         var row = CreateFieldRow(template, newField);
         FieldsList.Children.Add(row);

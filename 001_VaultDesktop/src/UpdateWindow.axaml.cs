@@ -84,6 +84,18 @@ sealed partial class UpdateWindow : Window
         });
     }
 
+    void ShowRelease(UpdateRelease found)
+    {
+        release = found;
+        UpdateStatus.Text = $"Version {found.Version.ToString(3)} ist verfügbar.";
+        // The in-app update needs a setup that supports it and a known edition of this copy.
+        ManagedActions.IsVisible = found.ManagedSetup && edition is not null;
+        Apply.Content = edition == UpdateEdition.Portable ? "Portable Ausgabe aktualisieren" : "Update installieren";
+        Setup.Content = $"Windows-Setup herunterladen ({Size(found.Setup)})";
+        Portable.Content = $"Portables ZIP herunterladen ({Size(found.Portable)})";
+        Packages.IsVisible = true;
+    }
+
     async void ApplyClicked(object? sender, RoutedEventArgs e)
     {
         if (release is not { ManagedSetup: true } available ||
