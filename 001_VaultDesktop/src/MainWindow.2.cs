@@ -318,6 +318,10 @@ public sealed partial class MainWindow : Window
             ?? NextcloudSession.ServerForVault(cloudSettings.Nextcloud.Address)?.AbsoluteUri;
         ThemeSwitch.IsChecked = !preferences.IsLightTheme();
         StorageMode.ItemsSource = StorageChoice.All;
+        StorageMode.ItemTemplate = StorageChoiceTemplate;
+        EntryList.ItemTemplate = EntryItemTemplate;
+        EntryImages.ItemTemplate = ImageAttachmentTemplate;
+        EntryAttachments.ItemTemplate = FileAttachmentTemplate;
         StorageMode.SelectedItem = StorageChoice.File;
         PasswordEye.Connect(MasterPassword, MasterPasswordEye, "Masterpasswort");
         PasswordEye.Connect(ConfirmPassword, ConfirmPasswordEye, "Wiederholtes Masterpasswort");
