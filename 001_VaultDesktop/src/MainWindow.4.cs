@@ -181,6 +181,8 @@ public sealed partial class MainWindow : Window
         finally
         {
             busy = false;
+            // Work that changed the vault refreshed the menus while busy still disabled them.
+            UpdateMenuState();
         }
     }
 
@@ -291,9 +293,20 @@ public sealed partial class MainWindow : Window
             }
             byte[] keyFile = newKeyPath is null ? [] : await KeyFile.ReadAsync(newKeyPath);
             Status("Tresor wird gespeichert …", false);
-            var (replacement, encrypted, identity) = await Task.Run(() => addKeyFile
-                ? VaultCipher.AddKeyFile(savedBytes, change.Current, keyFile, newKeyPath!)
-                : VaultCipher.ChangePassword(savedBytes, change.Current, change.New, keyFile, newKeyPath));
+            (VaultCipher Cipher, byte[] Payload, string BackupIdentity) changed;
+            try
+            {
+                changed = await Task.Run(() => addKeyFile
+                    ? VaultCipher.AddKeyFile(savedBytes, change.Current, keyFile, newKeyPath!)
+                    : VaultCipher.ChangePassword(savedBytes, change.Current, change.New, keyFile, newKeyPath));
+            }
+            catch (CryptographicException)
+            {
+                // A wrong current password fails the decryption; the key file made for it goes again.
+                if (addKeyFile) File.Delete(newKeyPath!);
+                throw new VaultAuthenticationException("Das bisherige Masterpasswort ist falsch.");
+            }
+            var (replacement, encrypted, identity) = changed;
             var backupCreated = await TryBackupAsync();
             string nextRevision;
             try

@@ -476,7 +476,7 @@ public sealed partial class MainWindow : Window
             new("all", AllCategories.Name),
             new("uncategorized", NoCategory.Name),
         };
-        choices.AddRange(VaultCategories().Where(category => category.View == EntryView.Category)
+        choices.AddRange(VaultCategories().Where(category => category.View == EntryView.Category && category.Id is not null)
             .Select(category => new SettingsWindow.StartupViewChoice(category.Id!.Value.ToString("D"), category.Name)));
         string saved = preferences.GetStartupView();
         // A saved category that no longer exists stays listed, so opening settings does not

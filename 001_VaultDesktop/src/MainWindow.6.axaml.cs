@@ -79,11 +79,11 @@ public sealed partial class MainWindow : Window
             description.Text = $"{candidates.Length} Zeilen · {kept} importierbar · {duplicateCount} mögliche Duplikate";
             // Only the first 100 rows are previewed, but the counts above and the import itself
             // cover all rows.
-            preview.ItemsSource = candidates.Take(100).Select(candidate => new Avalonia.Controls.Documents.InlineCollection
+            preview.ItemsSource = candidates.Take(100).Select(candidate => new TextBlock { Inlines = new Avalonia.Controls.Documents.InlineCollection
             {
                 new Avalonia.Controls.Documents.Run($"{candidate.Entry.Title.Trim()} · {FormatUrl(candidate.Entry.Fields.GetValueOrDefault("url", ""))} · "),
                 candidate.Duplicate ? new Avalonia.Controls.Documents.Run("Duplikat") { Foreground = StatusWarning, FontWeight = FontWeight.SemiBold } : new Avalonia.Controls.Documents.Run("Neu") { Foreground = StatusPositive }
-            }).ToArray();
+            } }).ToArray();
             // Import stays disabled when nothing would be imported, such as when every row is a
             // duplicate and the checkbox is off.
             accept.IsEnabled = kept > 0;
