@@ -483,8 +483,8 @@ internal sealed class DesktopPreferences
             {
                 return null;
             }
-            try { return restore(data); }
-            finally { CryptographicOperations.ZeroMemory(data); }
+            // The restored session may keep the bytes (OneDrive reads them at its first cache access).
+            return restore(data);
         }
 
         internal bool Forget()

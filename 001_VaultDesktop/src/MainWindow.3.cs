@@ -185,11 +185,19 @@ public sealed partial class MainWindow
                 // The key file generated in create mode, if any, protects the new vault.
                 openedKeyPath = keyPath;
                 keyFile = openedKeyPath is null ? null : await KeyFile.ReadAsync(openedKeyPath);
-                opened = VaultCipher.Create(password, keyFile);
+                opened = await Task.Run(() => VaultCipher.Create(password, keyFile));
                 openedData = VaultData.Empty;
-                encrypted = await Task.Run(() => opened.Encrypt(openedData, openedKeyPath));
-                // No expected revision: a store refuses to write over an existing vault.
-                openedRevision = await currentStore.WriteAsync(encrypted, null);
+                try
+                {
+                    encrypted = await Task.Run(() => opened.Encrypt(openedData, openedKeyPath));
+                    // No expected revision: a store refuses to write over an existing vault.
+                    openedRevision = await currentStore.WriteAsync(encrypted, null);
+                }
+                catch
+                {
+                    opened.Dispose();
+                    throw;
+                }
             }
             else
             {
@@ -238,7 +246,6 @@ public sealed partial class MainWindow
             PlaceTemplateEditor();
             RefreshLists(StartupCategory(), null);
             UpdateBrowserListener();
-            UpdateMenuState();
             MarkActive();
             Status(helloMessage ?? templateMessage ?? (creating ? "Tresor erstellt." : autoOpen is null ? "Tresor geöffnet." : "Tresor automatisch geöffnet."), helloMessage is not null);
         });

@@ -61,7 +61,16 @@ public sealed partial class MainWindow : Window
         // The write is checked against the revision last read or written. revision, lastEncrypted
         // and data change only after WriteAsync returns, so a failed write leaves them describing
         // the file still on disk.
-        var nextRevision = await target.WriteAsync(encrypted, revision);
+        string nextRevision;
+        try
+        {
+            nextRevision = await target.WriteAsync(encrypted, revision);
+        }
+        catch (VaultConflictException)
+        {
+            await OfferRoomReloadAsync();
+            throw;
+        }
         revision = nextRevision;
         lastEncrypted = encrypted;
         data = updated;
@@ -163,10 +172,6 @@ public sealed partial class MainWindow : Window
         catch (Exception error) when (IsUserCancelledCloudAccess(error))
         {
             Status(CloudAccessCanceledMessage, false);
-        }
-        catch (VaultConflictException) when (cipher is not null)
-        {
-            await OfferRoomReloadAsync();
         }
         catch (Exception error) when (IsExpectedStorageError(error) || IsClipboardError(error))
         {
@@ -280,7 +285,8 @@ public sealed partial class MainWindow : Window
         // A new key file is written where the user chooses.
         // With no new key file chosen, the current one stays part of the credentials.
         var newKeyPath = addKeyFile ? await PickAsync(KeyFileType, "tresor.pvkey", true) : activeKeyFilePath;
-        if (addKeyFile && newKeyPath is null)
+        // The picker awaits the user too; a vault locked meanwhile drops the change.
+        if (addKeyFile && newKeyPath is null || !ReferenceEquals(cipher, currentCipher))
         {
             return;
         }
@@ -315,9 +321,10 @@ public sealed partial class MainWindow : Window
                 // open is not silently overwritten.
                 nextRevision = await target.WriteAsync(encrypted, expectedRevision);
             }
-            catch
+            catch (Exception error)
             {
                 replacement.Dispose();
+                if (error is VaultConflictException) await OfferRoomReloadAsync();
                 throw;
             }
             revision = nextRevision;
@@ -343,7 +350,6 @@ public sealed partial class MainWindow : Window
                 message = "Tresor gespeichert. Die automatische Sicherung konnte nicht erstellt werden.";
             }
             Status(message, !backupCreated);
-            UpdateMenuState();
         });
     }
 
@@ -703,21 +709,22 @@ public sealed partial class MainWindow : Window
         ConnectCloud.IsEnabled = (!UsingGoogleDrive || preferences.GetGoogleDriveRegistration() is not null) &&
             (!UsingProtonDrive || ProtonDriveCli.IsAvailable(preferences.RootDirectory)) &&
             (!UsingRegisteredCloud || preferences.GetBrowserRegistration(CurrentStorage) is not null);
-        ConnectCloud.Content = $"Bei {CloudLoginName} anmelden";
+        ConnectCloud.Content = VaultResources.SignInToText(CloudLoginName);
         DisconnectCloud.IsVisible = CloudConnected;
-        DisconnectCloud.Content = UsingProtonDrive ? "Von Proton Drive CLI abmelden" :
-            "Verbindung trennen";
+        DisconnectCloud.Content = UsingProtonDrive ? VaultResources.SignOutProtonDriveLabel :
+            UsingRegisteredCloud ? VaultResources.DisconnectOAuthLabel :
+            VaultResources.DisconnectLabel;
         CloudConnectionLabel.Text = UsingOneDrive && CloudConnected && oneDriveSession?.AccountName is { Length: > 0 } accountName ?
             $"Verbunden als {accountName}" :
             CloudConnected ? HasSavedLogin(CurrentStorage) ? $"Mit {CloudName} verbunden. Anmeldung gespeichert." :
             UsingProtonDrive ? "Mit Proton Drive verbunden. Abmelden beendet auch die Anmeldung in der Proton Drive CLI." :
             $"Mit {CloudName} verbunden." :
-            UsingGoogleDrive && !ConnectCloud.IsEnabled ? "Für diese Ausgabe fehlt die Google-Drive-App-Registrierung." :
+            UsingGoogleDrive && !ConnectCloud.IsEnabled ? VaultResources.GoogleDriveNotRegistered :
             UsingRegisteredCloud && !ConnectCloud.IsEnabled ? $"Für {CloudName} fehlt die lokale App-Registrierung." :
-            UsingProtonDrive && !ProtonDriveCli.IsSupported ? "Proton Drive wird auf diesem System nicht unterstützt." :
-            UsingProtonDrive && !ConnectCloud.IsEnabled ? "Die passende Proton Drive CLI fehlt im Unterordner ProtonDrive." :
-            UsingProtonDrive ? "Die Proton Drive CLI öffnet die Anmeldung im Browser." :
-            UsingNextcloud ? "Gib die HTTPS-Adresse deiner Nextcloud ein und bestätige den Zugriff im Browser." : $"Die Anmeldung öffnet {CloudLoginName} im Standardbrowser.";
+            UsingProtonDrive && !ProtonDriveCli.IsSupported ? VaultResources.ProtonDriveUnsupported :
+            UsingProtonDrive && !ConnectCloud.IsEnabled ? VaultResources.ProtonDriveCliMissing :
+            UsingProtonDrive ? VaultResources.ProtonDriveBrowserSignInText :
+            UsingNextcloud ? VaultResources.NextcloudConnectionText : $"Die Anmeldung öffnet {CloudLoginName} im Standardbrowser.";
         VaultCredentials.IsVisible = !UsingDirectCloud || CloudConnected;
         AccessButton.IsEnabled = VaultCredentials.IsVisible;
         UpdateHelloControls();

@@ -10,12 +10,10 @@ namespace Vault.Desktop;
 /// of the program folder. The program keeps its own login; each call starts it once with the
 /// given arguments and collects its exit code, output and error text.
 /// </summary>
-internal sealed class ProtonDriveCli : IAsyncDisposable
+internal sealed class ProtonDriveCli
 {
     private const string FolderName = "ProtonDrive";
     private readonly string program;
-    // Cancelled on dispose, so commands still running end and later ones do not start.
-    private readonly CancellationTokenSource closed = new();
     // The program keeps one login for all calls, so its commands run one at a time.
     private readonly SemaphoreSlim gate = new(1, 1);
 
@@ -66,9 +64,8 @@ internal sealed class ProtonDriveCli : IAsyncDisposable
 
     internal async Task<ProtonDriveCommandResult> RunAsync(string[] args, CancellationToken cancellationToken)
     {
-        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, closed.Token);
-        await gate.WaitAsync(cancellation.Token).ConfigureAwait(false);
-        try { return await StartAsync(args, cancellation.Token).ConfigureAwait(false); }
+        await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try { return await StartAsync(args, cancellationToken).ConfigureAwait(false); }
         finally { gate.Release(); }
     }
 
@@ -111,17 +108,6 @@ internal sealed class ProtonDriveCli : IAsyncDisposable
         }
         return new ProtonDriveCommandResult(process.ExitCode,
             await output.ConfigureAwait(false), await error.ConfigureAwait(false));
-    }
-
-    /// <summary>
-    /// Ends a running command and waits until its program has exited. The gate is kept, so no
-    /// command runs afterwards.
-    /// </summary>
-    public async ValueTask DisposeAsync()
-    {
-        if (closed.IsCancellationRequested) return;
-        await closed.CancelAsync().ConfigureAwait(false);
-        await gate.WaitAsync().ConfigureAwait(false);
     }
 
     private static string ProgramPath(string root) =>

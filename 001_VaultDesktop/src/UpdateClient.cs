@@ -47,12 +47,13 @@ internal sealed class UpdateClient : IDisposable
         UpdateRelease release;
         try
         {
-            var signed = JsonSerializer.Deserialize<SignedOffer>(response, Json)!;
+            // A JSON null reads as no offer and counts as an invalid one.
+            var signed = JsonSerializer.Deserialize<SignedOffer>(response, Json) ?? throw new JsonException();
             if (!publicKey.VerifyData(signed.Offer, signed.Signature, HashAlgorithmName.SHA256))
             {
                 throw new InvalidDataException("Das Updateangebot ist nicht gültig signiert.");
             }
-            release = JsonSerializer.Deserialize<UpdateRelease>(signed.Offer, Json)!;
+            release = JsonSerializer.Deserialize<UpdateRelease>(signed.Offer, Json) ?? throw new JsonException();
         }
         catch (JsonException)
         {

@@ -88,20 +88,10 @@ public sealed class BoxVaultStore : IVaultStore
         var file = new ByteArrayContent(bytes);
         file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
         body.Add(file, "file", VaultName);
-        using var request = new HttpRequestMessage(HttpMethod.Post,
-            new Uri(Upload, expected is null ? "content" : Uri.EscapeDataString(expected[0]) + "/content"))
-        {
-            Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) },
-            Content = body
-        };
-        if (expected is not null) request.Headers.TryAddWithoutValidation("If-Match", expected[1]);
-        using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct)
-            .ConfigureAwait(false);
-
-        // 412 is a changed etag, 409 an existing vault on create, 404 a vault removed meanwhile.
-        if (response.StatusCode is HttpStatusCode.PreconditionFailed or HttpStatusCode.Conflict
-            || response.StatusCode == HttpStatusCode.NotFound && expected is not null)
-            throw new VaultConflictException();
+        using var response = await http.SendAsync(HttpMethod.Post,
+            new Uri(Upload, expected is null ? "content" : Uri.EscapeDataString(expected[0]) + "/content"),
+            token, ct, body, expected?[1]).ConfigureAwait(false);
+        CloudVaultHttp.CheckWriteConflict(response, expected is not null);
         http.EnsureSuccess(response);
         var result = await http.ReadJsonAsync<Page>(response, ct).ConfigureAwait(false);
         if (result.Entries is not { Length: 1 })

@@ -48,17 +48,32 @@ internal sealed class CloudVaultHttp(string serviceName, HttpClient client)
         return await BoundedStream.ReadAsync(stream, VaultMetadata.MaximumVaultBytes, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>Sends with the bearer token; only the headers are awaited.</summary>
+    /// <summary>
+    /// Sends with the bearer token, and with If-Match when a revision is given; only the headers
+    /// are awaited.
+    /// </summary>
     internal async Task<HttpResponseMessage> SendAsync(HttpMethod method, Uri uri, string token,
-        CancellationToken cancellationToken, HttpContent? body = null)
+        CancellationToken cancellationToken, HttpContent? body = null, string? ifMatch = null)
     {
         using var request = new HttpRequestMessage(method, uri)
         {
             Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) },
             Content = body
         };
+        if (ifMatch is not null) request.Headers.TryAddWithoutValidation("If-Match", ifMatch);
         return await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
             .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// 412 is a changed revision, 409 an existing vault on create, 404 on an update a vault
+    /// removed meanwhile: each means the stored vault is not the one the write expected.
+    /// </summary>
+    internal static void CheckWriteConflict(HttpResponseMessage response, bool updating)
+    {
+        if (response.StatusCode is HttpStatusCode.PreconditionFailed or HttpStatusCode.Conflict
+            || response.StatusCode == HttpStatusCode.NotFound && updating)
+            throw new VaultConflictException();
     }
 
     internal void EnsureSuccess(HttpResponseMessage response)

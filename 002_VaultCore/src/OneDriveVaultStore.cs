@@ -74,22 +74,12 @@ public sealed class OneDriveVaultStore : IVaultStore
 
         // A null revision creates the vault and fails if one exists; otherwise If-Match lets the
         // upload pass only while the stored eTag still equals expectedRevision.
-        using var request = new HttpRequestMessage(HttpMethod.Put, expectedRevision is null
+        using var body = new ByteArrayContent(bytes);
+        body.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+        using var response = await http.SendAsync(HttpMethod.Put, expectedRevision is null
             ? new Uri(Content + "?@microsoft.graph.conflictBehavior=fail")
-            : Content)
-        {
-            Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) },
-            Content = new ByteArrayContent(bytes)
-        };
-        request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-        if (expectedRevision is not null) request.Headers.TryAddWithoutValidation("If-Match", expectedRevision);
-        using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct)
-            .ConfigureAwait(false);
-
-        // 412 is a changed eTag, 409 an existing vault on create, 404 a vault removed meanwhile.
-        if (response.StatusCode is HttpStatusCode.PreconditionFailed or HttpStatusCode.Conflict
-            || response.StatusCode == HttpStatusCode.NotFound && expectedRevision is not null)
-            throw new VaultConflictException();
+            : Content, token, ct, body, expectedRevision).ConfigureAwait(false);
+        CloudVaultHttp.CheckWriteConflict(response, expectedRevision is not null);
         http.EnsureSuccess(response);
         return GetRevision(await http.ReadJsonAsync<DriveItem>(response, ct).ConfigureAwait(false));
     }
