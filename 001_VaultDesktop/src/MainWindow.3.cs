@@ -217,8 +217,11 @@ public sealed partial class MainWindow
                     // Every failed attempt extends the backoff, including a cancelled or rejected
                     // login prompt.
                     unlockBackoff.Fail();
-                    // A wrong password or key file makes the decryption fail.
-                    if (error is CryptographicException) throw new VaultAuthenticationException("Masterpasswort oder Schlüsseldatei ist falsch.");
+                    // A wrong password or key file makes the decryption fail; with Windows Hello, a
+                    // stored unlock key that no longer fits.
+                    if (error is CryptographicException) throw new VaultAuthenticationException(useHello
+                        ? "Windows Hello konnte den Tresor nicht entsperren. Verwende dein Masterpasswort."
+                        : "Masterpasswort oder Schlüsseldatei ist falsch.");
                     throw;
                 }
             }

@@ -8,7 +8,7 @@ internal static class VaultResources
     internal static string SignInToText(string service) => $"Bei {service} anmelden";
 
     internal const string SignOutProtonDriveLabel = "Von Proton Drive CLI abmelden";
-    internal const string DisconnectOAuthLabel = "Zugriff widerrufen und trennen";
+    internal const string DisconnectOAuthLabel = "Abmelden";
     internal const string DisconnectLabel = "Verbindung trennen";
     internal const string GoogleDriveNotRegistered = "Für diese Ausgabe fehlt die Google-Drive-App-Registrierung.";
     internal const string ProtonDriveUnsupported = "Proton Drive wird auf diesem System nicht unterstützt.";
