@@ -32,24 +32,22 @@ internal static class WindowsBrowserExtension
         var directory = DesktopPreferences.Local.SettingsDirectory;
         Directory.CreateDirectory(directory);
 
-        var chromium = Path.Combine(directory, ChromiumHostFile);
-        File.WriteAllText(chromium, JsonSerializer.Serialize(new
+        // Chromium browsers name the allowed callers by origin, Firefox by extension id.
+        string WriteManifest(string file, string allowedKey, string allowed)
         {
-            name = BrowserMessaging.Name,
-            description = "Samabhash",
-            path = program,
-            type = "stdio",
-            allowed_origins = new[] { BrowserMessaging.ExtensionOrigin }
-        }));
-        var firefox = Path.Combine(directory, BrowserMessaging.FirefoxHostFile);
-        File.WriteAllText(firefox, JsonSerializer.Serialize(new
-        {
-            name = BrowserMessaging.Name,
-            description = "Samabhash",
-            path = program,
-            type = "stdio",
-            allowed_extensions = new[] { BrowserMessaging.FirefoxExtensionId }
-        }));
+            var manifest = Path.Combine(directory, file);
+            File.WriteAllText(manifest, JsonSerializer.Serialize(new Dictionary<string, object>
+            {
+                ["name"] = BrowserMessaging.Name,
+                ["description"] = "Samabhash",
+                ["path"] = program,
+                ["type"] = "stdio",
+                [allowedKey] = new[] { allowed }
+            }));
+            return manifest;
+        }
+        var chromium = WriteManifest(ChromiumHostFile, "allowed_origins", BrowserMessaging.ExtensionOrigin);
+        var firefox = WriteManifest(BrowserMessaging.FirefoxHostFile, "allowed_extensions", BrowserMessaging.FirefoxExtensionId);
 
         foreach (var key in ChromiumKeys)
         {
