@@ -271,7 +271,8 @@ public sealed partial class MainWindow : Window
             startupUpdate = await client.CheckAsync(UpdateWindow.Current, timeout.Token);
         }
         catch (Exception error) when (error is System.Net.Http.HttpRequestException or IOException
-            or OperationCanceledException or CryptographicException or JsonException or ArgumentException or FormatException)
+            or OperationCanceledException or CryptographicException or JsonException or ArgumentException or FormatException
+            or InvalidDataException)
         {
             // Without a reachable update server the program starts as usual.
         }

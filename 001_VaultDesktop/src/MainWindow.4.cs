@@ -204,6 +204,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private static bool IsExpectedStorageError(Exception error) =>
         error is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException
+            or InvalidDataException
             or NotSupportedException or System.Net.Http.HttpRequestException;
 
     /// <summary>

@@ -290,6 +290,7 @@ public sealed partial class MainWindow : Window
     {
         suggestedKeyFilePath = path;
         KeyPathInput.Text = path;
+        keyFileSuggestionCleared = false;
     }
 
     private void SelectKeyFile(string path)

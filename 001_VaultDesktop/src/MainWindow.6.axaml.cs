@@ -71,7 +71,16 @@ public sealed partial class MainWindow : Window
             static int Use(ComboBox combo) => combo.SelectedIndex switch { <= 0 => -1, var index => index - 1 };
             // Reassigned on each refresh so the accept handler always reads the candidates that
             // match the current mapping.
-            candidates = VaultCsvImport.Preview(table, new CsvMapping(Use(title), Use(url), Use(account), Use(password), Use(notes)), data.Entries);
+            try
+            {
+                candidates = VaultCsvImport.Preview(table, new CsvMapping(Use(title), Use(url), Use(account), Use(password), Use(notes)), data.Entries);
+            }
+            catch (InvalidDataException error)
+            {
+                // A value over the field limit in a mapped column: nothing can be imported.
+                Status(error.Message, true);
+                candidates = [];
+            }
             var duplicateCount = candidates.Count(candidate => candidate.Duplicate);
             // With the checkbox off, duplicates are excluded from the importable count, e.g. 50
             // rows with 8 duplicates gives 42.

@@ -88,6 +88,8 @@ public sealed partial class MainWindow : Window
         allow.Click += (_, _) => window.Close(accounts.SelectedItem);
         window.Opened += (_, _) => accounts.Focus();
         // Brings this window forward, since the request comes from the browser.
+        // A window hidden in the tray is shown first, as a dialog needs a visible owner.
+        if (!IsVisible) Show();
         Activate();
 
         // The token callback can run on any thread, so closing is posted to the UI thread.

@@ -102,6 +102,8 @@ public sealed partial class MainWindow
                 // A modal box is not closed here on Escape.
                 if (eventArgs.Key == Key.Escape && box.IsDialog) return;
                 if (eventArgs.Key == Key.F1 && helpTopic is null) return;
+                // Handled, so the help shortcut below does not open a second help window.
+                eventArgs.Handled = true;
                 // Closing or opening help is posted, so it happens after this key event finishes
                 // routing.
                 Avalonia.Threading.Dispatcher.UIThread.Post(() =>

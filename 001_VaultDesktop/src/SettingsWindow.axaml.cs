@@ -222,6 +222,13 @@ public sealed partial class SettingsWindow : Window
         AddHandler(TextBox.TextChangingEvent, ClearSaveStatus);
         ClipboardTimed.IsCheckedChanged += (_, _) => ClipboardMinutes.IsEnabled = ClipboardTimed.IsChecked == true;
         IdleLockEnabled.IsCheckedChanged += (_, _) => IdleLockMinutes.IsEnabled = IdleLockEnabled.IsChecked == true;
+        // While a number field's text is no number, it shows App.axaml's "Gib eine gültige Zahl ein.".
+        foreach (var field in new[] { IdleLockMinutes, ClipboardMinutes, BackupCount })
+            field.PropertyChanged += (_, e) =>
+            {
+                if (e.Property == NumericUpDown.TextProperty)
+                    DataValidationErrors.SetError(field, decimal.TryParse(field.Text, field.ParsingNumberStyle, field.NumberFormat, out decimal _) ? null : new FormatException());
+            };
         // These two handlers keep the rule that hiding on close requires the notification area.
         // Neither one triggers the other back, because each sets a value the other ignores.
         HideOnClose.IsCheckedChanged += (_, _) =>

@@ -55,7 +55,7 @@ public class MainWindowTests
         finally { Directory.Delete(root, true); }
     }
 
-    private static async Task Click(MainWindow window, Button button, Func<bool> done)
+    internal static async Task Click(MainWindow window, Button button, Func<bool> done)
     {
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         for (var waited = 0; !done(); waited += 50)
