@@ -12,7 +12,8 @@ namespace Vault.Tests.Desktop;
 public class MainWindowTests
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .With<Avalonia.Controls.Platform.IStorageProviderFactory>(new Picker());
 
     [AvaloniaFact]
     public async Task CreatesLocksAndOpensALocalVault()
@@ -55,7 +56,7 @@ public class MainWindowTests
         finally { Directory.Delete(root, true); }
     }
 
-    private static async Task Click(MainWindow window, Button button, Func<bool> done)
+    internal static async Task Click(MainWindow window, Button button, Func<bool> done)
     {
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         for (var waited = 0; !done(); waited += 50)

@@ -1,0 +1,49 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Vault.Core;
+using Vault.Desktop;
+
+namespace Vault.Tests.Desktop;
+
+public class VaultAccessJobTests
+{
+    [AvaloniaFact]
+    public async Task OpensTheVaultNamedAtStart()
+    {
+        using var h = await WindowHarness.CreateAsync();
+        h.Window.Close();
+        // A second settings folder, so nothing but the start file names the vault.
+        h.Window = new MainWindow(new DesktopPreferences(Path.Combine(h.Root, "neu")));
+        h.Window.QueueLaunchFile(h.Vault);
+        h.Window.Show();
+        Assert.Equal(h.Vault, h.Window.LocalPath.Text);
+        Assert.True(h.Window.OpenMode.IsChecked);
+        Assert.Equal("Tresordatei ausgewählt. Gib dein Masterpasswort ein.", h.Window.StatusLine.Text);
+        h.Window.MasterPassword.Text = WindowHarness.Password;
+        await h.Click(h.Window.AccessButton, () => h.Window.VaultPage.IsVisible);
+        Assert.Equal("Tresor geöffnet.", h.Window.StatusLine.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task ChangesTheMasterPasswordAndAddsAKeyFile()
+    {
+        using var h = await WindowHarness.CreateAsync();
+        var w = h.Window;
+        const string next = "Neues-Pferd-Batterie-43";
+        await h.Menu(w.ChangePasswordMenu, () => w.OwnedWindows.Count == 1);
+        var boxes = WindowHarness.All<TextBox>(await h.Owned());
+        boxes[0].Text = WindowHarness.Password;
+        boxes[1].Text = boxes[2].Text = next;
+        await h.Press("Masterpasswort ändern", () => w.StatusLine.Text == "Tresor gespeichert. Du kannst das neue Masterpasswort jetzt nutzen.");
+
+        var key = Path.Combine(h.Root, "tresor.pvkey");
+        Picker.Paths.Enqueue(key);
+        await h.Menu(w.AddKeyFileMenu, () => w.OwnedWindows.Count == 1);
+        WindowHarness.All<TextBox>(await h.Owned())[0].Text = next;
+        await h.Press("Speicherort auswählen…", () => w.StatusLine.Text == "Tresor gespeichert.");
+        Assert.True(VaultCipher.ReadHeader(File.ReadAllBytes(h.Vault)));
+
+        await h.LockAndOpenAsync(next, key);
+        Assert.Equal("Tresor geöffnet.", w.StatusLine.Text);
+    }
+}

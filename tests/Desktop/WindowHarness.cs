@@ -1,0 +1,140 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Controls.Platform;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Platform.Storage;
+using Vault.Desktop;
+
+namespace Vault.Tests.Desktop;
+
+/// <summary>
+/// A window over a new vault in its own temporary settings folder, driven like a user does.
+/// </summary>
+internal sealed class WindowHarness : IDisposable
+{
+    public const string Password = "Korrekt-Pferd-Batterie-42";
+    public readonly string Root = Directory.CreateTempSubdirectory("vault-jobs-").FullName;
+    public string Vault => Path.Combine(Root, "tresor.pvault");
+    public MainWindow Window = null!;
+
+    public static async Task<WindowHarness> CreateAsync()
+    {
+        var harness = new WindowHarness();
+        var window = harness.Restart();
+        window.CreateMode.IsChecked = true;
+        window.LocalPath.Text = harness.Vault;
+        window.MasterPassword.Text = window.ConfirmPassword.Text = Password;
+        await harness.Click(window.AccessButton, () => window.VaultPage.IsVisible);
+        return harness;
+    }
+
+    /// <summary>Closes the window if one is open and shows a new one on the same settings folder.</summary>
+    public MainWindow Restart()
+    {
+        Window?.Close();
+        Window = new MainWindow(new DesktopPreferences(Root));
+        Window.Show();
+        return Window;
+    }
+
+    public async Task LockAndOpenAsync(string password = Password, string? keyFile = null)
+    {
+        await Click(Window.LockButton, () => Window.AccessPage.IsVisible);
+        Window.OpenMode.IsChecked = true;
+        Window.LocalPath.Text = Vault;
+        if (keyFile is not null) Window.KeyPathInput.Text = keyFile;
+        Window.MasterPassword.Text = password;
+        await Click(Window.AccessButton, () => Window.VaultPage.IsVisible);
+    }
+
+    public Task Click(Button button, Func<bool> done) => MainWindowTests.Click(Window, button, done);
+
+    public async Task Until(Func<bool> done)
+    {
+        for (var waited = 0; !done(); waited += 50)
+        {
+            Assert.True(waited < 30_000, "Timed out; status: " + Window.StatusLine.Text);
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>Clicks a menu item and waits for its work to end.</summary>
+    public Task Menu(MenuItem item, Func<bool> done)
+    {
+        item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        return Until(done);
+    }
+
+    /// <summary>Clicks the menu item with this header under the given items (a template, a field kind).</summary>
+    public static void Choose(IEnumerable<object?>? items, string header) =>
+        items!.OfType<MenuItem>().Single(item => (item.Header as string) == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+    /// <summary>Waits for the newest window the main window owns (a dialog or tool window).</summary>
+    public async Task<Window> Owned()
+    {
+        await Until(() => Window.OwnedWindows.Count > 0);
+        return Window.OwnedWindows[^1];
+    }
+
+    /// <summary>Presses the button with this text in the newest owned window.</summary>
+    public async Task Press(string text, Func<bool> done)
+    {
+        Button(await Owned(), text).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        await Until(done);
+    }
+
+    public static Button Button(ILogical parent, string text) =>
+        parent.GetLogicalDescendants().OfType<Button>().First(button => button.Content as string == text);
+
+    public static T[] All<T>(ILogical parent) => parent.GetLogicalDescendants().OfType<T>().ToArray();
+
+    public void Dispose()
+    {
+        Window?.Close();
+        Directory.Delete(Root, true);
+    }
+}
+
+/// <summary>
+/// The file pickers of the headless windows: each pick takes the next queued path, an empty queue
+/// cancels. Registered through Avalonia's storage provider factory.
+/// </summary>
+internal sealed class Picker : IStorageProviderFactory
+{
+    public static readonly Queue<string> Paths = new();
+
+    public IStorageProvider CreateProvider(TopLevel topLevel) => Proxy.Create<IStorageProvider>(Answer);
+
+    private static object? Answer(string method) => method switch
+    {
+        "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(Paths.TryDequeue(out var path) ? [Item<IStorageFile>(path)] : []),
+        "SaveFilePickerAsync" => Task.FromResult(Paths.TryDequeue(out var path) ? Item<IStorageFile>(path) : null),
+        "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>(Paths.TryDequeue(out var path) ? [Item<IStorageFolder>(path)] : []),
+        "TryGetFolderFromPathAsync" => Task.FromResult<IStorageFolder?>(null),
+        _ when method.StartsWith("get_Can") => true,
+        _ => throw new NotSupportedException(method)
+    };
+
+    private static T Item<T>(string path) where T : class, IStorageItem => Proxy.Create<T>(method => method switch
+    {
+        "get_Name" => Path.GetFileName(path),
+        "get_Path" => new Uri(path),
+        "Dispose" => null,
+        _ => throw new NotSupportedException(method)
+    });
+
+    public class Proxy : DispatchProxy
+    {
+        private Func<string, object?> answer = null!;
+
+        public static T Create<T>(Func<string, object?> answer) where T : class
+        {
+            var proxy = Create<T, Proxy>();
+            ((Proxy)(object)proxy).answer = answer;
+            return proxy;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => answer(method!.Name);
+    }
+}
