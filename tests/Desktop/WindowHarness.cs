@@ -48,6 +48,9 @@ internal sealed class WindowHarness : IDisposable
         await Click(Window.AccessButton, () => Window.VaultPage.IsVisible);
     }
 
+    /// <summary>The titles in the entry list, in the order shown.</summary>
+    public string[] Titles => Window.EntryList.Items.OfType<Vault.Core.Entry>().Select(entry => entry.Title).ToArray();
+
     public Task Click(Button button, Func<bool> done) => MainWindowTests.Click(Window, button, done);
 
     public async Task Until(Func<bool> done)
@@ -67,7 +70,7 @@ internal sealed class WindowHarness : IDisposable
     }
 
     /// <summary>Clicks the menu item with this header under the given items (a template, a field kind).</summary>
-    public static void Choose(IEnumerable<object?>? items, string header) =>
+    public static void Choose(System.Collections.IEnumerable? items, string header) =>
         items!.OfType<MenuItem>().Single(item => (item.Header as string) == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 
     /// <summary>Waits for the newest window the main window owns (a dialog or tool window).</summary>
