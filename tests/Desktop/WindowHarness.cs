@@ -51,6 +51,20 @@ internal sealed class WindowHarness : IDisposable
     /// <summary>The titles in the entry list, in the order shown.</summary>
     public string[] Titles => Window.EntryList.Items.OfType<Vault.Core.Entry>().Select(entry => entry.Title).ToArray();
 
+    /// <summary>The names in the category list, and the selected one.</summary>
+    public string[] Categories => Window.CategoryList.Items.Select(Name).ToArray();
+    public string Category => Name(Window.CategoryList.SelectedItem);
+    private static string Name(object? option) => (string)option!.GetType().GetProperty("Name")!.GetValue(option)!;
+
+    /// <summary>Runs a change and waits until the vault has been written.</summary>
+    public async Task Saved(Action change)
+    {
+        Window.StatusLine.Text = "";
+        change();
+        await Until(() => Window.StatusLine.Text == "Tresor gespeichert." && Window.LockMenu.IsEnabled);
+        await Task.Delay(50);
+    }
+
     public Task Click(Button button, Func<bool> done) => MainWindowTests.Click(Window, button, done);
 
     public async Task Until(Func<bool> done)
