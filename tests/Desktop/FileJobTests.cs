@@ -21,7 +21,7 @@ public class FileJobTests
         await h.Click(w.ImportEntryImage, () => w.EntryImages.ItemCount == 1);
         Picker.Paths.Enqueue(attachment);
         await h.Click(w.ImportEntryAttachment, () => w.EntryAttachments.ItemCount == 1);
-        await h.Saved(() => w.SaveEntry.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent)));
+        await h.Saved(() => WindowHarness.Tap(w.SaveEntry));
 
         await h.LockAndOpenAsync();
         w.EntryList.SelectedIndex = 0;

@@ -101,6 +101,8 @@ internal sealed class WindowHarness : IDisposable
         await Until(done);
     }
 
+    public static void Tap(Button button) => button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+
     public static Button Button(ILogical parent, string text) =>
         parent.GetLogicalDescendants().OfType<Button>().First(button => button.Content as string == text);
 
