@@ -55,7 +55,7 @@ public class BoardJobTests
             w.MouseMove(grip + new Point(60, 40));
             w.MouseUp(grip + new Point(60, 40), MouseButton.Left);
         });
-        var blue = WindowHarness.All<Button>(((Flyout)card.CustomizeCard.Flyout!).Content as Avalonia.LogicalTree.ILogical)
+        var blue = WindowHarness.All<Button>((Control)((Flyout)card.CustomizeCard.Flyout!).Content!)
             .First(button => WindowHarness.All<TextBlock>(button).Any(text => text.Text == "Blau"));
         await h.Saved(() => blue.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent)));
         var (place, width, height, paper) = (card.BoardPosition, card.Width, card.Height, card.Paper.Background);

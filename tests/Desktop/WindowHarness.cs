@@ -41,6 +41,11 @@ internal sealed class WindowHarness : IDisposable
     public async Task LockAndOpenAsync(string password = Password, string? keyFile = null)
     {
         await Click(Window.LockButton, () => Window.AccessPage.IsVisible);
+        await OpenAsync(password, keyFile);
+    }
+
+    public async Task OpenAsync(string password = Password, string? keyFile = null)
+    {
         Window.OpenMode.IsChecked = true;
         Window.LocalPath.Text = Vault;
         if (keyFile is not null) Window.KeyPathInput.Text = keyFile;
@@ -111,6 +116,7 @@ internal sealed class WindowHarness : IDisposable
     public void Dispose()
     {
         Window?.Close();
+        Picker.Paths.Clear();
         Directory.Delete(Root, true);
     }
 }
