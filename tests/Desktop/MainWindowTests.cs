@@ -12,7 +12,8 @@ namespace Vault.Tests.Desktop;
 public class MainWindowTests
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .With<Avalonia.Controls.Platform.IStorageProviderFactory>(new Picker());
 
     [AvaloniaFact]
     public async Task CreatesLocksAndOpensALocalVault()
