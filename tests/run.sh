@@ -1,10 +1,20 @@
 #!/usr/bin/env bash
-# Builds and runs all tests: starts the WebDAV test server (tests/webdav-server.sh), runs the
-# xunit project and stops the server again. Needs Debian's apache2 and apache2-utils.
+# Builds and runs all tests: starts the WebDAV test server (tests/webdav-server.sh) and the cloud
+# stand-in (stubs/cloud), runs the xunit project and stops both again. Needs Debian's apache2,
+# apache2-utils, openssl, curl and python3.
 set -uo pipefail
 cd "$(dirname "$0")"
 read -r url dir < <(./webdav-server.sh) || { echo "The WebDAV test server did not start." >&2; exit 1; }
 trap 'kill "$(cat "$dir/httpd.pid")" 2>/dev/null' EXIT
+# The cloud stand-in (stubs/cloud) for Dropbox, Google Drive and OneDrive: an HTTPS proxy on
+# 127.0.0.1 with its own CA. Restore first, as the proxy serves only the stand-in's hosts.
+dotnet restore Vault.Tests.csproj >/dev/null || exit 1
+cloud=$(mktemp -d /tmp/vault-cloud-XXXX)
+python3 ../stubs/cloud/cloud_stub.py --dir "$cloud" --token-lifetime 60 >"$cloud/port" 2>"$cloud/log" &
+trap 'kill "$(cat "$dir/httpd.pid")" '$!' 2>/dev/null' EXIT
+for _ in $(seq 100); do [ -s "$cloud/port" ] && break; sleep 0.1; done
+export HTTPS_PROXY=http://127.0.0.1:$(cat "$cloud/port") NO_PROXY=127.0.0.1,localhost SSL_CERT_FILE=$cloud/bundle.pem \
+    VAULT_CLOUD_DIR=$cloud PATH=$PWD/../stubs/cloud:$PATH
 VAULT_WEBDAV_URL=$url dotnet test Vault.Tests.csproj "$@" 2>&1 | tee /tmp/vault-tests.log
 status=${PIPESTATUS[0]}
 # One plain closing line: "N passed, N failed".
