@@ -11,9 +11,9 @@ DIR keeps the certificates, clients.json (the stand-in's app registrations in th
 program's settings) and the accounts' files (DIR/accounts/<service>/<client>/<account>/).
 Prints the port when listening.
 """
-import argparse, base64, hashlib, html, json, os, re, secrets, socket, ssl, sys, threading, time, uuid
+import argparse, base64, hashlib, html, json, os, re, secrets, ssl, sys, threading, time, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import parse_qs, quote, unquote, urlencode, urlsplit
+from urllib.parse import parse_qs, unquote, urlencode, urlsplit
 
 sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
 import certs  # noqa: E402
