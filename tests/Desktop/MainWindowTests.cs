@@ -59,6 +59,11 @@ public class MainWindowTests
     internal static async Task Click(MainWindow window, Button button, Func<bool> done)
     {
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(window, done);
+    }
+
+    internal static async Task Until(MainWindow window, Func<bool> done)
+    {
         for (var waited = 0; !done(); waited += 50)
         {
             Assert.True(waited < 30_000, "Timed out; status: " + window.StatusLine.Text);

@@ -72,14 +72,7 @@ internal sealed class WindowHarness : IDisposable
 
     public Task Click(Button button, Func<bool> done) => MainWindowTests.Click(Window, button, done);
 
-    public async Task Until(Func<bool> done)
-    {
-        for (var waited = 0; !done(); waited += 50)
-        {
-            Assert.True(waited < 30_000, "Timed out; status: " + Window.StatusLine.Text);
-            await Task.Delay(50);
-        }
-    }
+    public Task Until(Func<bool> done) => MainWindowTests.Until(Window, done);
 
     /// <summary>Clicks a menu item and waits for its work to end.</summary>
     public Task Menu(MenuItem item, Func<bool> done)
