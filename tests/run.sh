@@ -23,6 +23,6 @@ export HTTPS_PROXY=http://127.0.0.1:$(cat "$cloud/port") NO_PROXY=127.0.0.1,loca
     VAULT_CLOUD_DIR=$cloud VAULT_NEXTCLOUD_URL=$ncurl PATH=$PWD/../stubs/cloud:$PATH
 VAULT_WEBDAV_URL=$url dotnet test Vault.Tests.csproj "$@" 2>&1 | tee "$cloud/tests.log"
 status=${PIPESTATUS[0]}
-# One plain closing line: "N passed, N failed".
+# One plain closing line: "N passed, N failed, N skipped".
 sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+), Skipped: +([0-9]+).*/\2 passed, \1 failed, \3 skipped/p' "$cloud/tests.log" | tail -1
 exit "$status"

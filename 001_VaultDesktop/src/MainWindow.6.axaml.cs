@@ -77,9 +77,13 @@ public sealed partial class MainWindow : Window
             }
             catch (InvalidDataException error)
             {
-                // A value over the field limit in a mapped column: nothing can be imported.
-                Status(error.Message, true);
+                // A value over the field limit in a mapped column: the dialog says so and nothing
+                // can be imported until the mapping changes.
+                description.Text = error.Message;
+                preview.ItemsSource = null;
+                accept.IsEnabled = false;
                 candidates = [];
+                return;
             }
             var duplicateCount = candidates.Count(candidate => candidate.Duplicate);
             // With the checkbox off, duplicates are excluded from the importable count, e.g. 50

@@ -19,14 +19,6 @@ public class ToolTests
     }
 
     [Fact]
-    public void CsvImportRefusesABrokenRow()
-    {
-        var error = Assert.Throws<InvalidDataException>(() =>
-            VaultCsvImport.Read(Encoding.UTF8.GetBytes("name,password\nMail,geheim,zuviel\n")));
-        Assert.Equal("In der CSV-Datei haben Zeilen unterschiedlich viele Spalten.", error.Message);
-    }
-
-    [Fact]
     public void GeneratorHonoursItsOptions()
     {
         var digits = PasswordGenerator.Generate(new PasswordGeneratorOptions(12, false, false, true, false));

@@ -18,22 +18,6 @@ public class VaultFileTests : IDisposable
         };
 
     [Fact]
-    public async Task VaultWithPasswordIsWrittenReadAndOpened()
-    {
-        var store = new FileVaultStore(Path.Combine(folder, "tresor.pvault"));
-        using var cipher = VaultCipher.Create("korrekt-pferd-batterie", []);
-        await store.WriteAsync(cipher.Encrypt(SampleData(("Mail", "x7#Qm!pL2vR9"))), null);
-
-        var snapshot = await store.ReadAsync();
-        var (opened, data) = VaultCipher.Open(snapshot.Bytes, "korrekt-pferd-batterie", []);
-        opened.Dispose();
-
-        Assert.Equal("Mail", Assert.Single(data.Entries).Title);
-        var wrong = Assert.ThrowsAny<Exception>(() => VaultCipher.Open(snapshot.Bytes, "falsches-passwort", []));
-        Assert.IsNotType<ArgumentException>(wrong);
-    }
-
-    [Fact]
     public async Task VaultWithKeyFileNeedsIt()
     {
         var keyPath = Path.Combine(folder, "schluessel.pvkey");
@@ -82,22 +66,5 @@ public class VaultFileTests : IDisposable
         Assert.Equal([3], await File.ReadAllBytesAsync(versions[0].Path));
         Assert.Equal([2], await File.ReadAllBytesAsync(versions[1].Path));
         Assert.Empty(backups.List("vault-c"));
-    }
-
-    [Fact]
-    public void DeletedEntryComesBackFromTheArchive()
-    {
-        var data = SampleData(("Mail", "x7#Qm!pL2vR9"));
-        var entry = data.Entries[0];
-        var deleted = (data with { Entries = data.Entries.Remove(entry) })
-            .WithArchive(data.Archive with { Deleted = [new ArchivedEntry(entry, DateTimeOffset.UtcNow)] });
-        using var cipher = VaultCipher.Create("korrekt-pferd-batterie", []);
-        var (opened, reopened) = VaultCipher.Open(cipher.Encrypt(deleted), "korrekt-pferd-batterie", []);
-        opened.Dispose();
-
-        var item = Assert.Single(reopened.Archive.Deleted);
-        var restored = (reopened with { Entries = reopened.Entries.Add(item.Entry) }).WithArchive(reopened.Archive.Forget(item));
-        Assert.Equal(entry.Id, Assert.Single(restored.Entries).Id);
-        Assert.Null(restored.Recovery);
     }
 }

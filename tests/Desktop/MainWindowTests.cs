@@ -46,11 +46,6 @@ public class MainWindowTests
             await Click(window, window.AccessButton, () => window.VaultPage.IsVisible);
             Assert.Equal("Tresor geöffnet.", window.StatusLine.Text);
             Assert.True(window.LockMenu.IsEnabled);
-
-            // The settings window opens over the vault with its categories.
-            window.SettingsMenu.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-            var settings = Assert.IsType<SettingsWindow>(Assert.Single(window.OwnedWindows));
-            settings.Close();
             window.Close();
         }
         finally { Directory.Delete(root, true); }

@@ -23,13 +23,20 @@ public class WindowMendTests
         Picker.Paths.Enqueue(csv);
         await h.Menu(w.ImportMenu, () => w.StatusLine.Text == "In der CSV-Datei haben Zeilen unterschiedlich viele Spalten.");
 
-        // A value over the field limit fails in the mapping dialog, which stays open with nothing to import.
+        // A value over the field limit is told in the mapping dialog, with nothing to import until that column is skipped.
         File.WriteAllText(csv, "title,url\nBank," + new string('x', 5000) + "\n");
         Picker.Paths.Enqueue(csv);
+        w.StatusLine.Text = "";
         await h.Menu(w.ImportMenu, () => w.OwnedWindows.Count == 1);
-        Assert.Equal("Eine CSV-Zeile enthält einen Wert, der die maximale Feldlänge überschreitet.", w.StatusLine.Text);
-        Assert.False(WindowHarness.Button(w.OwnedWindows[0], "Importieren").IsEnabled);
-        w.OwnedWindows[0].Close();
+        var dialog = w.OwnedWindows[0];
+        var import = WindowHarness.Button(dialog, "Importieren");
+        Assert.Contains("Eine CSV-Zeile enthält einen Wert, der die maximale Feldlänge überschreitet.", WindowHarness.All<TextBlock>(dialog).Select(text => text.Text));
+        Assert.False(import.IsEnabled);
+        WindowHarness.All<ComboBox>(dialog)[1].SelectedIndex = 0;
+        Assert.Contains("1 Zeilen · 1 importierbar · 0 mögliche Duplikate", WindowHarness.All<TextBlock>(dialog).Select(text => text.Text));
+        Assert.True(import.IsEnabled);
+        Assert.Equal("", w.StatusLine.Text);
+        dialog.Close();
         Dispatcher.UIThread.RunJobs();
 
         await h.Click(w.LockButton, () => w.AccessPage.IsVisible);
