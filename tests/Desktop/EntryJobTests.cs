@@ -39,6 +39,11 @@ public class EntryJobTests
         await h.Click(w.SaveEntry, () => w.StatusLine.Text == "Tresor gespeichert.");
 
         await h.LockAndOpenAsync();
+        // The search narrows the list; it also looks in the web address.
+        w.SearchEntries.Text = "Girokonto";
+        await h.Until(() => h.Titles.Length == 0);
+        w.SearchEntries.Text = "bank.example";
+        await h.Until(() => h.Titles.SequenceEqual(["Hausbank"]));
         w.EntryList.SelectedIndex = 0;
         Assert.Equal("Hausbank", w.EntryTitle.Text);
         Assert.Equal("4711", WindowHarness.All<TextBox>(w.EntryFields)[^1].Text);

@@ -33,6 +33,23 @@ public class FileJobTests
     }
 
     [AvaloniaFact]
+    public async Task ImportsACsvFileThroughTheMappingDialog()
+    {
+        using var h = await WindowHarness.CreateAsync();
+        var w = h.Window;
+        var csv = Path.Combine(h.Root, "liste.csv");
+        File.WriteAllText(csv, "title,url,username,password\nMail,https://mail.example,anna,geheim-1\nBank,https://bank.example,ben,geheim-2\n");
+        Picker.Paths.Enqueue(csv);
+        await h.Menu(w.ImportMenu, () => w.OwnedWindows.Count == 1);
+        await h.Press("Importieren", () => h.Titles.Length == 2 && w.LockMenu.IsEnabled);
+
+        await h.LockAndOpenAsync();
+        Assert.Equal(["Bank", "Mail"], h.Titles.Order());
+        w.EntryList.SelectedItem = w.EntryList.Items.OfType<Vault.Core.Entry>().Single(entry => entry.Title == "Mail");
+        Assert.Equal("anna", WindowHarness.All<TextBox>(w.EntryFields)[1].Text);
+    }
+
+    [AvaloniaFact]
     public async Task ExportsTheEntriesAsXmlCsvAndPdf()
     {
         using var h = await WindowHarness.CreateAsync();

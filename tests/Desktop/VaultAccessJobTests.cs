@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Vault.Core;
@@ -45,5 +47,49 @@ public class VaultAccessJobTests
 
         await h.LockAndOpenAsync(next, key);
         Assert.Equal("Tresor geöffnet.", w.StatusLine.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task RefusesASaveOverAVaultChangedInAnotherWindow()
+    {
+        using var h = await WindowHarness.CreateAsync();
+        using var other = new WindowHarness();
+        var second = other.Restart();
+        second.OpenMode.IsChecked = true;
+        second.LocalPath.Text = h.Vault;
+        second.MasterPassword.Text = WindowHarness.Password;
+        await other.Click(second.AccessButton, () => second.VaultPage.IsVisible);
+
+        WindowHarness.Choose(h.Window.NewEntryMenu.ItemsSource, "Webseite");
+        h.Window.EntryTitle.Text = "Bank";
+        await h.Saved(() => WindowHarness.Tap(h.Window.SaveEntry));
+        WindowHarness.Choose(second.NewEntryMenu.ItemsSource, "Webseite");
+        second.EntryTitle.Text = "Mail";
+        await other.Click(second.SaveEntry, () => second.OwnedWindows.Count == 1);
+        Assert.Equal("Speichern abgebrochen. Am Speicherort liegt ein anderer Tresorstand.", second.StatusLine.Text);
+        await other.Press("Zurück zum Entwurf", () => second.OwnedWindows.Count == 0 && second.LockMenu.IsEnabled);
+        await other.Click(second.CancelEntry, () => second.StatusLine.Text == "Änderungen verworfen.");
+
+        await h.LockAndOpenAsync();
+        Assert.Equal(["Bank"], h.Titles);
+    }
+
+    [AvaloniaFact]
+    public async Task LocksTheVaultOnceTheIdleDelayHasPassed()
+    {
+        using var h = await WindowHarness.CreateAsync();
+        await h.Menu(h.Window.SettingsMenu, () => h.Window.OwnedWindows.Count == 1);
+        var settings = (SettingsWindow)await h.Owned();
+        settings.IdleLockEnabled.IsChecked = true;
+        settings.IdleLockMinutes.Value = 1;
+        WindowHarness.Tap(settings.SaveSettings);
+        await h.Until(() => settings.SaveStatus.Text == "Einstellungen gespeichert.");
+        settings.Close();
+
+        // The last activity is set back past the delay; the window's own timer does the rest.
+        var activeAt = typeof(MainWindow).GetField("activeAt", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        activeAt.SetValue(h.Window, Stopwatch.GetTimestamp() - 61 * Stopwatch.Frequency);
+        await h.Until(() => h.Window.AccessPage.IsVisible);
+        Assert.Equal("Tresor wegen Inaktivität gesperrt. Entsperre ihn erneut, um weiterzuarbeiten.", h.Window.StatusLine.Text);
     }
 }
