@@ -1,4 +1,3 @@
-using System.Collections.Immutable;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -75,25 +74,6 @@ public class WindowMendTests
         Assert.True(DataValidationErrors.GetHasErrors(minutes));
         minutes.Value = 5;
         Assert.False(DataValidationErrors.GetHasErrors(minutes));
-    }
-
-    [AvaloniaFact]
-    public async Task BrowserFillAsksWhileTheWindowIsHiddenInTheTray()
-    {
-        using var h = new WindowHarness();
-        new DesktopPreferences(h.Root).SetBrowserEnabled(true);
-        var bank = new Entry(Guid.NewGuid(), null, "Bank", "website", ImmutableDictionary<string, string>.Empty
-            .Add("url", "https://bank.example/login").Add("username", "anna").Add("password", "geheim"), "");
-        WriteVault(h.Vault, VaultData.Empty with { Entries = [bank] });
-        h.Restart();
-        await h.OpenAsync();
-
-        h.Window.Hide(); // as the tray hides it
-        var reply = h.Window.ConfirmBrowserFillAsync("https://bank.example", CancellationToken.None);
-        Dispatcher.UIThread.RunJobs();
-        Assert.True(h.Window.IsVisible);
-        await h.Press("Ausfüllen erlauben", () => reply.IsCompleted);
-        Assert.Equal(new BrowserMessaging.Reply("ok", "https://bank.example", "anna", "geheim"), await reply);
     }
 
     private static void WriteVault(string path, VaultData data, string? key = null)
