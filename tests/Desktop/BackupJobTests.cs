@@ -10,9 +10,7 @@ public class BackupJobTests
     {
         using var h = await WindowHarness.CreateAsync();
         var w = h.Window;
-        WindowHarness.Choose(w.NewEntryMenu.ItemsSource, "Webseite");
-        w.EntryTitle.Text = "Bank";
-        await h.Saved(() => WindowHarness.Tap(w.SaveEntry));
+        await h.AddWebsiteAsync("Bank");
         await h.Click(w.RemoveEntry, () => w.OwnedWindows.Count == 1);
         await h.Saved(() => WindowHarness.Tap(WindowHarness.Button(w.OwnedWindows[0], "Verschieben")));
         Assert.Empty(h.Titles);

@@ -11,12 +11,7 @@ public class PasswordJobTests
         using var h = await WindowHarness.CreateAsync();
         var w = h.Window;
         foreach (var (title, password) in new[] { ("Mail", "qT7#vL9!xR2@mZ"), ("Bank", "qT7#vL9!xR2@mZ"), ("Forum", "1234"), ("Shop", "Wk4$pN8&yC3%hJ") })
-        {
-            WindowHarness.Choose(w.NewEntryMenu.ItemsSource, "Webseite");
-            w.EntryTitle.Text = title;
-            WindowHarness.All<TextBox>(w.EntryFields)[2].Text = password;
-            await h.Saved(() => WindowHarness.Tap(w.SaveEntry));
-        }
+            await h.AddWebsiteAsync(title, password);
         await h.Menu(w.PasswordCheckMenu, () => w.OwnedWindows.Count == 1);
         var findings = WindowHarness.All<ListBox>(await h.Owned())[0].Items.Select(item => item!.ToString());
         Assert.Equal(["Bank · Passwort (2-mal verwendet)", "Mail · Passwort (2-mal verwendet)", "Forum · Passwort (schwach)"], findings);

@@ -16,12 +16,7 @@ public class ToolJobTests
     {
         var h = await WindowHarness.CreateAsync();
         foreach (var (title, password) in new[] { ("Mail", "geheim-1"), ("Bank", "geheim-2") })
-        {
-            WindowHarness.Choose(h.Window.NewEntryMenu.ItemsSource, "Webseite");
-            h.Window.EntryTitle.Text = title;
-            WindowHarness.All<TextBox>(h.Window.EntryFields)[2].Text = password;
-            await h.Saved(() => WindowHarness.Tap(h.Window.SaveEntry));
-        }
+            await h.AddWebsiteAsync(title, password);
         return h;
     }
 
@@ -42,13 +37,7 @@ public class ToolJobTests
     public async Task SettingsKeepTheClipboardMinutes()
     {
         using var h = await TwoEntriesAsync();
-        await h.Menu(h.Window.SettingsMenu, () => h.Window.OwnedWindows.Count == 1);
-        var settings = (SettingsWindow)await h.Owned();
-        settings.ClipboardTimed.IsChecked = true;
-        settings.ClipboardMinutes.Value = 7;
-        WindowHarness.Tap(settings.SaveSettings);
-        await h.Until(() => settings.SaveStatus.Text == "Einstellungen gespeichert.");
-        settings.Close();
+        await h.SettingsAsync(settings => (settings.ClipboardTimed.IsChecked, settings.ClipboardMinutes.Value) = (true, 7));
 
         const string copied = "Kopiert. Belrenix leert unveränderten Inhalt nach 7 Min.";
         var copy = () => WindowHarness.Tap(WindowHarness.Button(h.Window.EntryFields, "Kopieren"));

@@ -60,9 +60,7 @@ public class VaultAccessJobTests
         second.MasterPassword.Text = WindowHarness.Password;
         await other.Click(second.AccessButton, () => second.VaultPage.IsVisible);
 
-        WindowHarness.Choose(h.Window.NewEntryMenu.ItemsSource, "Webseite");
-        h.Window.EntryTitle.Text = "Bank";
-        await h.Saved(() => WindowHarness.Tap(h.Window.SaveEntry));
+        await h.AddWebsiteAsync("Bank");
         WindowHarness.Choose(second.NewEntryMenu.ItemsSource, "Webseite");
         second.EntryTitle.Text = "Mail";
         await other.Click(second.SaveEntry, () => second.OwnedWindows.Count == 1);
@@ -78,13 +76,7 @@ public class VaultAccessJobTests
     public async Task LocksTheVaultOnceTheIdleDelayHasPassed()
     {
         using var h = await WindowHarness.CreateAsync();
-        await h.Menu(h.Window.SettingsMenu, () => h.Window.OwnedWindows.Count == 1);
-        var settings = (SettingsWindow)await h.Owned();
-        settings.IdleLockEnabled.IsChecked = true;
-        settings.IdleLockMinutes.Value = 1;
-        WindowHarness.Tap(settings.SaveSettings);
-        await h.Until(() => settings.SaveStatus.Text == "Einstellungen gespeichert.");
-        settings.Close();
+        await h.SettingsAsync(settings => (settings.IdleLockEnabled.IsChecked, settings.IdleLockMinutes.Value) = (true, 1));
 
         // The last activity is set back past the delay; the window's own timer does the rest.
         var activeAt = typeof(MainWindow).GetField("activeAt", BindingFlags.NonPublic | BindingFlags.Instance)!;

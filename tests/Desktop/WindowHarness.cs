@@ -70,6 +70,26 @@ internal sealed class WindowHarness : IDisposable
         await Task.Delay(50);
     }
 
+    /// <summary>Adds a website entry through the entry editor and waits until it is saved.</summary>
+    public async Task AddWebsiteAsync(string title, string password = "")
+    {
+        Choose(Window.NewEntryMenu.ItemsSource, "Webseite");
+        Window.EntryTitle.Text = title;
+        All<TextBox>(Window.EntryFields)[2].Text = password;
+        await Saved(() => Tap(Window.SaveEntry));
+    }
+
+    /// <summary>Changes the settings window's controls and saves them.</summary>
+    public async Task SettingsAsync(Action<SettingsWindow> change)
+    {
+        await Menu(Window.SettingsMenu, () => Window.OwnedWindows.Count == 1);
+        var settings = (SettingsWindow)await Owned();
+        change(settings);
+        Tap(settings.SaveSettings);
+        await Until(() => settings.SaveStatus.Text == "Einstellungen gespeichert.");
+        settings.Close();
+    }
+
     public Task Click(Button button, Func<bool> done) => MainWindowTests.Click(Window, button, done);
 
     public Task Until(Func<bool> done) => MainWindowTests.Until(Window, done);
