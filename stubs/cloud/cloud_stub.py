@@ -94,8 +94,6 @@ class Space:
         meta.setdefault("id", uuid.uuid4().hex)
         meta["version"] = meta.get("version", 0) + 1
         meta["size"] = len(data)
-        meta["sha256"] = hashlib.sha256(data).hexdigest()
-        meta["modified"] = time.strftime("%Y-%m-%dT%H:%M:%SZ", time.gmtime())
         for suffix, payload in ((".bin", data), (".json", json.dumps(meta).encode())):
             target = os.path.join(self.folder, meta["id"] + suffix)
             with open(target + ".tmp", "wb") as out:
@@ -123,7 +121,7 @@ def authorize(service, query):
         raise HttpError(400, "Stand-in: unknown client_id " + client_id, "text/plain")
     if not redirect_allowed(service, redirect_uri):
         raise HttpError(400, "Stand-in: redirect_uri not registered: " + redirect_uri, "text/plain")
-    params = {"state": query["state"]} if "state" in query else {}
+    params = {"state": query["state"]}
     if query.get("response_type") != "code":
         params["error"] = "unsupported_response_type"
     else:
@@ -135,11 +133,10 @@ def authorize(service, query):
         with lock:
             codes[code] = {"service": service, "client_id": client_id, "redirect_uri": redirect_uri,
                            "challenge": query.get("code_challenge"),
-                           "method": query.get("code_challenge_method", "plain"), "scope": scope,
-                           "offline": offline, "nonce": query.get("nonce"),
-                           "expires": time.time() + 600}
+                           "method": query.get("code_challenge_method"), "scope": scope,
+                           "offline": offline, "expires": time.time() + 600}
         params["code"] = code
-        if service == "microsoft" and query.get("client_info") == "1":
+        if service == "microsoft":
             params["client_info"] = client_info(ACCOUNTS[service])
     if query.get("response_mode") == "form_post":
         # The browser posts the answer to the redirect address with a form that submits itself.
@@ -147,8 +144,7 @@ def authorize(service, query):
                          for key, value in params.items())
         raise HttpError(200, '<html><body onload="document.forms[0].submit()">\n<form method="post" action="%s">\n%s'
                         '</form></body></html>\n' % (html.escape(redirect_uri), fields), "text/html; charset=utf-8")
-    separator = "&" if "?" in redirect_uri else "?"
-    raise HttpError(302, redirect_uri + separator + urlencode(params), "redirect")
+    raise HttpError(302, redirect_uri + "?" + urlencode(params), "redirect")
 
 
 def client_info(account):
@@ -160,26 +156,19 @@ def issue_tokens(grant, with_refresh):
     token = secrets.token_urlsafe(32)
     access_tokens[token] = {"service": service, "client_id": grant["client_id"], "account": account,
                             "expires": time.time() + state["lifetime"]}
-    body = {"access_token": token, "token_type": "bearer" if service == "dropbox" else "Bearer",
-            "expires_in": state["lifetime"]}
-    scopes = [s for s in grant["scope"].split() if s not in MS_OIDC_SCOPES]
-    if grant["scope"]:
-        body["scope"] = " ".join(scopes)
+    body = {"access_token": token, "token_type": "Bearer", "expires_in": state["lifetime"]}
     if with_refresh:
         refresh = grant.get("refresh_token") or secrets.token_urlsafe(48)
         refresh_tokens[refresh] = dict(grant, refresh_token=refresh)
         body["refresh_token"] = refresh
-    if service == "dropbox":
-        body["account_id"] = "dbid:" + hashlib.sha1(account.encode()).hexdigest()
     if service == "microsoft":
+        body["scope"] = " ".join(s for s in grant["scope"].split() if s not in MS_OIDC_SCOPES)
         oid = str(uuid.uuid5(uuid.NAMESPACE_URL, account))
         now = int(time.time())
         claims = {"aud": grant["client_id"], "iss": f"https://login.microsoftonline.com/{TENANT}/v2.0",
                   "iat": now, "nbf": now, "exp": now + 3600, "name": "Stand-in Nutzer",
                   "oid": oid, "preferred_username": account, "sub": b64url(oid.encode()),
                   "tid": TENANT, "ver": "2.0"}
-        if grant.get("nonce"):
-            claims["nonce"] = grant["nonce"]
         header = b64url(json.dumps({"typ": "JWT", "alg": "none"}).encode())
         body["id_token"] = header + "." + b64url(json.dumps(claims).encode()) + "."
         body["client_info"] = client_info(account)
@@ -199,39 +188,21 @@ def token(service, form):
             grant = codes.pop(form.get("code", ""), None)
             if grant is None or grant["service"] != service or grant["expires"] < time.time():
                 raise oauth_error("invalid_grant", "code unknown, used or expired")
-            if grant["client_id"] != form["client_id"]:
-                raise oauth_error("invalid_grant", "code was issued to another client")
             if grant["redirect_uri"] != form.get("redirect_uri"):
                 raise oauth_error("invalid_grant", "redirect_uri does not match the authorize request")
-            if grant["challenge"] is not None:
-                verifier = form.get("code_verifier", "")
-                derived = b64url(hashlib.sha256(verifier.encode()).digest()) \
-                    if grant["method"] == "S256" else verifier
-                if not verifier or derived != grant["challenge"]:
-                    raise oauth_error("invalid_grant", "PKCE code_verifier does not match")
+            # The program signs in with PKCE (S256) to all three services.
+            verifier = form.get("code_verifier", "")
+            if grant["method"] != "S256" or b64url(hashlib.sha256(verifier.encode()).digest()) != grant["challenge"]:
+                raise oauth_error("invalid_grant", "PKCE code_verifier does not match")
             return issue_tokens(grant, grant["offline"])
         if grant_type == "refresh_token":
             grant = refresh_tokens.get(form.get("refresh_token", ""))
-            if grant is None or grant["service"] != service or grant["client_id"] != form["client_id"]:
+            if grant is None or grant["service"] != service:
                 raise oauth_error("invalid_grant", "refresh token unknown or revoked")
-            if service == "microsoft" and form.get("scope"):
+            if service == "microsoft":
                 grant = dict(grant, scope=form["scope"])
-            body = issue_tokens(grant, service == "microsoft")
-            return body
+            return issue_tokens(grant, service == "microsoft")
     raise oauth_error("unsupported_grant_type", str(grant_type))
-
-
-def microsoft_metadata(tenant):
-    base = "https://login.microsoftonline.com/" + tenant
-    return {"authorization_endpoint": base + "/oauth2/v2.0/authorize",
-            "token_endpoint": base + "/oauth2/v2.0/token",
-            "end_session_endpoint": base + "/oauth2/v2.0/logout",
-            "issuer": "https://login.microsoftonline.com/{tenantid}/v2.0",
-            "jwks_uri": base + "/discovery/v2.0/keys",
-            "response_types_supported": ["code"], "scopes_supported": ["openid", "profile", "offline_access"],
-            "subject_types_supported": ["pairwise"], "id_token_signing_alg_values_supported": ["RS256"],
-            "token_endpoint_auth_methods_supported": ["client_secret_post"],
-            "tenant_region_scope": None, "cloud_instance_name": "microsoftonline.com"}
 
 
 # ---- storage ----
@@ -241,11 +212,7 @@ def bearer(handler, service):
     with lock:
         grant = access_tokens.get(header[7:]) if header.startswith("Bearer ") else None
     if grant is None or grant["service"] != service or grant["expires"] < time.time():
-        if service == "dropbox":
-            raise HttpError(401, {"error_summary": "expired_access_token/", "error": {".tag": "expired_access_token"}})
-        if service == "google":
-            raise HttpError(401, {"error": {"code": 401, "message": "Invalid Credentials"}})
-        raise HttpError(401, {"error": {"code": "InvalidAuthenticationToken", "message": "Access token is invalid or expired."}})
+        raise HttpError(401, "Stand-in: access token unknown or expired", "text/plain")
     return Space(service, grant["client_id"], grant["account"])
 
 
@@ -254,14 +221,12 @@ def dropbox_rev(meta):
 
 
 def dropbox_meta(meta):
-    return {".tag": "file", "name": meta["name"].rsplit("/", 1)[-1], "path_lower": meta["name"].lower(),
-            "path_display": meta["name"], "id": "id:" + meta["id"], "rev": dropbox_rev(meta),
-            "size": meta["size"], "server_modified": meta["modified"], "client_modified": meta["modified"],
-            "content_hash": meta["sha256"]}
+    # The program reads only the revision of the file's metadata.
+    return {"rev": dropbox_rev(meta)}
 
 
-def dropbox_conflict(summary, tag):
-    return HttpError(409, {"error_summary": summary, "error": {".tag": "path", "path": {".tag": tag}}})
+def dropbox_conflict(summary):
+    return HttpError(409, {"error_summary": summary})
 
 
 def dropbox(handler, path, body):
@@ -276,30 +241,28 @@ def dropbox(handler, path, body):
         current = found[0] if found else None
         if path == "/2/files/download":
             if current is None:
-                raise dropbox_conflict("path/not_found/..", "not_found")
+                raise dropbox_conflict("path/not_found/..")
             return 200, space.read(current), {"Dropbox-API-Result": json.dumps(dropbox_meta(current)),
                                                "Content-Type": "application/octet-stream"}
         if path == "/2/files/upload":
-            mode = arg.get("mode", "add")
-            tag = mode.get(".tag") if isinstance(mode, dict) else mode
-            if tag == "add" and current is not None and not arg.get("autorename"):
-                raise dropbox_conflict("path/conflict/file/..", "conflict")
-            if tag == "update":
+            # "add" (without autorename) creates, {".tag": "update", "update": rev} replaces that revision.
+            mode = arg["mode"]
+            if mode == "add" and current is not None:
+                raise dropbox_conflict("path/conflict/file/..")
+            if mode != "add":
                 if current is None:
-                    raise dropbox_conflict("path/not_found/..", "not_found")
-                if dropbox_rev(current) != mode.get("update"):
-                    raise dropbox_conflict("path/conflict/file/..", "conflict")
+                    raise dropbox_conflict("path/not_found/..")
+                if dropbox_rev(current) != mode["update"]:
+                    raise dropbox_conflict("path/conflict/file/..")
             meta = space.write(current or {"name": name, "parents": []}, body)
             return 200, dropbox_meta(meta), {}
     raise HttpError(404, "Unknown API function", "text/plain")
 
 
 def google_file(meta, fields):
-    full = {"kind": "drive#file", "id": meta["id"], "name": meta["name"], "version": str(meta["version"]),
-            "size": str(meta["size"]), "parents": meta["parents"], "mimeType": "application/octet-stream",
-            "modifiedTime": meta["modified"]}
-    wanted = re.findall(r"[A-Za-z]+", fields or "") or ["kind", "id", "name", "mimeType"]
-    return {key: value for key, value in full.items() if key in wanted}
+    """The fields the program asks for (fields=id,version,size or files(id,version,size))."""
+    full = {"id": meta["id"], "version": str(meta["version"]), "size": str(meta["size"])}
+    return {key: value for key, value in full.items() if key in re.findall(r"[A-Za-z]+", fields)}
 
 
 def multipart_related(handler, body):
@@ -320,32 +283,27 @@ def multipart_related(handler, body):
 def google(handler, method, url, body):
     space = bearer(handler, "google")
     query = {key: values[0] for key, values in parse_qs(url.query).items()}
-    fields = query.get("fields")
+    fields = query.get("fields", "")
     not_found = HttpError(404, {"error": {"code": 404, "message": "File not found."}})
     with lock:
         if method == "GET" and url.path == "/drive/v3/files":
             if query.get("spaces") != "appDataFolder":
                 raise HttpError(403, {"error": {"code": 403, "message": "The granted scopes do not give access to all of the requested spaces."}})
-            name = re.search(r"name\s*=\s*'((?:[^'\\]|\\.)*)'", query.get("q", ""))
-            files = [meta for meta in space.files() if name is None or meta["name"] == name.group(1)]
-            inner = re.match(r"files\((.*)\)", fields or "")
-            return 200, {"files": [google_file(meta, inner.group(1) if inner else None) for meta in files]}, {}
+            name = re.search(r"name\s*=\s*'((?:[^'\\]|\\.)*)'", query["q"]).group(1)
+            return 200, {"files": [google_file(meta, fields) for meta in space.files() if meta["name"] == name]}, {}
         match = re.fullmatch(r"/drive/v3/files/([^/]+)", url.path)
-        if method == "GET" and match:
+        if method == "GET" and match and query.get("alt") == "media":
             meta = space.get(unquote(match.group(1)))
             if meta is None:
                 raise not_found
-            if query.get("alt") == "media":
-                return 200, space.read(meta), {"Content-Type": "application/octet-stream"}
-            return 200, google_file(meta, fields), {}
+            return 200, space.read(meta), {"Content-Type": "application/octet-stream"}
         if method == "POST" and url.path == "/upload/drive/v3/files":
             if query.get("uploadType") != "multipart":
                 raise HttpError(400, {"error": {"code": 400, "message": "Unsupported uploadType"}})
             metadata, content = multipart_related(handler, body)
-            parents = metadata.get("parents") or ["root"]
-            if parents != ["appDataFolder"]:
+            if metadata.get("parents") != ["appDataFolder"]:
                 raise HttpError(403, {"error": {"code": 403, "message": "The granted scopes do not allow this parent."}})
-            meta = space.write({"name": metadata.get("name", "Untitled"), "parents": parents}, content)
+            meta = space.write({"name": metadata["name"], "parents": ["appDataFolder"]}, content)
             return 200, google_file(meta, fields), {}
         match = re.fullmatch(r"/upload/drive/v3/files/([^/]+)", url.path)
         if method == "PATCH" and match:
@@ -364,10 +322,8 @@ def graph_item(handler, meta):
     with lock:
         ticket = secrets.token_urlsafe(24)
         downloads[ticket] = (handler.space_key, meta["id"], meta["version"], time.time() + 3600)
-    return {"id": meta["id"].upper(), "name": meta["name"], "size": meta["size"],
-            "eTag": graph_etag(meta),
-            "cTag": '"c:{%s},%d"' % (meta["id"].upper(), meta["version"]),
-            "lastModifiedDateTime": meta["modified"], "file": {"mimeType": "application/octet-stream"},
+    # The fields the program reads: eTag, size and the pre-authenticated download address.
+    return {"eTag": graph_etag(meta), "size": meta["size"],
             "@microsoft.graph.downloadUrl": "https://graph.microsoft.com/standin-download/" + ticket}
 
 
@@ -403,7 +359,7 @@ def graph(handler, method, url, body):
             if if_match is not None:
                 if current is None:
                     raise not_found
-                if if_match != "*" and if_match != graph_etag(current):
+                if if_match != graph_etag(current):
                     raise HttpError(412, {"error": {"code": "resourceModified", "message": "ETag does not match current item's value"}})
             if current is not None and query.get("@microsoft.graph.conflictBehavior") == "fail":
                 raise HttpError(409, {"error": {"code": "nameAlreadyExists", "message": "The specified item name already exists."}})
@@ -438,14 +394,6 @@ class Handler(BaseHTTPRequestHandler):
         self.close_connection = False
 
     def read_body(self):
-        if self.headers.get("Transfer-Encoding", "").lower() == "chunked":
-            data = b""
-            while True:
-                size = int(self.rfile.readline().split(b";")[0], 16)
-                data += self.rfile.read(size)
-                self.rfile.readline()
-                if size == 0:
-                    return data
         return self.rfile.read(int(self.headers.get("Content-Length") or 0))
 
     def respond(self, status, body, headers):
@@ -460,14 +408,11 @@ class Handler(BaseHTTPRequestHandler):
         for key, value in headers.items():
             self.send_header(key, value)
         self.send_header("Content-Length", str(len(body)))
-        self.send_header("Cache-Control", "no-store")
         self.end_headers()
         self.wfile.write(body)
         self.wfile.flush()
 
     def serve(self):
-        if self.host is None:
-            return self.respond(400, "This is an HTTPS proxy for the cloud stand-in only.", {"Content-Type": "text/plain"})
         url = urlsplit(self.path)
         body = self.read_body()
         method, host, path = self.command, self.host, url.path
@@ -487,13 +432,11 @@ class Handler(BaseHTTPRequestHandler):
             if host == "www.googleapis.com":
                 return self.respond(*google(self, method, url, body))
             if host == "login.microsoftonline.com":
-                match = re.fullmatch(r"/([^/]+)/(oauth2/v2\.0/(authorize|token)|v2\.0/\.well-known/openid-configuration|discovery/instance)", path)
+                match = re.fullmatch(r"/([^/]+)/(oauth2/v2\.0/(authorize|token)|discovery/instance)", path)
                 if match and match.group(3) == "authorize":
                     authorize("microsoft", query)
                 if match and match.group(3) == "token" and method == "POST":
                     return self.respond(200, token("microsoft", form()), {})
-                if match and match.group(2).endswith("openid-configuration"):
-                    return self.respond(200, microsoft_metadata(match.group(1)), {})
                 if match and match.group(2) == "discovery/instance":
                     return self.respond(200, {
                         "tenant_discovery_endpoint": "https://login.microsoftonline.com/" + match.group(1) + "/v2.0/.well-known/openid-configuration",
@@ -501,12 +444,12 @@ class Handler(BaseHTTPRequestHandler):
                         "preferred_cache": "login.microsoftonline.com", "aliases": ["login.microsoftonline.com"]}]}, {})
             if host == "graph.microsoft.com":
                 return self.respond(*graph(self, method, url, body))
-            raise HttpError(404, "The cloud stand-in does not serve " + method + " " + host + path, "text/plain")
+            raise HttpError(404, "The cloud stand-in does not serve %s %s%s" % (method, host, path), "text/plain")
         except HttpError as error:
             headers = {} if error.content_type in ("application/json", "redirect") else {"Content-Type": error.content_type}
             self.respond(error.status, error.body, headers)
 
-    do_GET = do_POST = do_PUT = do_PATCH = do_DELETE = serve
+    do_GET = do_POST = do_PUT = do_PATCH = serve
 
 
 def main():
