@@ -26,8 +26,7 @@ public class BrowserHostTests
         new DesktopPreferences(h.Root).SetBrowserEnabled(true);
         var bank = new Entry(Guid.NewGuid(), null, "Bank", "website", ImmutableDictionary<string, string>.Empty
             .Add("url", "https://bank.example/login").Add("username", "anna").Add("password", "geheim"), "");
-        using (var cipher = VaultCipher.Create(WindowHarness.Password, null))
-            File.WriteAllBytes(h.Vault, cipher.Encrypt(VaultData.Empty with { Entries = [bank] }, null));
+        WindowMendTests.WriteVault(h.Vault, VaultData.Empty with { Entries = [bank] });
         h.Restart();
         await h.OpenAsync();
         // The window starts this listener on Windows only.

@@ -83,7 +83,7 @@ public class WindowMendTests
         Assert.False(DataValidationErrors.GetHasErrors(minutes));
     }
 
-    private static void WriteVault(string path, VaultData data, string? key = null)
+    internal static void WriteVault(string path, VaultData data, string? key = null)
     {
         using var cipher = VaultCipher.Create(WindowHarness.Password, key is null ? null : File.ReadAllBytes(key));
         File.WriteAllBytes(path, cipher.Encrypt(data, key));
