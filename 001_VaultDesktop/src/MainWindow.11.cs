@@ -94,8 +94,8 @@ public sealed partial class MainWindow : Window
             + (data.Attachments?.Values.Sum(FileSize) ?? 0L);
         // Pending images and files of the entry being edited count as well, so several unsaved
         // additions cannot pass the limit together.
-        var pending = entryImages.Where(HasImage).Sum(PendingImageSize)
-            + entryAttachments.Where(HasDocument).Sum(PendingFileSize);
+        var pending = entryImages.Where(IsPendingImage).Sum(PendingImageSize)
+            + entryAttachments.Where(IsPendingAttachment).Sum(PendingFileSize);
         // Example: a 4 MiB file with 9 MiB already stored and pending totals 13 MiB and is
         // refused.
         if (bytes.Length + stored + pending > 12 * 1024 * 1024)

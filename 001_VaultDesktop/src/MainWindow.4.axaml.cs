@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
     {
         Patterns = ["*.png", "*.jpg", "*.jpeg", "*.webp"]
     };
-    private bool HasImage(EntryImageAttachment item) => data.Images?.ContainsKey(item.Id) != true;
+    private bool IsPendingImage(EntryImageAttachment item) => data.Images?.ContainsKey(item.Id) != true;
     private static readonly FilePickerFileType CsvFile = new("CSV-Datei")
     {
         Patterns = ["*.csv", "*.tsv"]
@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
 
     private bool SameCategory(CategoryOption category) => category.Id == CurrentCategory.Id;
 
-    private bool HasDocument(EntryFileAttachment item) => data.Attachments?.ContainsKey(item.Id) != true;
+    private bool IsPendingAttachment(EntryFileAttachment item) => data.Attachments?.ContainsKey(item.Id) != true;
 
     private Task<bool> CopyPlainTextAsync(string text) => CopyTextAsync(text, null);
 

@@ -60,9 +60,13 @@ sealed partial class PdfPreviewWindow : Window
         {
             if (closed) return;
             rendering = false;
-            UpdateTextControls();
+            // The unreadable page counts as the open one, so paging leads on to the readable pages.
+            pageIndex = renderIndex;
+            Previous.IsEnabled = pageIndex > 0;
+            Next.IsEnabled = pageIndex + 1 < pageCount;
             PageImage.Source = null;
             PageText.Text = "";
+            UpdateTextControls();
             UpdateZoom();
             PageStatus.Text = error.Message;
             return;
@@ -75,15 +79,16 @@ sealed partial class PdfPreviewWindow : Window
             result.bitmap?.Dispose();
             return;
         }
+        // The image lets go of the old bitmap before it is disposed, as in the Closed handler.
+        PageImage.Source = null;
         current?.Dispose();
         pageIndex = renderIndex;
         pageCount = result.total;
         textTruncated = result.truncated;
         current = result.bitmap;
         PageImage.Source = current;
-        PageText.Text = result.text.Length == 0
-            ? "Diese Seite enthält keinen kopierbaren Textlayer."
-            : result.text;
+        // A page without a text layer leaves the text empty; the status then says so.
+        PageText.Text = result.text;
         PageText.CaretIndex = 0;
         rendering = false;
         // Paging is kept within 0 to pageCount - 1.

@@ -73,4 +73,27 @@ public class FileJobTests
         Assert.True(pages > 0);
         Assert.Contains("Hausbank", text);
     }
+
+    [AvaloniaFact]
+    public async Task PdfPreviewTellsATextlessPageAndPagesPastAnUnreadableOne()
+    {
+        // Page 1 has no text layer; page 3 is counted but missing, so it cannot be opened.
+        const string Pdf = "%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n"
+            + "2 0 obj << /Type /Pages /Kids [3 0 R 4 0 R] /Count 3 >> endobj\n"
+            + "3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] >> endobj\n"
+            + "4 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] /Contents 5 0 R /Resources << /Font << /F1 6 0 R >> >> >> endobj\n"
+            + "5 0 obj << /Length 41 >> stream\nBT /F1 12 Tf 20 100 Td (Seite zwei) Tj ET\nendstream endobj\n"
+            + "6 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj\ntrailer << /Root 1 0 R >>\n%%EOF\n";
+        using var h = await WindowHarness.CreateAsync();
+        var preview = new PdfPreviewWindow(new Vault.Core.VaultFile("scan.pdf", System.Text.Encoding.ASCII.GetBytes(Pdf)), _ => Task.FromResult(true));
+        preview.Show();
+        await h.Until(() => preview.PageStatus.Text == "Seite 1 von 3 · Kein kopierbarer Text" && preview.Next.IsEnabled);
+        Assert.False(preview.CopyText.IsEnabled);
+
+        await h.Click(preview.Next, () => preview.PageStatus.Text == "Seite 2 von 3" && preview.CopyText.IsEnabled);
+        await h.Click(preview.Next, () => preview.PageStatus.Text == "Diese PDF-Seite konnte nicht geöffnet werden.");
+        Assert.True(preview.Previous.IsEnabled && !preview.Next.IsEnabled && !preview.CopyText.IsEnabled);
+        await h.Click(preview.Previous, () => preview.PageStatus.Text == "Seite 2 von 3");
+        preview.Close();
+    }
 }
