@@ -84,7 +84,9 @@ public class FileJobTests
             + "4 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] /Contents 5 0 R /Resources << /Font << /F1 6 0 R >> >> >> endobj\n"
             + "5 0 obj << /Length 41 >> stream\nBT /F1 12 Tf 20 100 Td (Seite zwei) Tj ET\nendstream endobj\n"
             + "6 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj\ntrailer << /Root 1 0 R >>\n%%EOF\n";
-        using var h = await WindowHarness.CreateAsync();
+        // The preview needs no vault; the harness's window only serves the waits.
+        using var h = new WindowHarness();
+        h.Restart();
         var preview = new PdfPreviewWindow(new Vault.Core.VaultFile("scan.pdf", System.Text.Encoding.ASCII.GetBytes(Pdf)), _ => Task.FromResult(true));
         preview.Show();
         await h.Until(() => preview.PageStatus.Text == "Seite 1 von 3 · Kein kopierbarer Text" && preview.Next.IsEnabled);
