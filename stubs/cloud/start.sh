@@ -16,13 +16,13 @@ root=$(cd "$here/../.." && pwd)
 state=${VAULT_CLOUD_STATE:-/tmp/vault-cloud-standin}
 port=${VAULT_CLOUD_PORT:-8441}
 nextcloud_port=${VAULT_NEXTCLOUD_PORT:-8443}
-output=$root/001_VaultDesktop/bin/Debug/net10.0
+output=$root/Vault.Desktop/bin/Debug/net10.0
 mkdir -p "$state"
 started=()
 trap '[ ${#started[@]} -eq 0 ] || kill "${started[@]}" 2>/dev/null' EXIT
 
 # Builds before the proxy is set: restoring packages needs the package registry.
-dotnet build "$root/001_VaultDesktop/Vault.Desktop.csproj" -v q -nologo >/dev/null || exit 1
+dotnet build "$root/Vault.Desktop/Vault.Desktop.csproj" -v q -nologo >/dev/null || exit 1
 
 # Starts a stand-in unless one already answers on its port; waits until it listens.
 start() { # name port command...
@@ -70,4 +70,4 @@ elif os.path.exists(path) and json.load(open(path)) == clients["googleDriveClien
 PY
 
 HTTPS_PROXY=http://127.0.0.1:$port NO_PROXY=127.0.0.1,localhost SSL_CERT_FILE=$state/bundle.pem \
-    PATH=$here:$PATH dotnet run --no-build --project "$root/001_VaultDesktop/Vault.Desktop.csproj" -- "$@"
+    PATH=$here:$PATH dotnet run --no-build --project "$root/Vault.Desktop/Vault.Desktop.csproj" -- "$@"
