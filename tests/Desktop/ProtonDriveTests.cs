@@ -17,7 +17,7 @@ public class ProtonDriveTests
             File.CreateSymbolicLink(Path.Combine(root, "ProtonDrive", "proton-drive"), stub);
             var token = TestContext.Current.CancellationToken;
 
-            // As MainWindow.7.axaml.cs signs in and MainWindow.2.axaml.cs builds the store.
+            // As MainWindow.CloudSignIn.cs signs in and MainWindow.CloudLogins.cs builds the store.
             var cli = await ProtonDriveCli.OpenAsync(root, token);
             Assert.False(await cli.IsSignedInAsync(token));
             await cli.SignInAsync(token);

@@ -9,12 +9,3 @@ internal enum HelpTopic
     Entries, Attachments, Passwords, PasswordGenerator, Favorites, Templates,
     Cloud, Settings, Portable, Updates, Backups, ImportExport, Browser,
 }
-
-/// <summary>
-/// Installed versus portable build, used when checking for updates.
-/// </summary>
-internal enum UpdateEdition
-{
-    Installed,
-    Portable,
-}

@@ -65,10 +65,10 @@ public sealed class App : Application
             if (launchFile != null) window.QueueLaunchFile(launchFile);
             // The result decides below whether a Windows autostart may leave the window hidden.
             var isTray = window.SetNotificationArea(DesktopPreferences.Local.UseNotificationArea(), desktop);
-            //Windows kommt nach Computerstart mit unsichtbarer mainview
+            // After a Windows autostart with the notification area on, the window stays hidden.
             if (!(OperatingSystem.IsWindows() && isTray &&
                   desktop.Args is ["--windows-start"])) desktop.MainWindow = window;
-            //Ablauf bei Doppelclick dateiöffnen nach minimieren  bei Windows dank MainWindow.axaml.cs
+            // On Windows a later start (a double-clicked vault file, say) hands its file to this window.
             if (OperatingSystem.IsWindows())
             {
                 var lifetime = new CancellationTokenSource();
