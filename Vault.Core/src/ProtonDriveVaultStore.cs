@@ -15,7 +15,7 @@ internal sealed class ProtonDriveVaultStore(
     private const string Parent = "/my-files", FolderName = "Samabhash";
     private const string VaultDirectory = Parent + "/" + FolderName;
     private const string Prefix = "samabhash-", Extension = ".pvault";
-    private const int RevisionDigits = 12;
+    private const int SequenceDigits = 12;
 
     public string Name => DisplayName;
 
@@ -226,10 +226,10 @@ internal sealed class ProtonDriveVaultStore(
     /// zero is rejected.
     /// </summary>
     private static long? ParseSequence(string name)
-        => name.Length == Prefix.Length + RevisionDigits + Extension.Length
+        => name.Length == Prefix.Length + SequenceDigits + Extension.Length
            && name.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase)
            && name.EndsWith(Extension, StringComparison.OrdinalIgnoreCase)
-           && long.TryParse(name.AsSpan(Prefix.Length, RevisionDigits),
+           && long.TryParse(name.AsSpan(Prefix.Length, SequenceDigits),
                NumberStyles.None, CultureInfo.InvariantCulture, out var value)
            && value > 0 ? value : null;
 

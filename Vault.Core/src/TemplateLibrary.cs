@@ -132,10 +132,10 @@ internal sealed partial class TemplateLibrary(string directory) {
                 var protectedFields = previous.Fields.Where(field => !updatedFields.TryGetValue(field.Id, out EntryField? updated) || field.IsSecret && !updated.IsSecret).Select(field => field.Id).ToHashSet(StringComparer.Ordinal);
                 // Only retained entries of this template with a non-empty value in a protected
                 // field block the update.
-                bool historyProtection = vault.RetainedEntries.Any(entry => entry.TemplateId == previous.Id && entry.Fields.Any(field => field.Value.Length > 0 && protectedFields.Contains(field.Key)));
+                bool hasProtectedValues = vault.RetainedEntries.Any(entry => entry.TemplateId == previous.Id && entry.Fields.Any(field => field.Value.Length > 0 && protectedFields.Contains(field.Key)));
                 // A rename that would clash with another vault template's trimmed name, ignoring
                 // case, is skipped as well.
-                if (!duplicateName && !historyProtection) {
+                if (!duplicateName && !hasProtectedValues) {
                     templates[index] = template;
                     changed = true;
                 }

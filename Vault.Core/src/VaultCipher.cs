@@ -56,7 +56,7 @@ public sealed class VaultCipher : IDisposable
         return new(DeriveKey(password, keyFile, salt), salt, keyFile.Length > 0);
     }
 
-    public static bool ReadHeader(ReadOnlySpan<byte> file) => ParseHeader(file, file.Length).RequiresKey;
+    public static bool RequiresKeyFile(ReadOnlySpan<byte> file) => ParseHeader(file, file.Length).RequiresKey;
 
     private static Header ParseHeader(ReadOnlySpan<byte> file, long fileSize)
     {
@@ -212,7 +212,7 @@ public sealed class VaultCipher : IDisposable
         }
     }
     internal bool SharesBackupKey(ReadOnlySpan<byte> file)
-        => ReadHeader(file) == needsKeyFile && file.Slice(SaltOffset, SaltSize).SequenceEqual(salt);
+        => RequiresKeyFile(file) == needsKeyFile && file.Slice(SaltOffset, SaltSize).SequenceEqual(salt);
 
     internal VaultData ReadRelatedSnapshot(ReadOnlySpan<byte> file)
     {
@@ -236,14 +236,14 @@ public sealed class VaultCipher : IDisposable
     private static (VaultCipher Cipher, VaultData Data) OpenWithKey(
         ReadOnlySpan<byte> file, byte[] key, byte[] salt, Header header)
     {
-        int associatedDataLength = header.Length + TagSize;
-        var payload = new byte[file.Length - associatedDataLength];
+        int payloadOffset = header.Length + TagSize;
+        var payload = new byte[file.Length - payloadOffset];
         try
         {
             using var aes = new AesGcm(key, TagSize);
             // The header, including any location bytes, is authenticated data. Changing the
             // version, flag, salt, nonce or location, or using a wrong key, makes Decrypt throw.
-            aes.Decrypt(file.Slice(NonceOffset, NonceSize), file[associatedDataLength..],
+            aes.Decrypt(file.Slice(NonceOffset, NonceSize), file[payloadOffset..],
                 file.Slice(header.Length, TagSize), payload, file[..header.Length]);
             var data = file[VersionOffset] == LegacyVersion
                 ? LegacyVaultData.Read(payload)

@@ -52,7 +52,7 @@ internal sealed class BrowserOAuthSession
         if(verifier!=null)
         { query["code_challenge"]=Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+','-').Replace('/','_');query["code_challenge_method"]="S256"; }
         var authorizationQuery=string.Join("&",query.Select(pair=>Uri.EscapeDataString(pair.Key)+"="+Uri.EscapeDataString(pair.Value)));
-        try { using System.Diagnostics.Process? process=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(registration.Authorize.AbsoluteUri+"?"+authorizationQuery)
+        try { using System.Diagnostics.Process? process=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(registration.AuthorizationEndpoint.AbsoluteUri+"?"+authorizationQuery)
         { UseShellExecute=true }); }
         catch(System.ComponentModel.Win32Exception exception)
         { throw new IOException("Der Standardbrowser konnte für die Anmeldung bei "+registration.Provider+" nicht geöffnet werden.",exception); }
@@ -198,7 +198,7 @@ internal sealed class BrowserOAuthSession
         client.MaxResponseContentBufferSize=64*1024;client.Timeout=TimeSpan.FromSeconds(30);
         return client;
     }
-    internal sealed record Registration(string Provider,string ClientId,Uri Authorize,Uri TokenEndpoint,string Scope,IReadOnlyDictionary<string,string> AuthorizationOptions,Uri? FixedCallback=null,string? ClientSecret=null,bool UsePkce=true,bool SendRedirectUriOnExchange=true);
+    internal sealed record Registration(string Provider,string ClientId,Uri AuthorizationEndpoint,Uri TokenEndpoint,string Scope,IReadOnlyDictionary<string,string> AuthorizationOptions,Uri? FixedCallback=null,string? ClientSecret=null,bool UsePkce=true,bool SendRedirectUriOnExchange=true);
     private sealed record Tokens([property:JsonPropertyName("access_token")]string AccessToken,[property:JsonPropertyName("refresh_token")]string RefreshToken,[property:JsonPropertyName("expires_in")]int ExpiresIn,[property:JsonPropertyName("token_type")]string TokenType);
     private sealed record TokenError([property:JsonPropertyName("error")]string? Error);
 }

@@ -98,9 +98,9 @@ public sealed class EntryFieldsPane : StackPanel
             AddSecretControls(body, field, input, template.CanGeneratePassword(field));
         else if (field.Kind is EntryFieldKind.Text or EntryFieldKind.Memo && field.Id != "url")
         {
-            var error = new StackPanel { IsVisible = false };
-            WebLinkActions.ConnectTextLinks(input, error, address => WebLinkRequested?.Invoke(address));
-            body.Children.Add(input); body.Children.Add(error);
+            var links = new StackPanel { IsVisible = false };
+            WebLinkActions.ConnectTextLinks(input, links, address => WebLinkRequested?.Invoke(address));
+            body.Children.Add(input); body.Children.Add(links);
         }
         else
         {

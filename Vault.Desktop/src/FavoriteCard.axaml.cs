@@ -43,8 +43,8 @@ public sealed partial class FavoriteCard : UserControl
     private readonly (EntryField Field, string Value)[] fields = [];
     private readonly Func<Guid, FavoriteCardAppearance, Task<FavoriteCardAppearance?>>? saveAppearance;
     private FavoriteCardAppearance appearance = FavoriteCardAppearance.Default;
-    private ResizeDrag? drag;
-    private MoveDrag? move;
+    private ResizeDrag? resizeDrag;
+    private MoveDrag? moveDrag;
     private bool saving;
     private readonly Dictionary<Run, Uri> previewLinks = [];
     private static readonly IBrush PreviewLinkBrush = Brush.Parse("#17477D");
@@ -94,7 +94,7 @@ public sealed partial class FavoriteCard : UserControl
         RenderAppearance(appearance);
         if (!writable) return;
 
-        CustomizeCard.Flyout = CreateAppearanceMenu();
+        CustomizeCard.Flyout = CreateAppearanceFlyout();
         ResizeGrip.PointerPressed += StartResize;
         ResizeGrip.PointerMoved += Resize;
         ResizeGrip.PointerReleased += FinishResize;
@@ -152,15 +152,15 @@ public sealed partial class FavoriteCard : UserControl
                 ItemsSource = links.Select(address => WebLinkActions.MenuItem(address, address => WebLinkRequested?.Invoke(address))).ToArray(),
             });
 
-        var copyAll = new MenuItem { Header = "Auswahl kopieren" };
+        var copySelection = new MenuItem { Header = "Auswahl kopieren" };
         // Enabled state is read on each opening because the selection changes between openings.
-        menu.Opening += (_, _) => copyAll.IsEnabled = CardPreview.CanCopy;
-        copyAll.Click += (_, _) => RequestCopy(CardPreview.SelectedText);
-        menu.Items.Add(copyAll);
+        menu.Opening += (_, _) => copySelection.IsEnabled = CardPreview.CanCopy;
+        copySelection.Click += (_, _) => RequestCopy(CardPreview.SelectedText);
+        menu.Items.Add(copySelection);
 
         if (writable && values.Length > 1)
         {
-            var firstField = new MenuItem { Header = "Feld nach oben" };
+            var moveToTopMenu = new MenuItem { Header = "Feld nach oben" };
             foreach (var (field, _) in values)
             {
                 var item = new MenuItem { Header = field.Label };
@@ -184,17 +184,17 @@ public sealed partial class FavoriteCard : UserControl
                                 .ToArray()),
                     });
                 };
-                firstField.Items.Add(item);
+                moveToTopMenu.Items.Add(item);
             }
 
-            firstField.Items.Add(new Separator());
+            moveToTopMenu.Items.Add(new Separator());
             var reset = new MenuItem { Header = "Vorlagenreihenfolge verwenden" };
             reset.Click += async (_, _) => await CommitAppearanceAsync(appearance with
             {
                 FieldOrder = default,
             });
-            firstField.Items.Add(reset);
-            menu.Items.Add(firstField);
+            moveToTopMenu.Items.Add(reset);
+            menu.Items.Add(moveToTopMenu);
         }
 
         // Secret values are shown masked in the preview, so each gets its own copy item.
@@ -271,7 +271,7 @@ public sealed partial class FavoriteCard : UserControl
         CardPreview.Inlines = content;
     }
 
-    private Flyout CreateAppearanceMenu()
+    private Flyout CreateAppearanceFlyout()
     {
         var palette = new WrapPanel { ItemSpacing = 6, LineSpacing = 6 };
         var size = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
@@ -366,17 +366,17 @@ public sealed partial class FavoriteCard : UserControl
     private void StartResize(object? sender, PointerPressedEventArgs e)
     {
         // Only one gesture at a time, and none while a save is pending.
-        if (saving || drag is not null || move is not null ||
+        if (saving || resizeDrag is not null || moveDrag is not null ||
             !e.GetCurrentPoint(ResizeGrip).Properties.IsLeftButtonPressed ||
             TopLevel.GetTopLevel(this) is not { } root) return;
-        drag = new ResizeDrag(e.Pointer, root, e.GetPosition(root));
+        resizeDrag = new ResizeDrag(e.Pointer, root, e.GetPosition(root));
         e.Pointer.Capture(ResizeGrip);
         e.Handled = true;
     }
 
     private void Resize(object? sender, PointerEventArgs e)
     {
-        if (drag is not { } resize || e.Pointer != resize.Pointer) return;
+        if (resizeDrag is not { } resize || e.Pointer != resize.Pointer) return;
         RenderAppearance(ResizeAppearance(resize, e.GetPosition(resize.Root)));
         e.Handled = true;
     }
@@ -386,9 +386,9 @@ public sealed partial class FavoriteCard : UserControl
         // The drag is cleared before the capture is released. Releasing capture raises
         // PointerCaptureLost, and CancelResize must then find no drag, or it would revert the new
         // size.
-        if (drag is not { } resize || e.Pointer != resize.Pointer) return;
+        if (resizeDrag is not { } resize || e.Pointer != resize.Pointer) return;
         var style = ResizeAppearance(resize, e.GetPosition(resize.Root));
-        drag = null;
+        resizeDrag = null;
         e.Pointer.Capture(null);
         e.Handled = true;
         await CommitAppearanceAsync(style);
@@ -396,8 +396,8 @@ public sealed partial class FavoriteCard : UserControl
 
     private void CancelResize(object? sender, PointerCaptureLostEventArgs e)
     {
-        if (drag?.Pointer != e.Pointer) return;
-        drag = null;
+        if (resizeDrag?.Pointer != e.Pointer) return;
+        resizeDrag = null;
         RenderAppearance(appearance);
     }
 
@@ -416,20 +416,20 @@ public sealed partial class FavoriteCard : UserControl
 
     private void StartMove(object? sender, PointerPressedEventArgs e)
     {
-        if (saving || drag is not null || move is not null ||
+        if (saving || resizeDrag is not null || moveDrag is not null ||
             !e.GetCurrentPoint(MoveGrip).Properties.IsLeftButtonPressed ||
             Parent is not FavoriteBoardPanel board ||
             !board.BeginMove(this)) return;
         // The card's start position is taken in board coordinates, the same space as the pointer
         // positions.
-        move = new MoveDrag(e.Pointer, board, e.GetPosition(board), Bounds.Position);
+        moveDrag = new MoveDrag(e.Pointer, board, e.GetPosition(board), Bounds.Position);
         e.Pointer.Capture(MoveGrip);
         e.Handled = true;
     }
 
     private void MoveCard(object? sender, PointerEventArgs e)
     {
-        if (move is not { } movement || e.Pointer != movement.Pointer) return;
+        if (moveDrag is not { } movement || e.Pointer != movement.Pointer) return;
         RenderAppearance(MoveAppearance(movement, e.GetPosition(movement.Board)));
         e.Handled = true;
     }
@@ -438,9 +438,9 @@ public sealed partial class FavoriteCard : UserControl
     {
         // The move is cleared before the capture is released for the same reason, so CancelMove
         // does not snap the card back.
-        if (move is not { } movement || e.Pointer != movement.Pointer) return;
+        if (moveDrag is not { } movement || e.Pointer != movement.Pointer) return;
         var style = MoveAppearance(movement, e.GetPosition(movement.Board));
-        move = null;
+        moveDrag = null;
         e.Pointer.Capture(null);
         e.Handled = true;
         // EndMove runs in finally so the board always leaves its move state, even when saving
@@ -457,15 +457,15 @@ public sealed partial class FavoriteCard : UserControl
 
     private void CancelMove(object? sender, PointerCaptureLostEventArgs e)
     {
-        if (move is not { } movement || e.Pointer != movement.Pointer) return;
-        move = null;
+        if (moveDrag is not { } movement || e.Pointer != movement.Pointer) return;
+        moveDrag = null;
         RenderAppearance(appearance);
         movement.Board.EndMove(this);
     }
 
     private async void MoveWithKeyboard(object? sender, KeyEventArgs e)
     {
-        if (saving || drag is not null || move is not null) return;
+        if (saving || resizeDrag is not null || moveDrag is not null) return;
         // Arrow keys step the card 16 px; any other key is left unhandled.
         var delta = e.Key switch
         {

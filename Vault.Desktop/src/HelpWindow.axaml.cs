@@ -51,14 +51,14 @@ public sealed partial class HelpWindow : Avalonia.Controls.Window
         {
             // Fields are joined with '\n' so a term cannot match across a boundary: title "Tresor"
             // plus summary "Cloud" must not match "orCl".
-            string searchText = string.Join('\n',
+            string topicText = string.Join('\n',
                 topic.Sections.SelectMany(section =>
                     section.Steps.Prepend(section.Heading))
                     .Prepend(topic.Summary)
                     .Prepend(topic.Title));
             // Every term must appear somewhere in the topic, compared case-insensitively in the
             // current culture.
-            return terms.All(term => searchText.Contains(term,
+            return terms.All(term => topicText.Contains(term,
                 System.StringComparison.CurrentCultureIgnoreCase));
         }).ToArray();
         HelpTopics.ItemsSource = visible;
@@ -95,7 +95,7 @@ public sealed partial class HelpWindow : Avalonia.Controls.Window
         // Hidden when the topic has only its opening section.
         TopicSections.IsVisible = TopicSections.Children.Count > 0;
 
-        TopicImage.Source = topic?.Image is { } explanation ? LoadImage(explanation) : null;
+        TopicImage.Source = topic?.Image is { } imageName ? LoadImage(imageName) : null;
         TopicCaption.Text = topic?.Caption;
         TopicIllustration.IsVisible = TopicImage.Source is not null;
         Avalonia.Automation.AutomationProperties.SetName(TopicImage,

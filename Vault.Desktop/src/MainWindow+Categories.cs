@@ -29,7 +29,7 @@ public sealed partial class MainWindow
             RefreshLists(pendingCategory, null);
     }
 
-    async void OnEntryDetailsTapped(object? sender, TappedEventArgs e)
+    async void CategoryListTapped(object? sender, TappedEventArgs e)
     {
         // Only a tap on the favourites item, or on an element inside it, counts here. It must
         // happen while the favourites view shows an entry detail.

@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
         if (versions is null || !CanOpenVaultTool)
             return;
         Grid layout = new() { RowDefinitions = new RowDefinitions("Auto,*,Auto"), RowSpacing = 10 };
-        var dialog = CreateToolWindow("Verschlüsselte Sicherungen", 640, 450, layout);
+        var window = CreateToolWindow("Verschlüsselte Sicherungen", 640, 450, layout);
         var list = new ListBox { ItemsSource = versions };
         Button backupNow = new() { Content = "Jetzt sichern" };
         Button open = new() { Content = "Sicherung ansehen…", IsEnabled = false };
@@ -51,9 +51,9 @@ public sealed partial class MainWindow : Window
         Button close = new() { Content = "Schließen", IsCancel = true };
         list.SelectionChanged += (_, _) => open.IsEnabled = Writable && list.SelectedItem is VaultBackups.Version;
         // A choice with no version means "back up now". Closing with null means cancel.
-        backupNow.Click += (_, _) => dialog.Close(new BackupChoice(null));
-        open.Click += (_, _) => dialog.Close(new BackupChoice(list.SelectedItem as VaultBackups.Version));
-        close.Click += (_, _) => dialog.Close(null);
+        backupNow.Click += (_, _) => window.Close(new BackupChoice(null));
+        open.Click += (_, _) => window.Close(new BackupChoice(list.SelectedItem as VaultBackups.Version));
+        close.Click += (_, _) => window.Close(null);
         var buttons = DialogButtons(close, open);
         buttons.Children.Insert(1, backupNow);
         Grid.SetRow(list, 1);
@@ -70,7 +70,7 @@ public sealed partial class MainWindow : Window
         layout.Children.Add(description);
         layout.Children.Add(list);
         layout.Children.Add(buttons);
-        var choice = await ShowModalAsync<BackupChoice>(dialog, HelpTopic.Backups);
+        var choice = await ShowModalAsync<BackupChoice>(window, HelpTopic.Backups);
         // The vault may have been locked while the dialog was open.
         if (choice is null || cipher is null)
             return;

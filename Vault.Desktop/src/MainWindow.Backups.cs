@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
         // When the choice names a field that the archived version holds, only that field is
         // restored. Otherwise the whole archived entry replaces the current one, keeping the
         // current favorite appearance.
-        Entry updated = choice.PasswordId is { } id && choice.Entry.Entry.Fields.TryGetValue(id, out string? value)
+        Entry updated = choice.PasswordFieldId is { } id && choice.Entry.Entry.Fields.TryGetValue(id, out string? value)
             ? entry with { Fields = entry.Fields.SetItem(id, value) }
             : data.WithExistingCategory(choice.Entry.Entry) with {
                 FavoriteAppearance = entry.FavoriteAppearance
@@ -56,13 +56,13 @@ public sealed partial class MainWindow : Window
         // The unlocked cipher reads the backup only when the backup shares its key. Otherwise, or
         // when reading gives null, only a copy of the backup is offered.
         bool requiresBackupPassword = !unlocked.SharesBackupKey(encrypted);
-        VaultData? snapshot2 = requiresBackupPassword ? null : await Task.Run(() => unlocked.ReadRelatedSnapshot(encrypted));
-        if (snapshot2 is null)
+        VaultData? backupData = requiresBackupPassword ? null : await Task.Run(() => unlocked.ReadRelatedSnapshot(encrypted));
+        if (backupData is null)
         {
             await ShowBackupCopyAsync(version, encrypted);
             return;
         }
-        await ShowBackupEntriesAsync(version, encrypted, snapshot2);
+        await ShowBackupEntriesAsync(version, encrypted, backupData);
     }
 
     private async Task ShowBackupCopyAsync(VaultBackups.Version version, byte[] encrypted)

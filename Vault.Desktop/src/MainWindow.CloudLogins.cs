@@ -181,11 +181,11 @@ public sealed partial class MainWindow : Window
     {
         if (!CanChangeEntrySelection)
             return;
-        var itemAction = FindContextItem(EntryList, e);
+        var entryRow = FindContextItem(EntryList, e);
         // A request away from any entry row offers only the new-entry actions.
-        if (itemAction?.Content is not Entry entry)
+        if (entryRow?.Content is not Entry entry)
         {
-            OpenContextMenu(EntryList, e, NewEntryAction());
+            OpenContextMenu(EntryList, e, NewFromTemplateMenu());
             return;
         }
         var copy = new MenuItem { Header = "Alles kopieren" };
@@ -198,7 +198,7 @@ public sealed partial class MainWindow : Window
         copy.Click += async (_, _) => await CopyAllAsync(entry.Id);
         rename.Click += async (_, _) => await RenameEntryAsync(entry);
         remove.Click += async (_, _) => await RemoveEntryAsync(entry);
-        OpenContextMenu(itemAction, e, NewEntryAction(), new Separator(), copy, rename, remove);
+        OpenContextMenu(entryRow, e, NewFromTemplateMenu(), new Separator(), copy, rename, remove);
     }
 
     private static ListBoxItem? FindContextItem(ListBox list, ContextRequestedEventArgs e)
@@ -212,7 +212,7 @@ public sealed partial class MainWindow : Window
         return !e.TryGetPosition(list, out _) && list.SelectedIndex >= 0 ? list.ContainerFromIndex(list.SelectedIndex) as ListBoxItem : null;
     }
 
-    private MenuItem NewEntryAction() => new()
+    private MenuItem NewFromTemplateMenu() => new()
     {
         Header = "Neu aus Vorlage",
         IsEnabled = Writable && !HasUnsavedEntry(),
@@ -245,7 +245,7 @@ public sealed partial class MainWindow : Window
         var selectedEntry = editing ? editedEntry : CurrentEntry;
         var remove = new MenuItem { Header = "Löschen…", IsEnabled = selectedEntry is not null && Writable && !HasUnsavedEntry() };
         remove.Click += async (_, _) => { if (selectedEntry is not null) await RemoveEntryAsync(selectedEntry); };
-        OpenContextMenu(EntryDetail, e, NewEntryAction(), add, new Separator(), remove);
+        OpenContextMenu(EntryDetail, e, NewFromTemplateMenu(), add, new Separator(), remove);
     }
 
     /// <summary>
@@ -297,7 +297,7 @@ public sealed partial class MainWindow : Window
             EntrySort.Descending => entries.OrderByDescending(entry => entry.Title, comparer),
             EntrySort.FavoritesFirst => entries.OrderByDescending(entry => entry.IsFavorite).ThenBy(entry => entry.Title, comparer),
             EntrySort.Default when view == EntryView.Recent =>
-                entries.OrderByDescending(entry => entryHistory![entry.Id]).ThenBy(entry => entry.Title, comparer),
+                entries.OrderByDescending(entry => entryUse![entry.Id]).ThenBy(entry => entry.Title, comparer),
             _ => entries.OrderBy(entry => entry.Title, comparer)
         };
     }

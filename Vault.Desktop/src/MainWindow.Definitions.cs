@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
         Patterns = ["*.png", "*.jpg", "*.jpeg", "*.webp"]
     };
     private bool IsPendingImage(EntryImageAttachment item) => data.Images?.ContainsKey(item.Id) != true;
-    private static readonly FilePickerFileType CsvFile = new("CSV-Datei")
+    private static readonly FilePickerFileType CsvFileType = new("CSV-Datei")
     {
         Patterns = ["*.csv", "*.tsv"]
     };

@@ -68,12 +68,12 @@ public sealed partial class MainWindow : Window
         {
             // Index 0 is the "Überspringen" entry, so it maps to no column (-1); any other index is
             // shifted back by one, e.g. index 3 picks header column 2.
-            static int Use(ComboBox combo) => combo.SelectedIndex switch { <= 0 => -1, var index => index - 1 };
+            static int MappedColumn(ComboBox combo) => combo.SelectedIndex switch { <= 0 => -1, var index => index - 1 };
             // Reassigned on each refresh so the accept handler always reads the candidates that
             // match the current mapping.
             try
             {
-                candidates = VaultCsvImport.Preview(table, new CsvMapping(Use(title), Use(url), Use(account), Use(password), Use(notes)), data.Entries);
+                candidates = VaultCsvImport.Preview(table, new CsvMapping(MappedColumn(title), MappedColumn(url), MappedColumn(account), MappedColumn(password), MappedColumn(notes)), data.Entries);
             }
             catch (InvalidDataException error)
             {

@@ -33,10 +33,10 @@ public sealed partial class MainWindow {
         var title = current ? EntryTitle.Text?.Trim() : entry.Title;
         // A blank edited title falls back to the stored title.
         text.AppendLine(string.IsNullOrEmpty(title) ? entry.Title : title);
-        var selectedCategory = current
+        var categoryId = current
             ? (EntryCategory.SelectedItem as CategoryOption)?.Id
             : entry.CategoryId;
-        var category = data.Categories.FirstOrDefault(category => category.Id == selectedCategory);
+        var category = data.Categories.FirstOrDefault(category => category.Id == categoryId);
         // No category line is written when the id matches no category.
         if (category is not null) text.AppendLine($"Kategorie: {category.Name}");
         // Lines follow the template's field order. Values for ids outside the template, and empty
@@ -57,7 +57,7 @@ public sealed partial class MainWindow {
         await CopyTextAsync(text.ToString(), entryId);
     }
 
-    async void SelectionChanged(SelectionChangedEventArgs e) {
+    async void EntrySelectionChanged(SelectionChangedEventArgs e) {
         if (!CanChangeEntrySelection) return;
         var nextEntry = CurrentEntry;
         if (HasUnsavedEntry()) {

@@ -16,7 +16,7 @@ namespace Vault.Desktop;
 
 public sealed partial class MainWindow
 {
-    private async void PreviewSelectedImageAttachmentAsync()
+    private async void PreviewSelectedImageAttachment()
     {
         // Only one modal is allowed at a time. Without a selected image attachment there is
         // nothing to preview.
@@ -74,7 +74,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private async void PreviewSelectedPdfAttachmentAsync()
+    private async void PreviewSelectedPdfAttachment()
     {
         // PDF preview is only offered on Windows and only for files flagged IsPdf.
         if (busy ||
@@ -89,18 +89,18 @@ public sealed partial class MainWindow
     }
 
     private async Task<T?> ShowModalAsync<T>(
-        Window box,
+        Window window,
         HelpTopic? helpTopic = null) where T : class
     {
-        box.AddHandler(
+        window.AddHandler(
             KeyDownEvent,
             (_, eventArgs) =>
             {
                 // The handler tunnels with handledEventsToo, so it still sees Escape and F1 when a
                 // child control marked them handled.
                 if (eventArgs.Key is not (Key.Escape or Key.F1)) return;
-                // A modal box is not closed here on Escape.
-                if (eventArgs.Key == Key.Escape && box.IsDialog) return;
+                // A modal window is not closed here on Escape.
+                if (eventArgs.Key == Key.Escape && window.IsDialog) return;
                 if (eventArgs.Key == Key.F1 && helpTopic is null) return;
                 // Handled, so the help shortcut below does not open a second help window.
                 eventArgs.Handled = true;
@@ -108,15 +108,15 @@ public sealed partial class MainWindow
                 // routing.
                 Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                 {
-                    if (eventArgs.Key == Key.Escape && !box.IsDialog) box.Close();
-                    else if (eventArgs.Key == Key.F1) new HelpWindow(helpTopic.Value).Show(box);
+                    if (eventArgs.Key == Key.Escape && !window.IsDialog) window.Close();
+                    else if (eventArgs.Key == Key.F1) new HelpWindow(helpTopic.Value).Show(window);
                 });
             },
             RoutingStrategies.Tunnel,
             handledEventsToo: true);
         // A pointer press anywhere moves focus to the window's TopLevel, so later key presses
         // reach it.
-        box.AddHandler(
+        window.AddHandler(
             PointerPressedEvent,
             (_, eventArgs) => (eventArgs.Source as Visual)
                 ?.FindAncestorOfType<TopLevel>(true)
@@ -125,23 +125,23 @@ public sealed partial class MainWindow
             handledEventsToo: true);
         // A HelpWindow gets no help shortcut of its own. Dialogs without a topic fall back to
         // CreateVault.
-        if (box is not HelpWindow) AddHelpShortcut(box, () => new HelpWindow(
-            helpTopic ?? HelpTopic.CreateVault).ShowDialog(box));
+        if (window is not HelpWindow) AddHelpShortcut(window, () => new HelpWindow(
+            helpTopic ?? HelpTopic.CreateVault).ShowDialog(window));
         // The dialog field marks that a modal is open. The preview methods return early while it
         // is set, and the finally block clears it even if ShowDialog throws.
-        dialog = box;
+        dialog = window;
         try
         {
-            return await box.ShowDialog<T?>(this);
+            return await window.ShowDialog<T?>(this);
         }
         finally
         {
             // Cleared only if no newer dialog replaced this one meanwhile.
-            if (ReferenceEquals(dialog, box)) dialog = null;
+            if (ReferenceEquals(dialog, window)) dialog = null;
         }
     }
 
-    private async Task OfferRoomReloadAsync()
+    private async Task ShowSaveConflictAsync()
     {
         Status("Speichern abgebrochen. Am Speicherort liegt ein anderer Tresorstand.", true);
         var warning = CreateDialog("Tresor wurde geändert");

@@ -71,14 +71,14 @@ public sealed partial class MainWindow : Window
         // child inside the item.
         for (Control? item = e.Source as Control; item is not null; item = item.Parent as Control)
             if (item is ListBoxItem { DataContext: CategoryOption category })
-                await SelectCategoryAsync(category);
+                await ReshowCategoryAsync(category);
     }
 
     /// <summary>
     /// A tap on the category already selected raises no selection change, so the view is shown
     /// afresh here, without a selected entry, once a pending draft is resolved.
     /// </summary>
-    private async Task SelectCategoryAsync(CategoryOption category)
+    private async Task ReshowCategoryAsync(CategoryOption category)
     {
         if (!SameCategory(category) || category.View != CurrentCategory.View || !CanChangeEntrySelection ||
             !await ResolveEntryDraftAsync() || cipher is null)
@@ -223,7 +223,7 @@ public sealed partial class MainWindow : Window
         return image;
     }
 
-    private void ShowEntryImageClicked(object? sender, RoutedEventArgs e) => PreviewSelectedImageAttachmentAsync();
+    private void ShowEntryImageClicked(object? sender, RoutedEventArgs e) => PreviewSelectedImageAttachment();
 
     private void RemoveEntryImageClicked(object? sender, RoutedEventArgs e)
     {
@@ -239,7 +239,7 @@ public sealed partial class MainWindow : Window
         CsvTable? table = null;
         await RunAsync(async () =>
         {
-            if (await PickAsync(CsvFile, "passwoerter.csv") is not { } path) return;
+            if (await PickAsync(CsvFileType, "passwoerter.csv") is not { } path) return;
             byte[] csv = (await new FileVaultStore(path).ReadAsync()).Bytes;
             table = await Task.Run(() => VaultCsvImport.Read(csv));
         });
@@ -506,12 +506,12 @@ public sealed partial class MainWindow : Window
 
     private void ToggleCategoriesClicked(object? sender, RoutedEventArgs e)
     {
-        bool expanding = CategoryPane.IsVisible;
+        bool collapsing = CategoryPane.IsVisible;
         // A visible pane is collapsing here. Its width is saved first so a later expand restores
         // it.
-        if (expanding) expandedCategoryWidth = PaneWidth(CategoriesColumn);
-        SetCategoriesCollapsed(expanding);
-        (expanding ? ExpandCategories : CollapseCategories).Focus();
+        if (collapsing) expandedCategoryWidth = PaneWidth(CategoriesColumn);
+        SetCategoriesCollapsed(collapsing);
+        (collapsing ? ExpandCategories : CollapseCategories).Focus();
     }
 
     private void SetCategoriesCollapsed(bool collapsed)

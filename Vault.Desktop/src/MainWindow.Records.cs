@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// A single row in the archive list.
     /// </summary>
-    private sealed record ArchiveChoice(ArchivedEntry Entry, bool Purge, string? PasswordId = null);
+    private sealed record ArchiveChoice(ArchivedEntry Entry, bool Purge, string? PasswordFieldId = null);
 
     private sealed record PasswordField(string Id, string Label)
     {

@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
         }
         catch (VaultConflictException)
         {
-            await OfferRoomReloadAsync();
+            await ShowSaveConflictAsync();
             throw;
         }
         revision = nextRevision;
@@ -269,7 +269,7 @@ public sealed partial class MainWindow : Window
         }
         // The saved header decides whether a key file is already required; asking to add one again
         // does nothing.
-        var keyFileRequired = VaultCipher.ReadHeader(savedBytes);
+        var keyFileRequired = VaultCipher.RequiresKeyFile(savedBytes);
         if (addKeyFile && keyFileRequired)
         {
             return;
@@ -325,7 +325,7 @@ public sealed partial class MainWindow : Window
             catch (Exception error)
             {
                 replacement.Dispose();
-                if (error is VaultConflictException) await OfferRoomReloadAsync();
+                if (error is VaultConflictException) await ShowSaveConflictAsync();
                 throw;
             }
             revision = nextRevision;
@@ -454,11 +454,11 @@ public sealed partial class MainWindow : Window
             // Text and a monotonic timestamp are kept so the timed clear knows both what to
             // compare and when it is due.
             clipboardCopy = new ClipboardCopy(text, Stopwatch.GetTimestamp());
-            var selectedEntryId = entryId ?? CurrentEntry?.Id;
+            var usedEntryId = entryId ?? CurrentEntry?.Id;
             // Use is recorded only while unlocked and with no unsaved draft.
-            if (cipher is not null && !HasUnsavedEntry() && selectedEntryId is { } selectedEntryId_)
+            if (cipher is not null && !HasUnsavedEntry() && usedEntryId is { } id)
             {
-                RecordEntryUse(selectedEntryId_);
+                RecordEntryUse(id);
             }
             if (clipboardOptions.Timed)
             {
@@ -702,7 +702,7 @@ public sealed partial class MainWindow : Window
 
     private void UpdateCloudControls()
     {
-        StorageFields.IsVisible = UsingDirectCloud;
+        CloudFields.IsVisible = UsingDirectCloud;
         NextcloudServer.IsVisible = UsingNextcloud && !CloudConnected;
         CloudRememberLogin.IsVisible = UsingDirectCloud && !UsingProtonDrive && !CloudConnected &&
             OperatingSystem.IsWindows();

@@ -143,7 +143,7 @@ public sealed partial class MainWindow : Window
         RefreshEntryAttachments();
     }
 
-    private void ShowEntryPdfClicked(object? sender, RoutedEventArgs e) => PreviewSelectedPdfAttachmentAsync();
+    private void ShowEntryPdfClicked(object? sender, RoutedEventArgs e) => PreviewSelectedPdfAttachment();
 
     private async void ExportEntryImageClicked(object? sender, RoutedEventArgs e)
     {
@@ -210,9 +210,9 @@ public sealed partial class MainWindow : Window
                 // The first failure stops the loop. Files already written stay in the folder.
                 foreach (var file in files) { last = await AttachmentExport.WriteAsync(directory, file); written++; }
             }
-            catch (Exception unreal) when (written > 0 && unreal is IOException or UnauthorizedAccessException)
+            catch (Exception failure) when (written > 0 && failure is IOException or UnauthorizedAccessException)
             {
-                throw new IOException($"{written} von {files.Count} Dateien exportiert. {unreal.Message}", unreal);
+                throw new IOException($"{written} von {files.Count} Dateien exportiert. {failure.Message}", failure);
             }
             // With one file and no exception, last holds the name that was actually written, which
             // can differ from the file's own name.
@@ -232,14 +232,14 @@ public sealed partial class MainWindow : Window
             Status("Wähle einen Tresor aus oder lege einen neuen an.");
             return;
         }
-        // The first lookup is made with false. After the user answers the master password prompt,
+        // The first lookup is made with false. After the user confirms the retry,
         // it is retried with true. If access still fails, the status reports that the stored
         // password was removed.
         var access = await preferences.GetAutoOpenAccessAsync(false);
         if (!access.Accessible)
         {
             Status("Das Masterpasswort für den letzten Tresor kann nicht geöffnet werden.", true);
-            if (!await AskMasterPasswordAsync())
+            if (!await ConfirmAutoOpenRetryAsync())
                 return;
             access = await preferences.GetAutoOpenAccessAsync(true);
             if (!access.Accessible)
@@ -267,7 +267,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Asks before the saved master password is read again; a second failure removes it.
     /// </summary>
-    private async Task<bool> AskMasterPasswordAsync() => await AskAsync("Automatisches Öffnen",
+    private async Task<bool> ConfirmAutoOpenRetryAsync() => await AskAsync("Automatisches Öffnen",
         "Das gespeicherte Masterpasswort konnte nicht gelesen werden. Erneut versuchen? Schlägt es wieder fehl, wird es entfernt.",
         "Erneut versuchen") is not null;
 
@@ -445,7 +445,7 @@ public sealed partial class MainWindow : Window
         // none of them carry over.
         ResetMasterPassword();
         EnableHelloForVault.IsChecked = false;
-        keyPath = null;
+        createdKeyFilePath = null;
         KeyPathInput.Text = "";
         UpdateAccessForm();
         RefreshKeyFileSuggestion();
@@ -494,11 +494,11 @@ public sealed partial class MainWindow : Window
         KeyLabel.IsVisible = Creating;
         // In create mode the clear button follows the generated key file. In open mode it follows
         // the typed path.
-        ClearKeyButton.IsVisible = Creating ? keyPath is not null : !string.IsNullOrWhiteSpace(KeyPathInput.Text);
-        KeyLabel.Text = keyPath is null
+        ClearKeyButton.IsVisible = Creating ? createdKeyFilePath is not null : !string.IsNullOrWhiteSpace(KeyPathInput.Text);
+        KeyLabel.Text = createdKeyFilePath is null
             ? "Optional. Bewahre die Datei getrennt auf. Ihr Pfad wird lesbar im Tresor gespeichert."
-            : Path.GetFileName(keyPath) + " · Der Pfad wird lesbar im Tresor gespeichert.";
-        ToolTip.SetTip(KeyLabel, Creating ? keyPath : null);
+            : Path.GetFileName(createdKeyFilePath) + " · Der Pfad wird lesbar im Tresor gespeichert.";
+        ToolTip.SetTip(KeyLabel, Creating ? createdKeyFilePath : null);
     }
 
     private void RestoreLastVault()

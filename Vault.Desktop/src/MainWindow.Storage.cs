@@ -34,7 +34,7 @@ public sealed partial class MainWindow {
         activeKeyFilePath = null;
         revision = null;
         data = VaultData.Empty;
-        entryHistory.Clear();
+        entryUse.Clear();
         displayedEntryId = null;
         editing = false;
         editedEntry = null;

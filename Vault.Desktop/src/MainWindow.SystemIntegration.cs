@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window
 {
     private void PlaceTemplateEditor()
     {
-        var editing = templateEditor is not null;
+        var templateEditorOpen = templateEditor is not null;
         var unlocked = cipher is not null;
         if (unlocked)
         {
@@ -45,13 +45,13 @@ public sealed partial class MainWindow : Window
             TemplateEditorHost.Content = null;
             LockedTemplateEditorHost.Child = templateEditor;
         }
-        EntryContent.IsVisible = !editing;
-        TemplateEditorHost.IsVisible = editing && unlocked;
-        LockedTemplateEditorHost.IsVisible = editing && !unlocked;
-        AccessPage.IsVisible = !editing && !unlocked;
+        EntryContent.IsVisible = !templateEditorOpen;
+        TemplateEditorHost.IsVisible = templateEditorOpen && unlocked;
+        LockedTemplateEditorHost.IsVisible = templateEditorOpen && !unlocked;
+        AccessPage.IsVisible = !templateEditorOpen && !unlocked;
         // Lists and the category expander stay disabled for the whole edit.
-        CategoryPane.IsEnabled = EntriesPane.IsEnabled = ExpandCategories.IsEnabled = !editing;
-        if (editing && unlocked)
+        CategoryPane.IsEnabled = EntriesPane.IsEnabled = ExpandCategories.IsEnabled = !templateEditorOpen;
+        if (templateEditorOpen && unlocked)
         {
             ShowFavoriteBoard(false);
         }
@@ -401,7 +401,7 @@ public sealed partial class MainWindow : Window
 
         // The header says whether the safe also needs the key file. That requirement is passed to
         // Unlock.
-        var requiresKeyFile = VaultCipher.ReadHeader(snapshot);
+        var requiresKeyFile = VaultCipher.RequiresKeyFile(snapshot);
         // 0 when the window has no platform handle yet.
         var window = TryGetPlatformHandle()?.Handle ?? 0;
         byte[] unlockKey;

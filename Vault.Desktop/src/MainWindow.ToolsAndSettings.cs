@@ -203,7 +203,7 @@ public sealed partial class MainWindow : Window
     /// default array and activeFiles unchanged, which may be null. Every id must exist in
     /// snapshotFiles, because the indexer throws otherwise.
     /// </summary>
-    private static (ImmutableArray<Guid> SourceIds, ImmutableDictionary<Guid, T> Files) IncludeSnapshotFiles<T>(
+    private static (ImmutableArray<Guid> Ids, ImmutableDictionary<Guid, T> Files) IncludeSnapshotFiles<T>(
         ImmutableArray<Guid> sourceIds, ImmutableDictionary<Guid, T>? activeFiles, ImmutableDictionary<Guid, T> snapshotFiles)
         where T : VaultFile
     {
@@ -290,9 +290,9 @@ public sealed partial class MainWindow : Window
     {
         if (preferences.GetWindowLayout() is { } layout)
         {
-            var area = Screens.Primary;
-            var width = area is null ? layout.Width : area.WorkingArea.Width / area.Scaling;
-            var height = area is null ? layout.Height : area.WorkingArea.Height / area.Scaling;
+            var screen = Screens.Primary;
+            var width = screen is null ? layout.Width : screen.WorkingArea.Width / screen.Scaling;
+            var height = screen is null ? layout.Height : screen.WorkingArea.Height / screen.Scaling;
             Width = Math.Max(MinWidth, Math.Min(layout.Width, width));
             Height = Math.Max(MinHeight, Math.Min(layout.Height, height));
             RestorePaneLayout(layout);
@@ -419,7 +419,7 @@ public sealed partial class MainWindow : Window
     private bool SaveGeneralSettings(SettingsWindow.Options options)
     {
         clipboardOptions = options.Clipboard;
-        var remembered = preferences.RememberClipboardOptions(clipboardOptions);
+        var clipboardSaved = preferences.RememberClipboardOptions(clipboardOptions);
         var idleLockSaved = idleLockOptions == options.IdleLock || preferences.RememberIdleLockOptions(options.IdleLock);
         if (idleLockSaved)
         {
@@ -440,7 +440,7 @@ public sealed partial class MainWindow : Window
         // Skips the write when the chosen dark flag already differs from the light flag, i.e. when
         // the theme already matches. The switch is updated either way.
         var themeSaved = options.Dark != preferences.IsLightTheme() || preferences.SetTheme(options.Dark);
-        var saved = browserSaved && remembered && idleLockSaved && startupSaved && backupsSaved && viewSaved && browserLinkSaved && themeSaved;
+        var saved = browserSaved && clipboardSaved && idleLockSaved && startupSaved && backupsSaved && viewSaved && browserLinkSaved && themeSaved;
         Status(saved ? "Einstellungen gespeichert." : "Ein Teil der Einstellungen konnte nicht gespeichert werden.", !saved);
         return saved;
     }

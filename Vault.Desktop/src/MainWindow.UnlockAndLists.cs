@@ -67,7 +67,7 @@ public sealed partial class MainWindow
                 if (!UsingDirectCloud && !UsingServer && !string.IsNullOrWhiteSpace(LocalPath.Text) && SamePath(file, LocalPath.Text))
                     throw new ArgumentException("Tresor und Schlüsseldatei brauchen verschiedene Dateipfade.");
                 await KeyFile.CreateAsync(file);
-                keyPath = file;
+                createdKeyFilePath = file;
                 Status("Schlüsseldatei erzeugt. Bewahre eine Kopie getrennt vom Tresor auf.", false);
             }
             else SelectKeyFile(file);
@@ -77,7 +77,7 @@ public sealed partial class MainWindow
 
     private void ClearKeyClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        keyPath = null;
+        createdKeyFilePath = null;
         ResetKeyFileSuggestion();
         // Marks that the user removed the key file on purpose, as opposed to never having picked
         // one.
@@ -183,7 +183,7 @@ public sealed partial class MainWindow
             if (creating)
             {
                 // The key file generated in create mode, if any, protects the new vault.
-                openedKeyPath = keyPath;
+                openedKeyPath = createdKeyFilePath;
                 keyFile = openedKeyPath is null ? null : await KeyFile.ReadAsync(openedKeyPath);
                 opened = await Task.Run(() => VaultCipher.Create(password, keyFile));
                 openedData = VaultData.Empty;
@@ -242,7 +242,7 @@ public sealed partial class MainWindow
             var helloMessage = EnableHelloForVault.IsChecked == true ? await RememberWindowsHelloAsync(currentStore, opened, keyFile) : null;
             var templateMessage = await LoadPortableTemplatesForVaultAsync(openedData);
             // The saved use of entries fills the recent view again.
-            entryHistory = preferences.GetEntryUse();
+            entryUse = preferences.GetEntryUse();
             VaultPage.IsVisible = LockButton.IsVisible = true;
             LocationLabel.Text = currentStore.Name;
             ToolTip.SetTip(LocationLabel, currentStore.Name);
@@ -336,7 +336,7 @@ public sealed partial class MainWindow
     private bool InView(Vault.Core.Entry entry, CategoryOption category) => category.View switch
     {
         EntryView.Favorites => entry.IsFavorite,
-        EntryView.Recent => entryHistory.ContainsKey(entry.Id),
+        EntryView.Recent => entryUse.ContainsKey(entry.Id),
         EntryView.All => true,
         _ => entry.CategoryId == category.Id
     };
@@ -352,15 +352,15 @@ public sealed partial class MainWindow
         // replace the draft shown.
         if (CanChangeEntrySelection && !HasUnsavedEntry()) RefreshEntries(CurrentEntry?.Id);
     }
-    private void EntryChanged(object? sender, SelectionChangedEventArgs e) => SelectionChanged(e);
+    private void EntryChanged(object? sender, SelectionChangedEventArgs e) => EntrySelectionChanged(e);
 
     private void RecordEntryUse(Guid id)
     {
         var now = DateTimeOffset.UtcNow;
-        entryHistory[id] = now;
+        entryUse[id] = now;
         // The history is capped at 500. Each insert evicts at most the one oldest timestamp, so
         // the count never exceeds 500 after a call.
-        if (entryHistory.Count > 500) entryHistory.Remove(entryHistory.MinBy(item => item.Value).Key);
+        if (entryUse.Count > 500) entryUse.Remove(entryUse.MinBy(item => item.Value).Key);
         preferences.RememberEntryUse(id, now);
     }
 
@@ -399,7 +399,7 @@ public sealed partial class MainWindow
             EntryTypeLabel.Text = template?.Name ?? "";
             EntryTitle.Text = entry?.Title ?? "";
             EntryFavoriteInput.IsChecked = entry?.IsFavorite ?? false;
-            FavoriteEntry.Text = entry?.IsFavorite == true ? "★ Favorit" : "";
+            FavoriteMark.Text = entry?.IsFavorite == true ? "★ Favorit" : "";
             EntryCategory.SelectedItem = entry is null ? null : EntryCategory.Items.OfType<CategoryOption>()
                 .FirstOrDefault(category => category.Id == entry.CategoryId);
             EntryNotes.Text = entry?.Notes ?? "";
@@ -417,7 +417,7 @@ public sealed partial class MainWindow
         if (cipher is null) return;
         CategoryList.IsEnabled = EntryList.IsEnabled = true;
         EntryHeading.IsVisible = !editing || editedEntry is null;
-        FavoriteEntry.IsVisible = !editing && CurrentEntry is not null;
+        FavoriteMark.IsVisible = !editing && CurrentEntry is not null;
         EntryDraftTitle.IsVisible = editing;
         BackToFavorites.IsVisible = CurrentCategory.View == EntryView.Favorites;
         SaveEntry.IsVisible = CancelEntry.IsVisible = editing;

@@ -25,12 +25,12 @@ public sealed partial class MainWindow : Window
     private ImmutableArray<string> draftRemovedFieldIds = [];
     private EntryTemplate newEntryTemplate;
     private ImmutableArray<EntryFileAttachment> entryAttachments = [];
-    private string keyPath;
+    private string createdKeyFilePath;
     private bool startupFileRequested;
     private Window? dialog;
     private Entry? editedEntry;
     private Guid? displayedEntryId;
-    private Dictionary<Guid, DateTimeOffset> entryHistory = [];
+    private Dictionary<Guid, DateTimeOffset> entryUse = [];
     private DesktopPreferences.LastVaultLocation lastVault;
     private long activeAt;
     private IdleLockOptions idleLockOptions;

@@ -22,7 +22,7 @@ internal sealed class OneDriveSession(IPublicClientApplication application, IAcc
     /// <summary>
     /// The cache as serialized after sign-in. MSAL serializes only inside a cache notification.
     /// </summary>
-    private byte[] signedIn = [];
+    private byte[] signedInCache = [];
 
     internal static async Task<OneDriveSession> SignInAsync(Guid clientId, CancellationToken cancellationToken)
     {
@@ -41,12 +41,12 @@ internal sealed class OneDriveSession(IPublicClientApplication application, IAcc
             throw new IOException("Microsoft hat kein Konto für die OneDrive-Verbindung zurückgegeben.");
         }
 
-        return new OneDriveSession(application, result.Account) { signedIn = state };
+        return new OneDriveSession(application, result.Account) { signedInCache = state };
     }
 
     internal byte[] ExportRememberedLogin()
     {
-        return signedIn;
+        return signedInCache;
     }
 
     /// <summary>Übernimmt die von Token-Erwerb und Erneuerung geänderte Anmeldung in die verschlüsselte Datei.</summary>

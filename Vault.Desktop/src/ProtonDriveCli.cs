@@ -65,11 +65,11 @@ internal sealed class ProtonDriveCli
     internal async Task<ProtonDriveCommandResult> RunAsync(string[] args, CancellationToken cancellationToken)
     {
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try { return await StartAsync(args, cancellationToken).ConfigureAwait(false); }
+        try { return await RunProcessAsync(args, cancellationToken).ConfigureAwait(false); }
         finally { gate.Release(); }
     }
 
-    private async Task<ProtonDriveCommandResult> StartAsync(string[] args, CancellationToken cancellationToken)
+    private async Task<ProtonDriveCommandResult> RunProcessAsync(string[] args, CancellationToken cancellationToken)
     {
         var start = new ProcessStartInfo(program)
         {

@@ -33,7 +33,7 @@ public sealed partial class MainWindow
             var data = owner.data;
             var matches = data.Entries
                 .Where(entry => EntryTemplates.Matches(entry, query, data.CustomTemplates))
-                .OrderByDescending(entry => owner.entryHistory.GetValueOrDefault(entry.Id))
+                .OrderByDescending(entry => owner.entryUse.GetValueOrDefault(entry.Id))
                 .ThenBy(entry => entry.Title, StringComparer.CurrentCultureIgnoreCase)
                 .ToArray();
             entries.ItemsSource = matches;

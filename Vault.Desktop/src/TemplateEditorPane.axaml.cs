@@ -147,9 +147,9 @@ public sealed partial class TemplateEditorPane : UserControl
     {
         SaveTemplate.IsEnabled = IsDirty && !saving;
         FieldTypes.IsEnabled = draft is { Fields.Count: < 64 };
-        var builtIn = original?.Id is { } id && usedTemplates.Contains(id);
-        RemoveTemplate.IsEnabled = original is not null && !builtIn && !IsDirty;
-        ToolTip.SetTip(RemoveTemplate, builtIn ? "Diese Vorlage wird von einem Eintrag verwendet." : null);
+        var inUse = original?.Id is { } id && usedTemplates.Contains(id);
+        RemoveTemplate.IsEnabled = original is not null && !inUse && !IsDirty;
+        ToolTip.SetTip(RemoveTemplate, inUse ? "Diese Vorlage wird von einem Eintrag verwendet." : null);
         ToolTip.SetShowOnDisabled(RemoveTemplate, true);
     }
 
@@ -158,17 +158,17 @@ public sealed partial class TemplateEditorPane : UserControl
         var label = new TextBox { Text = field.Label, MaxLength = 100, IsUndoEnabled = false };
         // Lookup keys are template Ids and values are Ids of fields that still hold stored values.
         // A missing key yields an empty sequence.
-        var fieldsInUse = filledFields is null ? false : filledFields[template.Id].Contains(field.Id);
+        var hasStoredValue = filledFields is null ? false : filledFields[template.Id].Contains(field.Id);
         // Password fields stay masked. A field that was saved as hidden and now holds values
         // cannot be unmasked.
         var masked = new CheckBox
         {
             IsChecked = field.IsSecret,
-            IsEnabled = field.Kind != EntryFieldKind.Password && (!fieldsInUse || !field.WasSecret),
+            IsEnabled = field.Kind != EntryFieldKind.Password && (!hasStoredValue || !field.WasSecret),
             VerticalAlignment = VerticalAlignment.Center
         };
-        var remove = new Button { Content = "×", IsEnabled = !fieldsInUse, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
-        ToolTip.SetTip(remove, fieldsInUse ? "In diesem Feld ist noch ein Wert gespeichert." : "Feld entfernen");
+        var remove = new Button { Content = "×", IsEnabled = !hasStoredValue, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
+        ToolTip.SetTip(remove, hasStoredValue ? "In diesem Feld ist noch ein Wert gespeichert." : "Feld entfernen");
         ToolTip.SetShowOnDisabled(remove, true);
         ToolTip.SetTip(masked, field.Kind == EntryFieldKind.Password ? "Passwortfelder sind immer verdeckt." : null);
         ToolTip.SetShowOnDisabled(masked, true);
@@ -347,16 +347,16 @@ public sealed partial class TemplateEditorPane : UserControl
             Width = 34
         };
         ToolTip.SetTip(grip, "Zum Umsortieren ziehen oder die Pfeiltasten verwenden.");
-        void UpdateFieldName()
+        void UpdateGripName()
         {
             AutomationProperties.SetName(grip, string.IsNullOrWhiteSpace(name.Text)
                 ? "Feld verschieben"
                 : "Feld „" + name.Text + "“ verschieben");
         }
-        UpdateFieldName();
+        UpdateGripName();
         name.PropertyChanged += (_, change) =>
         {
-            if (change.Property == TextBox.TextProperty) UpdateFieldName();
+            if (change.Property == TextBox.TextProperty) UpdateGripName();
         };
         // Tunnel routing lets the pane see press and release before the button itself handles
         // them.

@@ -43,12 +43,12 @@ internal sealed class UpdateClient : IDisposable
     internal async Task<UpdateRelease?> CheckAsync(Version current, CancellationToken token)
     {
         // A redirect or any other non-success status raises HttpRequestException here.
-        var response = await client.GetByteArrayAsync(new Uri(server, "release.json"), token);
+        var signedJson = await client.GetByteArrayAsync(new Uri(server, "release.json"), token);
         UpdateRelease release;
         try
         {
             // A JSON null reads as no offer and counts as an invalid one.
-            var signed = JsonSerializer.Deserialize<SignedOffer>(response, Json) ?? throw new JsonException();
+            var signed = JsonSerializer.Deserialize<SignedOffer>(signedJson, Json) ?? throw new JsonException();
             if (!publicKey.VerifyData(signed.Offer, signed.Signature, HashAlgorithmName.SHA256))
             {
                 throw new InvalidDataException("Das Updateangebot ist nicht gültig signiert.");

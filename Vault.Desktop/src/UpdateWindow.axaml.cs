@@ -11,7 +11,7 @@ namespace Vault.Desktop;
 sealed partial class UpdateWindow : Window
 {
     readonly CancellationTokenSource lifetime = new();
-    readonly UpdateClient updates = CreateClient();
+    readonly UpdateClient updateClient = CreateClient();
     readonly DesktopPreferences preferences;
     readonly UpdateEdition? edition = ManagedUpdate.DetectEdition();
     UpdateRelease? release;
@@ -45,7 +45,7 @@ sealed partial class UpdateWindow : Window
         {
             closed = true;
             lifetime.Cancel();
-            updates.Dispose();
+            updateClient.Dispose();
             lifetime.Dispose();
         };
     }
@@ -72,7 +72,7 @@ sealed partial class UpdateWindow : Window
         Packages.IsVisible = SavedPath.IsVisible = false;
         await RunAsync("Updateangebot wird geprüft …", async token =>
         {
-            var found = await updates.CheckAsync(Current, token);
+            var found = await updateClient.CheckAsync(Current, token);
             // The window may have closed during the await; controls are no longer touched then.
             if (closed) return;
             if (found is null)
@@ -111,7 +111,7 @@ sealed partial class UpdateWindow : Window
             var handedOff = false;
             try
             {
-                installer = await updates.DownloadAsync(available.Setup, directory, token);
+                installer = await updateClient.DownloadAsync(available.Setup, directory, token);
                 if (closed) return;
                 // Set before Close so the finally block leaves the installer and its folder in
                 // place; from here on ManagedUpdate holds them.
@@ -156,7 +156,7 @@ sealed partial class UpdateWindow : Window
             var destination = folders[0].TryGetLocalPath() ?? throw new IOException("Wähle einen Ordner mit Dateisystempfad.");
             Progress.IsVisible = true;
             UpdateStatus.Text = "Paket wird heruntergeladen und geprüft …";
-            var path = await updates.DownloadAsync(package, destination, token);
+            var path = await updateClient.DownloadAsync(package, destination, token);
             if (closed) return;
             UpdateStatus.Text = portable
                 ? "ZIP geprüft und gespeichert. Beende Samabhash und entpacke das ZIP in deinen bisherigen Programmordner. Bestätige das Ersetzen der Programmdateien. Einstellungen, Vorlagen und Tresore bleiben erhalten."

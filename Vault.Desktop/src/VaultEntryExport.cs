@@ -29,14 +29,14 @@ namespace Vault.Desktop
             // The temporary file sits in the target directory so the final move stays on the same
             // volume. The GUID keeps each name distinct.
             var temporaryPath = Path.Combine(Path.GetDirectoryName(fullPath)!, $".samabhash-export-{Guid.NewGuid():N}.tmp");
-            var committed = false;
+            var deleteTemporary = false;
             try
             {
                 using (var stream = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
                     // Set only after CreateNew succeeded, so cleanup never deletes a file this
                     // call did not create.
-                    committed = true;
+                    deleteTemporary = true;
                     Write(stream, vault, entries, options);
                     // Flushing to disk before the move keeps the renamed file from holding
                     // unwritten data.
@@ -47,11 +47,11 @@ namespace Vault.Desktop
                 // overwriting it.
                 File.Move(temporaryPath, fullPath, overwrite: replacing);
                 // Cleared so the finally block leaves the moved file alone.
-                committed = false;
+                deleteTemporary = false;
             }
             finally
             {
-                if (committed)
+                if (deleteTemporary)
                 {
                     try
                     {

@@ -9,7 +9,7 @@ namespace Vault.Desktop;
 internal static partial class WebLinks
 {
     /// <summary>A link found in a text: its position, its length and the address it opens.</summary>
-    internal readonly record struct Match(int Start, int Length, Uri Address);
+    internal readonly record struct LinkMatch(int Start, int Length, Uri Address);
 
     /// <summary>
     /// A link with its scheme runs up to the next whitespace, angle bracket or quote. A bare host
@@ -26,17 +26,17 @@ internal static partial class WebLinks
     internal static IReadOnlyList<Uri> Find(string text, bool allowBareHost = false) =>
         FindMatches(text, allowBareHost).Select(match => match.Address).ToArray();
 
-    internal static IReadOnlyList<Match> FindMatches(string text, bool allowBareHost)
+    internal static IReadOnlyList<LinkMatch> FindMatches(string text, bool allowBareHost)
     {
-        var matches = new List<Match>();
-        foreach (System.Text.RegularExpressions.Match found in (allowBareHost ? AddressesOrHosts() : Addresses()).Matches(text))
+        var matches = new List<LinkMatch>();
+        foreach (Match found in (allowBareHost ? AddressesOrHosts() : Addresses()).Matches(text))
         {
             var length = TrimmedLength(found.Value);
             var candidate = found.Value[..length];
             // A bare host is opened over https.
             if (!candidate.Contains("://", StringComparison.Ordinal)) candidate = "https://" + candidate;
             if (Uri.TryCreate(candidate, UriKind.Absolute, out var address) && IsSupported(address))
-                matches.Add(new Match(found.Index, length, address));
+                matches.Add(new LinkMatch(found.Index, length, address));
         }
         return matches;
     }

@@ -43,7 +43,7 @@ public class VaultAccessJobTests
         await h.Menu(w.AddKeyFileMenu, () => w.OwnedWindows.Count == 1);
         WindowHarness.All<TextBox>(await h.Owned())[0].Text = next;
         await h.Press("Speicherort auswählen…", () => w.StatusLine.Text == "Tresor gespeichert.");
-        Assert.True(VaultCipher.ReadHeader(File.ReadAllBytes(h.Vault)));
+        Assert.True(VaultCipher.RequiresKeyFile(File.ReadAllBytes(h.Vault)));
 
         await h.LockAndOpenAsync(next, key);
         Assert.Equal("Tresor geöffnet.", w.StatusLine.Text);
