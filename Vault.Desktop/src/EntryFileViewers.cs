@@ -43,9 +43,9 @@ internal static class EntryImageDecoder
 
     static SKBitmap Decode(VaultImage image)
     {
-        if (!((VaultFile)image).IsValid())
+        if (!image.IsValid())
             throw new InvalidDataException("Wähle ein PNG-, JPEG- oder WebP-Bild mit bis zu 5 MiB.");
-        using var data = SKData.CreateCopy(((VaultFile)image).Bytes.Span);
+        using var data = SKData.CreateCopy(image.Bytes.Span);
         using var codec = SKCodec.Create(data);
         // Keep Skia's real decoder choice; extensions and MIME strings never
         // decide whether the bytes are rendered.

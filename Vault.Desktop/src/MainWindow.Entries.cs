@@ -42,7 +42,7 @@ public sealed partial class MainWindow {
         // Lines follow the template's field order. Values for ids outside the template, and empty
         // values, are left out.
         foreach (var field in template.Fields) {
-            if (((IReadOnlyDictionary<string, string>)values).GetValueOrDefault(field.Id) is { Length: > 0 } value) text.AppendLine($"{field.Label}: {value}");
+            if (values.GetValueOrDefault(field.Id) is { Length: > 0 } value) text.AppendLine($"{field.Label}: {value}");
         }
         var notes = current ? EntryNotes.Text : entry.Notes;
         if (!string.IsNullOrWhiteSpace(notes)) text.AppendLine().AppendLine("Notiz").AppendLine(notes);

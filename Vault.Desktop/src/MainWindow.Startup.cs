@@ -249,13 +249,13 @@ public sealed partial class MainWindow : Window
             }
         }
         lastVault = automatic;
-        ((ToggleButton)OpenMode).IsChecked = true;
-        ((SelectingItemsControl)StorageMode).SelectedItem = StorageChoice.File;
+        OpenMode.IsChecked = true;
+        StorageMode.SelectedItem = StorageChoice.File;
         LocalPath.Text = automatic.Address;
         ServerUrl.Text = automatic.Address;
         // The key path comes from the stored access data and is selected like a picked file.
         if (access.KeyPath is { } key) SelectKeyFile(key);
-        ((ToggleButton)EnableHelloForVault).IsChecked = false;
+        EnableHelloForVault.IsChecked = false;
         UpdateAccessForm();
         RefreshKeyFileSuggestion();
         MasterPassword.Text = access.MasterPassword;
@@ -505,7 +505,7 @@ public sealed partial class MainWindow : Window
     {
         lastVault = preferences.GetLastVault();
         if (lastVault is null) return;
-        ((SelectingItemsControl)StorageMode).SelectedItem = StorageChoice.ForSaved(lastVault);
+        StorageMode.SelectedItem = StorageChoice.ForSaved(lastVault);
         // The Nextcloud server is taken from the saved vault address only when no session supplies
         // one.
         if (UsingNextcloud && nextcloudSession is null)

@@ -226,7 +226,7 @@ public sealed partial class MainWindow : Window
         {
             Show();
         }
-        (dialog ?? (Window)this).Activate();
+        (dialog ?? this).Activate();
     }
 
     private async void UpdatesClicked(object? sender, RoutedEventArgs e)

@@ -95,7 +95,7 @@ public sealed partial class MainWindow
         // The suggested name must have an extension. The default extension is taken from it
         // without the dot, and a name without one makes Substring(1) throw.
         var file = save
-            ? (Avalonia.Platform.Storage.IStorageFile?)await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+            ? await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
             {
                 Title = "Speicherort auswählen",
                 SuggestedFileName = suggestedName,
