@@ -14,8 +14,7 @@ public sealed record PasswordGeneratorOptions(
 
     public bool IsValid()
     {
-        var value = Length;
-        return value is >= PasswordGenerator.MinimumLength
+        return Length is >= PasswordGenerator.MinimumLength
             and <= PasswordGenerator.MaximumLength
             && HasCharacterTypes();
     }

@@ -53,8 +53,7 @@ public sealed record VaultData(ImmutableArray<Category> Categories, ImmutableArr
     {
         // An archive with an empty trash and an empty history is stored as null rather than as an
         // empty object, so UsesExtendedFormat stays false once the archive has been emptied.
-        var data = this with { Recovery = archive is { Deleted.IsEmpty: true, History.IsEmpty: true } ? null : archive };
-        return data;
+        return this with { Recovery = archive is { Deleted.IsEmpty: true, History.IsEmpty: true } ? null : archive };
     }
 
     /// <summary>Entfernt nur Anhänge, die weder aktive Einträge noch Wiederherstellungen referenzieren.</summary>

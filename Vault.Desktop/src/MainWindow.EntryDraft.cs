@@ -123,8 +123,7 @@ public sealed partial class MainWindow : Window
         if (newEntryTemplate is null && (source is null || !data.Entries.Contains(source)))
             throw new InvalidOperationException("Dieser Eintrag hat sich geändert. Aktualisiere den Tresor und versuche es erneut.");
         var template = EntryFields.Template ?? throw new InvalidDataException("Wähle zuerst einen Eintragstyp.");
-        var selectedCategory = EntryCategory.SelectedItem as CategoryOption;
-        var target = selectedCategory ?? NoCategory;
+        var target = EntryCategory.SelectedItem as CategoryOption ?? NoCategory;
         // The previous category stays in view if the saved entry still appears in it.
         var before = CurrentCategory;
         // The tab index is captured before the lists refresh and is restored at the end.

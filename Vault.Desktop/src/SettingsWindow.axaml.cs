@@ -106,8 +106,7 @@ public sealed partial class SettingsWindow : Window
     {
         try
         {
-            var parent = StorageProvider;
-            var files = await parent.OpenFilePickerAsync(new FilePickerOpenOptions
+            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = title,
                 AllowMultiple = false,
