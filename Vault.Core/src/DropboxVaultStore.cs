@@ -78,7 +78,7 @@ public sealed class DropboxVaultStore : IVaultStore
         var revision = GetRevision(metadata);
         // ContentLength is null when the header is absent, and null > limit is false. The bounded
         // read below still enforces the 16 MiB (16,777,216 bytes) cap.
-        if (response.Content.Headers.ContentLength > 16 * 1024 * 1024)
+        if (response.Content.Headers.ContentLength > VaultCipher.MaxFileSize)
             throw new InvalidDataException(
                 "Der Tresor überschreitet die maximale Größe von 16 MiB."
             );
@@ -86,7 +86,7 @@ public sealed class DropboxVaultStore : IVaultStore
         await using var stream = await response.Content.ReadAsStreamAsync(timeout.Token)
             .ConfigureAwait(false);
         byte[] bytes = await BoundedStream
-            .ReadAsync(stream, 16 * 1024 * 1024, timeout.Token)
+            .ReadAsync(stream, VaultCipher.MaxFileSize, timeout.Token)
             .ConfigureAwait(false);
         return new VaultSnapshot(bytes, revision);
     }
@@ -97,7 +97,7 @@ public sealed class DropboxVaultStore : IVaultStore
         CancellationToken cancellationToken = default
     )
     {
-        if (bytes.Length > 16 * 1024 * 1024)
+        if (bytes.Length > VaultCipher.MaxFileSize)
             throw new InvalidDataException(
                 "Der Tresor überschreitet die maximale Größe von 16 MiB."
             );
@@ -180,7 +180,7 @@ public sealed class DropboxVaultStore : IVaultStore
             await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken)
                 .ConfigureAwait(false);
             byte[] json = await BoundedStream
-                .ReadAsync(stream, 64 * 1024, cancellationToken)
+                .ReadAsync(stream, MetadataLimit, cancellationToken)
                 .ConfigureAwait(false);
             var error = JsonSerializer.Deserialize<ApiError>(json);
             string summary = error?.Summary ?? "";

@@ -83,9 +83,9 @@ public sealed class FileVaultStore : IVaultStore
     {
         await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read,
             FileShare.Read | FileShare.Delete, 8192, FileOptions.SequentialScan | FileOptions.Asynchronous);
-        if (stream.Length > 16777216L)
+        if (stream.Length > VaultCipher.MaxFileSize)
             throw new InvalidDataException("Der Tresor überschreitet die maximale Größe von 16 MiB.");
-        return await BoundedStream.ReadAsync(stream, 16777216, cancellationToken)
+        return await BoundedStream.ReadAsync(stream, VaultCipher.MaxFileSize, cancellationToken)
             .ConfigureAwait(false);
     }
 

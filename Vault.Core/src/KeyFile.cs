@@ -6,18 +6,18 @@ public static class KeyFile
 {
     public static async Task<byte[]> ReadAsync(string path)
     {
-        var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 33, FileOptions.Asynchronous);
+        var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, VaultCipher.KeyFileSize + 1, FileOptions.Asynchronous);
         await using (stream.ConfigureAwait(false))
         {
             // One byte more than a key, so a longer file can be told apart from an exact one.
-            var bytes = new byte[33];
+            var bytes = new byte[VaultCipher.KeyFileSize + 1];
             try
             {
                 // Without throwing at end of stream, this returns the count read: 32 means exactly
                 // 32 bytes, 33 means the file is longer.
-                return await stream.ReadAtLeastAsync(bytes, bytes.Length, false).ConfigureAwait(false) != 32
+                return await stream.ReadAtLeastAsync(bytes, bytes.Length, false).ConfigureAwait(false) != VaultCipher.KeyFileSize
                     ? throw new InvalidDataException("Die Schlüsseldatei muss genau 32 Bytes enthalten.")
-                    : bytes[..32];
+                    : bytes[..VaultCipher.KeyFileSize];
             }
             finally
             {
@@ -30,7 +30,7 @@ public static class KeyFile
 
     public static async Task CreateAsync(string path)
     {
-        var bytes = RandomNumberGenerator.GetBytes(32);
+        var bytes = RandomNumberGenerator.GetBytes(VaultCipher.KeyFileSize);
         try
         {
             await WriteNewAsync(path, bytes).ConfigureAwait(false);
@@ -43,7 +43,7 @@ public static class KeyFile
 
     internal static async Task WriteNewAsync(string path, ReadOnlyMemory<byte> bytes)
     {
-        if (bytes.Length != 32)
+        if (bytes.Length != VaultCipher.KeyFileSize)
         {
             throw new ArgumentException("Die Schlüsseldatei muss genau 32 Bytes enthalten.");
         }

@@ -16,7 +16,7 @@ public static class MasterPasswords
             return PasswordStrength.Empty;
         }
         // Runes count code points, so a surrogate pair counts as one character.
-        if (string.IsNullOrWhiteSpace(password) || password.EnumerateRunes().Count() < 8)
+        if (string.IsNullOrWhiteSpace(password) || password.EnumerateRunes().Count() < VaultCipher.MinimumPasswordLength)
         {
             return PasswordStrength.Weak;
         }

@@ -88,7 +88,7 @@ internal sealed partial class TemplateLibrary(string directory) {
             string suffix = $" ({n})";
             // With "Konto" and "Konto (2)" taken, the result is "Konto (3)"; a 100-character name
             // keeps 96 characters before " (2)".
-            candidate = original[..Math.Min(original.Length, 100 - suffix.Length)].TrimEnd() + suffix;
+            candidate = original[..Math.Min(original.Length, EntryTemplates.MaxLabelLength - suffix.Length)].TrimEnd() + suffix;
         }
 
         return candidate;

@@ -313,9 +313,9 @@ public sealed class VaultCipher : IDisposable
                 // text fills it.
                 StrictUtf8.GetBytes(keyFileLocation.AsSpan(), header[LocationOffset..]);
             }
-            using var aes = new AesGcm(key, 16);
+            using var aes = new AesGcm(key, TagSize);
             aes.Encrypt(nonce, payload, encrypted.AsSpan(payloadOffset),
-                encrypted.AsSpan(tagOffset, 16), header);
+                encrypted.AsSpan(tagOffset, TagSize), header);
             return encrypted;
         }
         finally { CryptographicOperations.ZeroMemory(payload); }

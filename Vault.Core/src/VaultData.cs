@@ -132,13 +132,13 @@ public sealed record VaultData(ImmutableArray<Category> Categories, ImmutableArr
             + ValidateFiles(Attachments, static entry => entry.AttachedFiles);
 
         // Images and attachments together are capped at 12 * 1024 * 1024 = 12,582,912 bytes.
-        if (attachmentBytes > 12 * 1024 * 1024)
+        if (attachmentBytes > VaultFile.MaxTotalBytes)
             throw new InvalidDataException("Bilder und Anhänge überschreiten die maximale Tresorgröße von 16 MiB.");
     }
 
     private void ValidateArchive(VaultRecovery archive, HashSet<Guid> entryIds)
     {
-        if (archive.Deleted.IsDefault || archive.History.IsDefault || archive.History.Length > 200)
+        if (archive.Deleted.IsDefault || archive.History.IsDefault || archive.History.Length > VaultRecovery.HistoryLimit)
             throw new InvalidDataException("Der Tresor enthält einen ungültigen Papierkorb oder Verlauf.");
         // Add fails on a repeat, so a trashed entry may share its id with neither an active entry
         // nor another trashed one.
@@ -148,7 +148,7 @@ public sealed record VaultData(ImmutableArray<Category> Categories, ImmutableArr
         // History items may repeat an id, but each must match an active or trashed entry. There
         // may be at most 10 versions per id and at most 200 in total.
         if (archive.History.Any(item => item is null || item.At == default || !IsValidEntry(item.Entry) || !entryIds.Contains(item.Entry.Id))
-            || archive.History.GroupBy(static item => item.Entry.Id).Any(static group => group.Count() > 10))
+            || archive.History.GroupBy(static item => item.Entry.Id).Any(static group => group.Count() > VaultRecovery.PerEntryLimit))
             throw new InvalidDataException("Der Tresor enthält einen ungültigen Eintragsverlauf.");
     }
 
@@ -181,7 +181,7 @@ public sealed record VaultData(ImmutableArray<Category> Categories, ImmutableArr
     /// </summary>
     private bool IsValidEntry(Entry? entry) => entry is not null && entry.Id != Guid.Empty
         && !string.IsNullOrWhiteSpace(entry.Title) && entry.Notes is not null
-        && EntryTemplates.IsValidId(entry.TemplateId) && entry.Fields is not null && entry.Fields.Count <= 64
+        && EntryTemplates.IsValidId(entry.TemplateId) && entry.Fields is not null && entry.Fields.Count <= EntryTemplates.MaxFields
         && entry.Fields.All(field => EntryTemplates.IsValidId(field.Key) && field.Value is not null)
         && entry.RemovedFields.All(id => EntryTemplates.IsValidId(id) && !entry.Fields.ContainsKey(id))
         && entry.RemovedFields.Distinct(StringComparer.Ordinal).Count() == entry.RemovedFields.Length

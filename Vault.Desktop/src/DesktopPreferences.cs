@@ -23,8 +23,8 @@ internal sealed class DesktopPreferences
     /// The window remembers at most this many entry uses, so the stored list is kept to the same
     /// bound.
     /// </summary>
-    private const int EntryUseLimit = 500;
-    private const int DefaultBackupCount = 12;
+    internal const int EntryUseLimit = 500;
+    internal const int DefaultBackupCount = 12;
 
     /// <summary>
     /// Missing or null values for required record members fail to read, so a damaged value falls

@@ -202,7 +202,7 @@ public sealed class EntryFieldsPane : StackPanel
         // 0.
         var length = new NumericUpDown
         {
-            Minimum = 4, Maximum = 256, ClipValueToMinMax = true,
+            Minimum = PasswordGenerator.MinimumLength, Maximum = PasswordGenerator.MaximumLength, ClipValueToMinMax = true,
             FormatString = "0", ParsingNumberStyle = System.Globalization.NumberStyles.Integer
         };
         // AN für Zahl-Inputfeld

@@ -409,8 +409,8 @@ public sealed partial class FavoriteCard : UserControl
         var delta = position - resize.Start;
         // Width stays within 160–1200 and height within 136–1000. For example, 300 wide dragged by
         // −200 gives 160.
-        var width = Math.Clamp(appearance.Width + (int)Math.Round(delta.X), 160, 1200);
-        var height = Math.Clamp(appearance.Height + (int)Math.Round(delta.Y), 136, 1000);
+        var width = Math.Clamp(appearance.Width + (int)Math.Round(delta.X), FavoriteCardAppearance.MinWidth, FavoriteCardAppearance.MaxWidth);
+        var height = Math.Clamp(appearance.Height + (int)Math.Round(delta.Y), FavoriteCardAppearance.MinHeight, FavoriteCardAppearance.MaxHeight);
         return appearance with { Width = width, Height = height };
     }
 
@@ -494,8 +494,8 @@ public sealed partial class FavoriteCard : UserControl
     {
         // Positions are rounded and kept within 0–1,000,000, so a card never goes to negative
         // coordinates.
-        var x = (int)Math.Clamp(Math.Round(origin.X + delta.X), 0, 1_000_000);
-        var y = (int)Math.Clamp(Math.Round(origin.Y + delta.Y), 0, 1_000_000);
+        var x = (int)Math.Clamp(Math.Round(origin.X + delta.X), 0, FavoriteCardPosition.MaxCoordinate);
+        var y = (int)Math.Clamp(Math.Round(origin.Y + delta.Y), 0, FavoriteCardPosition.MaxCoordinate);
         // A move that rounds back to the origin keeps the current appearance. Otherwise the
         // existing layer is kept, or 0 when there is no position yet.
         return x == origin.X && y == origin.Y

@@ -83,12 +83,12 @@ public sealed partial class MainWindow : Window
         await using var stream = File.OpenRead(path);
         // The reported length is checked before any bytes are read, and the bounded read below
         // caps the read at the same 5 MiB.
-        if (stream.Length > 5 * 1024 * 1024)
+        if (stream.Length > VaultFile.MaxBytes)
         {
             throw new InvalidDataException("Eine Datei darf höchstens 5 MiB groß sein.");
         }
 
-        var bytes = await BoundedStream.ReadAsync(stream, 5 * 1024 * 1024, CancellationToken.None);
+        var bytes = await BoundedStream.ReadAsync(stream, VaultFile.MaxBytes, CancellationToken.None);
         // Null image or file collections count as zero.
         var stored = (data.Images?.Values.Sum(ImageSize) ?? 0L)
             + (data.Attachments?.Values.Sum(FileSize) ?? 0L);
@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
             + entryAttachments.Where(IsPendingAttachment).Sum(PendingFileSize);
         // Example: a 4 MiB file with 9 MiB already stored and pending totals 13 MiB and is
         // refused.
-        if (bytes.Length + stored + pending > 12 * 1024 * 1024)
+        if (bytes.Length + stored + pending > VaultFile.MaxTotalBytes)
         {
             throw new InvalidDataException("Die Datei würde die maximale Tresorgröße von 16 MiB überschreiten.");
         }

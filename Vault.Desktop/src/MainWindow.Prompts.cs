@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
         bool NameTaken(string name) => FieldNameExists(template, name);
 
         var suggested = NameTaken(label) ? $"{label} (zusätzlich)" : label;
-        var name = await AskAsync($"Neues Feld – {label}", "Feldname", "Hinzufügen", suggested, 100);
+        var name = await AskAsync($"Neues Feld – {label}", "Feldname", "Hinzufügen", suggested, EntryTemplates.MaxLabelLength);
         // The dialog is awaited, so the permissions are checked again; they may have changed while
         // it was open. A null name means the prompt was cancelled or could not open.
         if (name is null || !CanChangeEntrySelection || !CanAddEntryField)

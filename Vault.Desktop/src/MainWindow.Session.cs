@@ -363,9 +363,9 @@ public sealed partial class MainWindow : Window
         // Length counts Unicode scalar values, not UTF-16 units. Eight characters outside the
         // Basic Multilingual Plane have string length 16 but count as 8 here. Whitespace-only
         // passwords are rejected whatever their length.
-        if (replacement.EnumerateRunes().Count() < 8 || string.IsNullOrWhiteSpace(replacement))
+        if (replacement.EnumerateRunes().Count() < VaultCipher.MinimumPasswordLength || string.IsNullOrWhiteSpace(replacement))
         {
-            return $"Das neue Masterpasswort braucht mindestens {8} Zeichen.";
+            return $"Das neue Masterpasswort braucht mindestens {VaultCipher.MinimumPasswordLength} Zeichen.";
         }
         if (replacement != confirmation)
         {
@@ -377,7 +377,7 @@ public sealed partial class MainWindow : Window
         }
         // The byte limit is separate from the field's 4096-character MaxLength. 4096 characters of
         // "ä" are 8192 UTF-8 bytes and are rejected here.
-        return System.Text.Encoding.UTF8.GetByteCount(replacement) <= 4096
+        return System.Text.Encoding.UTF8.GetByteCount(replacement) <= VaultCipher.MaximumPasswordBytes
             ? null
             : "Das neue Masterpasswort ist zu lang.";
     }

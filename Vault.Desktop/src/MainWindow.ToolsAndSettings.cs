@@ -263,7 +263,7 @@ public sealed partial class MainWindow : Window
         for (var suffix = 2; !used.Add(name); suffix++)
         {
             var text = $" ({suffix})";
-            name = source.Name[..Math.Min(source.Name.Length, 100 - text.Length)].TrimEnd() + text;
+            name = source.Name[..Math.Min(source.Name.Length, EntryTemplates.MaxLabelLength - text.Length)].TrimEnd() + text;
         }
         // The snapshot id is kept only when no active template uses it. Otherwise a new id is
         // "custom-" followed by 32 hex digits.

@@ -360,7 +360,7 @@ public sealed partial class MainWindow
         entryUse[id] = now;
         // The history is capped at 500. Each insert evicts at most the one oldest timestamp, so
         // the count never exceeds 500 after a call.
-        if (entryUse.Count > 500) entryUse.Remove(entryUse.MinBy(item => item.Value).Key);
+        if (entryUse.Count > DesktopPreferences.EntryUseLimit) entryUse.Remove(entryUse.MinBy(item => item.Value).Key);
         preferences.RememberEntryUse(id, now);
     }
 

@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
     /// holds 64 fields.
     /// </summary>
     private bool CanAddEntryField =>
-        editing && Writable && EntryFields.Template is { } template && template.Fields.Length < 64;
+        editing && Writable && EntryFields.Template is { } template && template.Fields.Length < EntryTemplates.MaxFields;
     private TrayIcon? trayIcon;
     private bool startupUpdatePending;
     private UpdateRelease? startupUpdate;

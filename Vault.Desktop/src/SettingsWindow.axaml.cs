@@ -514,11 +514,11 @@ public sealed partial class SettingsWindow : Window
         DarkTheme.IsChecked == true,
         new ClipboardOptions(
             ClipboardTimed.IsChecked == true,
-            ClipboardOptions.WholeMinutes(ClipboardMinutes.Value ?? 3),
+            ClipboardOptions.WholeMinutes(ClipboardMinutes.Value ?? ClipboardOptions.DefaultMinutes),
             ClipboardOnExit.IsChecked == true),
         new IdleLockOptions(
             IdleLockEnabled.IsChecked == true,
-            (int)Math.Clamp(IdleLockMinutes.Value ?? 10, 1, 1440)),
+            (int)Math.Clamp(IdleLockMinutes.Value ?? IdleLockOptions.DefaultMinutes, IdleLockOptions.MinMinutes, IdleLockOptions.MaxMinutes)),
         BrowserEnabled.IsChecked == true,
         StartWithWindows.IsEnabled && WindowsStartSettings.IsVisible
             ? StartWithWindows.IsChecked
@@ -528,7 +528,7 @@ public sealed partial class SettingsWindow : Window
         (StartupView.SelectedItem as StartupViewChoice)?.Key ?? "all",
         (LinkBrowser.SelectedItem as LinkBrowserChoice)?.Id ?? "system",
         new DesktopPreferences.BackupOptions(
-            (int)Math.Round(BackupCount.Value ?? 12),
+            (int)Math.Round(BackupCount.Value ?? DesktopPreferences.DefaultBackupCount),
             customBackupDirectory));
 
     private void CloseClicked(object? sender, RoutedEventArgs e) => Close();

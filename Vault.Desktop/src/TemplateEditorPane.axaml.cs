@@ -42,7 +42,7 @@ public sealed partial class TemplateEditorPane : UserControl
         fieldScrollTimer.Tick += ScrollDraggedField;
         // Detaching cancels any drag, releasing capture and stopping the scroll timer.
         DetachedFromVisualTree += (_, _) => CancelFieldDrag();
-        TemplateName.MaxLength = 100;
+        TemplateName.MaxLength = EntryTemplates.MaxLabelLength;
         TemplateName.TextChanged += (_, _) =>
         {
             if (draft is { } current && current.Name != TemplateName.Text)
@@ -146,7 +146,7 @@ public sealed partial class TemplateEditorPane : UserControl
     private void UpdateActions()
     {
         SaveTemplate.IsEnabled = IsDirty && !saving;
-        FieldTypes.IsEnabled = draft is { Fields.Count: < 64 };
+        FieldTypes.IsEnabled = draft is { Fields.Count: < EntryTemplates.MaxFields };
         var inUse = original?.Id is { } id && usedTemplates.Contains(id);
         RemoveTemplate.IsEnabled = original is not null && !inUse && !IsDirty;
         ToolTip.SetTip(RemoveTemplate, inUse ? "Diese Vorlage wird von einem Eintrag verwendet." : null);
@@ -155,7 +155,7 @@ public sealed partial class TemplateEditorPane : UserControl
 
     private Grid CreateFieldRow(TemplateDraft template, FieldDraft field)
     {
-        var label = new TextBox { Text = field.Label, MaxLength = 100, IsUndoEnabled = false };
+        var label = new TextBox { Text = field.Label, MaxLength = EntryTemplates.MaxLabelLength, IsUndoEnabled = false };
         // Lookup keys are template Ids and values are Ids of fields that still hold stored values.
         // A missing key yields an empty sequence.
         var hasStoredValue = filledFields is null ? false : filledFields[template.Id].Contains(field.Id);
@@ -214,7 +214,7 @@ public sealed partial class TemplateEditorPane : UserControl
 
     private void AddField(EntryFieldKind kind, string label)
     {
-        if (draft is not { Fields.Count: < 64 } template) return;
+        if (draft is not { Fields.Count: < EntryTemplates.MaxFields } template) return;
 
         var suggestedLabel = label;
         // Existing labels are compared trimmed and case-insensitively. With "Text" and "text 2"
