@@ -8,7 +8,7 @@ namespace Vault.Desktop;
 
 /// <summary>
 /// A browser that links and the extensions page can be opened in. Installed browsers are found
-/// through their StartMenuInternet registration, whose key name starts with KeyPrefix.
+/// through their StartMenuInternet registration, whose key name starts with keyPrefix.
 /// </summary>
 internal sealed class WindowsBrowserChoice(string id, string name, string keyPrefix, string extensionsPage)
 {
