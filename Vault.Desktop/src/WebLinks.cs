@@ -12,13 +12,15 @@ internal static partial class WebLinks
     internal readonly record struct LinkMatch(int Start, int Length, Uri Address);
 
     /// <summary>
-    /// A link with its scheme runs up to the next whitespace, angle bracket or quote. A bare host
-    /// needs at least one dot and a top-level name of letters, and must not follow a letter, digit,
-    /// '@' or '.', so the domain of an e-mail address is no link.
+    /// A link with its scheme runs up to the next whitespace, angle bracket or quote.
     /// </summary>
     [GeneratedRegex(@"\bhttps?://[^\s<>""]+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex Addresses();
 
+    /// <summary>
+    /// Links as above, and bare hosts: at least one dot and a top-level name of letters, not after a
+    /// letter, digit, '_', '@', '.', '-' or '/', so the domain of an e-mail address is no link.
+    /// </summary>
     [GeneratedRegex(@"\bhttps?://[^\s<>""]+|(?<![\w@.\-/])(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z]{2,63}(?::\d{1,5})?(?:[/?#][^\s<>""]*)?",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex AddressesOrHosts();
